@@ -11,9 +11,10 @@ namespace FendaNo.Helper
     /// Fires CaptureDeviceChanged on the notification thread. Callers marshal it to the UI
     /// thread themselves.
     /// </summary>
-    public sealed class AudioDeviceWatcher : IMMNotificationClient, IDisposable
+    public sealed class AudioDeviceWatcher : IDisposable
     {
         private readonly MMDeviceEnumerator _enumerator = new MMDeviceEnumerator();
+        private MMDeviceNotificationClient? _client;
         private bool _registered;
         private bool _disposed;
 
@@ -25,7 +26,12 @@ namespace FendaNo.Helper
             // Registering twice would deliver every endpoint event twice, and registering after
             // disposal would use an enumerator that is already released.
             if (_registered || _disposed) return;
-            _enumerator.RegisterEndpointNotificationCallback(this);
+            // NAudio 3 keeps the COM callback interface internal and raises its calls as events.
+            _client = _enumerator.CreateNotificationClient(false);
+            _client.DeviceStateChanged += (s, e) => OnDeviceStateChanged(e.DeviceId, e.NewState);
+            _client.DeviceAdded += (s, e) => OnDeviceAdded(e.DeviceId);
+            _client.DeviceRemoved += (s, e) => OnDeviceRemoved(e.DeviceId);
+            _client.DefaultDeviceChanged += (s, e) => OnDefaultDeviceChanged(e.Flow, e.Role, e.DeviceId);
             _registered = true;
         }
 
@@ -34,7 +40,8 @@ namespace FendaNo.Helper
             if (!_registered) return;
             // Unregistering can throw once the audio system is shutting down; the flag is still
             // cleared so a later Start can register again.
-            try { _enumerator.UnregisterEndpointNotificationCallback(this); } catch { }
+            try { _client?.Dispose(); } catch { }
+            _client = null;
             _registered = false;
         }
 
