@@ -14,10 +14,7 @@ using NAudio.CoreAudioApi;
 using NAudio.Wave;
 using FendaNo.Helper;
 using static FendaNo.Helper.APIHelper;
-using static FendaNo.Helper.AudioCaptureHelper;
-using static FendaNo.Helper.clsHelper;
-using static FendaNo.Helper.JSONHelper;
-using static FendaNo.Helper.NetworkMonitor;
+using static FendaNo.clsHelper;
 
 namespace FendaNo;
 

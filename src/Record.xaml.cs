@@ -106,9 +106,6 @@ namespace FendaNo
 
         // ============================ TOPMOST / FOREGROUND HARDENING ============================
 
-        // Registered once. Shell posts this on Explorer restart/crash so we can recover the tray icon.
-        private uint _wmTaskbarCreated = 0;
-
         // WinEvent hook: fires on every foreground change of any window
         // Constants from WinUser.h not present in this WindowsBase reference
         private const uint EVENT_SYSTEM_FOREGROUND = 0x0003;

@@ -27,11 +27,8 @@ using System.Windows.Interop;
 using System.Windows.Media;
 using System.Windows.Threading;
 using WpfKey = System.Windows.Input.Key;
-using FendaNo.Controls;
 using FendaNo.Helper;
 using FendaNo.Model;
-using FendaNo.View;
-using FendaNo.WPF_Version.View;
 using WinForms = System.Windows.Forms;
 
 namespace FendaNo

@@ -7,7 +7,6 @@ using System.Windows.Media;
 using System.Windows.Media.Effects;
 using FendaNo.Helper;
 using FendaNo.Model;
-using FendaNo.View;
 
 namespace FendaNo
 {

@@ -9,9 +9,7 @@ using System.Windows;
 using System.Windows.Media.Animation;
 using System.Windows.Threading;
 using FendaNo.Helper;
-using static FendaNo.Helper.clsHelper;
-using static FendaNo.Helper.clsSnackMsg;
-using static FendaNo.Helper.GetActiveWindowTextProvider;
+using static FendaNo.clsHelper;
 using Size = System.Windows.Size;
 
 

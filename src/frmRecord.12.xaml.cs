@@ -30,10 +30,7 @@ using System.Net.NetworkInformation;
 using NAudio.CoreAudioApi;
 using System.Windows.Automation;
 using FendaNo.Helper;
-using static FendaNo.Google;
 using static FendaNo.clsHelper;
-using static FendaNo.TranscriptionOrchestrator;
-using static FendaNo.clsConstant;
 using System.Drawing.Text;
 using Button = System.Windows.Controls.Button;
 

@@ -23,7 +23,6 @@ using System.Windows.Media.Animation;
 using System.Windows.Threading;
 using FendaNo.Helper;
 using FendaNo.Model;
-using FendaNo.Properties;
 using static NAudio.Wave.WaveFileWriter;
 using Application = System.Windows.Application;
 using Color = System.Windows.Media.Color;

@@ -7,7 +7,6 @@ using System.Net.Http.Json;
 using System.Net.NetworkInformation;
 using System.Net.WebSockets;
 using NAudio.Wave;
-using NAudio.FileFormats.Mp3;
 using System.Collections.Concurrent;
 using System.IO.Pipes;
 using System.Linq;
@@ -348,7 +347,7 @@ namespace FendaNo
             var disposeStopwatch = Stopwatch.StartNew();
             try
             {
-                Helper.ExceptionLogger.Log("[WS-DISPOSE] Full dispose started", null, Helper.clsHelper.MessageDisplayLevel.Info);
+                Helper.ExceptionLogger.Log("[WS-DISPOSE] Full dispose started", null, clsHelper.MessageDisplayLevel.Info);
 
                 // 1. Cancel all background streaming
                 SignalWebSocketCancel();       // ← fixes false stream error
@@ -356,7 +355,7 @@ namespace FendaNo
 
                 // CRITICAL: Always reset Quick Recording flag on dispose/cancel
                 // This prevents the Up thread from triggering Quick mode after cancel
-                Helper.clsHelper._IsQuickRecording = false;
+                clsHelper._IsQuickRecording = false;
 
                 // Tear down any in-flight bleed detector so the next session starts
                 // with a fresh baseline and a fresh session context.
@@ -427,11 +426,11 @@ namespace FendaNo
 
                 // Log how long the full dispose took.
                 disposeStopwatch.Stop();
-                Helper.ExceptionLogger.Log($"[WS-DISPOSE] Full dispose completed in {disposeStopwatch.ElapsedMilliseconds}ms", null, Helper.clsHelper.MessageDisplayLevel.Info);
+                Helper.ExceptionLogger.Log($"[WS-DISPOSE] Full dispose completed in {disposeStopwatch.ElapsedMilliseconds}ms", null, clsHelper.MessageDisplayLevel.Info);
             }
             catch (Exception ex)
             {
-                Helper.ExceptionLogger.Log("[WS-DISPOSE] Failed during dispose", ex, Helper.clsHelper.MessageDisplayLevel.Error);
+                Helper.ExceptionLogger.Log("[WS-DISPOSE] Failed during dispose", ex, clsHelper.MessageDisplayLevel.Error);
             }
         }
         #endregion

@@ -23,13 +23,7 @@ using System.Windows.Shapes;
 using System.Windows.Media.Animation;
 using System.Windows.Threading;
 using Newtonsoft.Json;
-using static FendaNo.Helper.FlaUIAccessibleTextHelper;
-using static FendaNo.Helper.SDClass;
-using static FendaNo.Helper.SupabaseApiClient;
-using static FendaNo.Helper.WinAPiClass;
-using static FendaNo.Helper.clsHelper;
-using static FendaNo.Helper.enumHelper;
-using static FendaNo.Helper.frmHelper.tooltipHelper;
+using static FendaNo.clsHelper;
 using KeyEventHandler = System.Windows.Input.KeyEventHandler;
 using MessageBox = System.Windows.MessageBox;
 
@@ -50,21 +44,15 @@ using Orientation = System.Windows.Controls.Orientation;
 
 using FendaNo.Helper;
 using FendaNo;
-using FendaNo.CoreFileInsertion;
-using FendaNo.DocumentProviders;
 using Forms = System.Windows.Forms;
 using Path = System.IO.Path;
 using ToolTip = System.Windows.Controls.ToolTip;
 using ToolTipService = System.Windows.Controls.ToolTipService;
 using HorizontalAlignment = System.Windows.HorizontalAlignment;
 using VerticalAlignment = System.Windows.VerticalAlignment;
-using static FendaNo.CoreFileInsertion.clsr;
-using static FendaNo.frmDetails;
-using static FendaNo.Helper.clsHelper.WebToAppMessage;
 using System.Windows.Input;
 using System.Windows.Controls;
 using System.Windows;
-using static FendaNo.Helper.WebConnectorManager;
 
 namespace FendaNo
 {

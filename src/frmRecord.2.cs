@@ -6,7 +6,6 @@ using System.Windows.Media.Animation;
 using System.Windows.Threading;
 using NAudio.Wave;                          // WaveInEvent, WaveFileWriter, StoppedEventArgs
 using NAudio.MediaFoundation;
-using NAudio.WinForms;
 using NAudio.CoreAudioApi;                  // MMDeviceEnumerator, audio endpoint APIs
 using System.IO;                            // Path, File, directories
 using System.Threading;                     // Thread.Sleep, flags
@@ -28,7 +27,6 @@ using System.Text.RegularExpressions;
 using System.Xml.Linq;
 using System.Windows.Documents;
 using FendaNo.Control;
-using FendaNo.UpgradePlan;
 using AudioFileReader = NAudio.Wave.AudioFileReader;
 using WaveFileReader = NAudio.Wave.WaveFileReader;
 

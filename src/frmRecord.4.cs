@@ -45,8 +45,6 @@ namespace FendaNo
             public int Bottom;
         }
 
-        private delegate void WinEventDelegate(nint hWinEventHook, uint eventType, nint hwnd, int idObject, int idChild, uint dwEventThread, uint dwmsEventTime);
-
         /// <summary>
         /// Kinds of failure that are kept apart so each can be handled its own way.
         /// </summary>

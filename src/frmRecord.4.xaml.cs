@@ -34,7 +34,6 @@ using Windows.Media.AppBroadcasting;
 using Windows.Storage;
 
 using static FendaNo.clsHelper;
-using static FendaNo.clsNativeMethods;
 using Windows.UI.Popups;
 using System.Windows.Forms;
 using Forms = System.Windows.Forms;
@@ -52,20 +51,14 @@ using MouseEventArgs = System.Windows.Input.MouseEventArgs;
 using Key = System.Windows.Input.Key;
 using Interaction = Microsoft.VisualBasic.Interaction;
 using Style = System.Windows.Style;
-using FendaNo.Windows;
 using Path = System.IO.Path;
 using NAudio.CoreAudioApi;
-using Google.Cloud.Translation.V2;
 using System.Windows.Automation.Peers;
 
 using ColorConverter = System.Windows.Media.ColorConverter;
 
 using MediaColor = System.Windows.Media.Color;
-using static FendaNo.clsHelper_Lang;
-using FendaNo.Services;
-using System.Speech.Recognition;
 using FendaNo.Helper;
-using FendaNo.Helpers;
 using System.Diagnostics.Eventing;
 using System.Windows.Automation;
 using System.Net.NetworkInformation;

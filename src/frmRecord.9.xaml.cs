@@ -10,7 +10,6 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Threading;
 using FendaNo.Helper;
-using FendaNo.API;
 using System.Windows.Interop;
 using System.Runtime.InteropServices;
 using WpfWindow = System.Windows.Window;
@@ -34,7 +33,6 @@ using Panel = System.Windows.Controls.Panel;
 using Size = System.Windows.Size;
 using Timer = System.Timers.Timer;
 using ToolTip = System.Windows.Controls.ToolTip;
-using FendaNo.Properties;
 namespace FendaNo
 {
     public partial class frmRecord : WpfWindow

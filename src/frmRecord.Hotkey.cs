@@ -16,10 +16,7 @@ using System.Windows.Threading;
 using Forms = System.Windows.Forms;
 
 using FendaNo.Helper;
-using FendaNo.Services;
-using FendaNo.Settings;
 using static FendaNo.clsHelper;
-using static FendaNo.Helper.LowLevelKeyboard;
 
 
 namespace FendaNo;

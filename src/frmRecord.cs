@@ -1,4 +1,3 @@
-using CloudApp.Services;
 using NAudio.Wave;
 using NAudio.Wave.SampleProviders;
 using Newtonsoft.Json;
@@ -26,9 +25,7 @@ using System.Windows.Threading;
 using System.Windows.Media.Animation;
 using System.Windows.Media.Effects;
 using System.Windows.Media.Imaging;
-using FendaNo.Data;
 using FendaNo.Helper;
-using FendaNo.WinForms;
 using static FendaNo.clsHelper;
 using Forms = System.Windows.Forms;
 

@@ -32,7 +32,6 @@ using System.Windows.Media.Animation;
 using System.Windows.Media.Effects;
 using System.Windows.Shapes;
 using System.Windows.Threading;
-using UIAutomationClient;
 using FendaNo.Helper;
 using Application = System.Windows.Application;
 using Button = System.Windows.Controls.Button;

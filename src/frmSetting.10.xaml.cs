@@ -31,7 +31,6 @@ using System.Windows.Media.Animation;
 using System.Windows.Threading;
 using FendaNo.Helper;
 using FendaNo.Model;
-using FendaNo.Services;
 using static FendaNo.clsHelper;
 using static FendaNo.frmRecord;
 using Cursors = System.Windows.Input.Cursors;

@@ -19,7 +19,6 @@ using System.Windows.Media;
 using System.Windows.Media.Animation;
 using System.Windows.Media.Effects;
 using System.Windows.Threading;
-using FendaNo.Audio.CaptureStrategy;
 using FendaNo.Model;
 using Clipboard = System.Windows.Clipboard;
 using Color = System.Windows.Media.Color;

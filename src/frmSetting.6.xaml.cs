@@ -9,7 +9,6 @@ using System.Windows.Controls.Primitives;
 using FendaNo.Helper;
 using FendaNo.Model;
 using Color = System.Windows.Media.Color;
-using Common = FendaNo.Model.Common;
 using HorizontalAlignment = System.Windows.HorizontalAlignment;
 using MessageBox = System.Windows.MessageBox;
 using Orientation = System.Windows.Controls.Orientation;

@@ -10,13 +10,11 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using FendaNo.Helper;
-using FendaNo.Properties;
 using static Google.Apis.Requests.BatchRequest;
 using Microsoft.Win32;
 using System.Windows.Threading;
 using System.Net.Http.Json;
 using System.Text.Json.Nodes;
-using FendaNo.Models;
 
 namespace FendaNo
 {

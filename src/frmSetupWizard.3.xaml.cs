@@ -519,7 +519,7 @@ namespace FendaNo
             using (var waveFileReader = new WaveFileReader(wavFilePath))
             {
 
-                using (var lameEncoder = new FendaNo.Helper.LameMP3FileWriter(mp3FilePath, waveFileReader.WaveFormat, AppSettings.Use48kHz ? 128 : 64))
+                using (var lameEncoder = new LameMP3FileWriter(mp3FilePath, waveFileReader.WaveFormat, AppSettings.Use48kHz ? 128 : 64))
                 {
                     var buffer = new byte[waveFileReader.WaveFormat.SampleRate * 4];
                     int bytesRead;

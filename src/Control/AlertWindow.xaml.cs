@@ -8,7 +8,7 @@ using System.Windows.Media;
 using System.Windows.Media.Animation;
 using System.Windows.Media.Imaging;
 using System.Text.Json;
-using static clsHelper;
+using static FendaNo.clsHelper;
 
 namespace FendaNo.Control
 {

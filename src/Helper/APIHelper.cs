@@ -16,7 +16,6 @@ using FendaNo.Model;
 using System.Globalization;
 using System.Threading.Channels;
 using System.Net.Http.Json;
-using FendaNo.Controller;
 
 namespace FendaNo.Helper
 {

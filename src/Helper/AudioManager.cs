@@ -8,7 +8,6 @@ using NAudio.CoreAudioApi;
 using NAudio.Wave;
 using NAudio.Dsp;
 using NAudio.Wave.SampleProviders;
-using FendaNo.Views;
 
 
 namespace FendaNo.Helper

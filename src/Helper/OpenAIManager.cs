@@ -3,7 +3,6 @@ using System.Net.Http;
 using System.Text.Json;
 using FendaNo.Control;
 using FendaNo.Model;
-using FendaNo.Service;
 
 namespace FendaNo.Helper
 {

@@ -6,6 +6,8 @@ using System.Windows.Forms;
 
 namespace FendaNo.Helper
 {
+    using Control = System.Windows.Forms.Control;
+
     public static class SlimScroll
     {
         [StructLayout(LayoutKind.Sequential)]
