@@ -700,7 +700,7 @@ namespace FendaNo
             GlobalHotkeySides[hotkeyName] = side;
             if (GlobalHotkeys.TryGetValue(hotkeyName, out var existing))
             {
-                GlobalHotkeys[hotkeyName] = (mods, key, existing.HkId);
+                GlobalHotkeys[hotkeyName] = (mods, key, existing.WParamId);
             }
         }
 
@@ -799,7 +799,7 @@ namespace FendaNo
                 int hkId = 0;
                 // The registration id is runtime state and not a setting. It is carried over from
                 // the previous entry, or stays 0 when the action is new.
-                if (GlobalHotkeys.TryGetValue(action, out var prev)) hkId = prev.HkId;
+                if (GlobalHotkeys.TryGetValue(action, out var prev)) hkId = prev.WParamId;
 
                 int modSideInt = int.TryParse(ini.GetValue("HotKeys", $"{action}_ModSide", "0"), out int ms) ? ms : 0;
                 var modSide = (ModSide)modSideInt;

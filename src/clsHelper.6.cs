@@ -92,13 +92,13 @@ namespace FendaNo
         /// Other levels depend on defaultMode: "FullOn" needs defaultFullOn, "PartiallyOn" needs
         /// defaultPartiallyOn and only passes Info and Warning, and any other mode shows nothing.
         /// </summary>
-        public static void ShowMessage(string message, MessageDisplayLevel level, int durationSeconds = 5)
+        public static void ShowMessage(string message, MessageDisplayLevel level = MessageDisplayLevel.Warning, int seconds = 5)
         {
             if (level == MessageDisplayLevel.Error)
             {
                 try
                 {
-                    ucToastMessage.ShowToast(message, durationSeconds, level);
+                    ucToastMessage.ShowToast(message, seconds, level);
                 }
                 catch
                 {
@@ -110,12 +110,12 @@ namespace FendaNo
             {
                 case "FullOn":
                     if (defaultFullOn)
-                        ucToastMessage.ShowToast(message, durationSeconds, level);
+                        ucToastMessage.ShowToast(message, seconds, level);
                     return;
                 case "PartiallyOn":
                     if (defaultPartiallyOn
                         && (level == MessageDisplayLevel.Info || level == MessageDisplayLevel.Warning || level == MessageDisplayLevel.Error))
-                        ucToastMessage.ShowToast(message, durationSeconds, level);
+                        ucToastMessage.ShowToast(message, seconds, level);
                     return;
                 default:
                     return;

@@ -55,10 +55,10 @@ namespace FendaNo
         //File for Prompt Settings
         public static string UserDataPath = Path.Combine(AppFolderPath, "UserData.json");
         public static string PromptDataPath = Path.Combine(AppFolderPath, "PromptList.json");
-        public static Dictionary<string, (ModifierKeys modifiers, Key key, int mouseBtn)> PreviousHotkeysBackup
+        public static Dictionary<string, (ModifierKeys Mods, Key Key, int WParamId)> PreviousHotkeysBackup
         = new Dictionary<string, (ModifierKeys, Key, int)>();
 
-        public static Dictionary<string, (ModifierKeys modifiers, Key key, int mouseBtn)> GlobalHotkeys = DefaultHotkeys();
+        public static Dictionary<string, (ModifierKeys Mods, Key Key, int WParamId)> GlobalHotkeys = DefaultHotkeys();
         public static Dictionary<string, ModSide> GlobalHotkeySides = new Dictionary<string, ModSide>();
         public static string logfilePath = Path.Combine(AppFolderPath, "prompt_log.txt");
         public static string AlertlogfilePath = Path.Combine(AppFolderPath, "Alertprompt_log.txt");

@@ -198,9 +198,9 @@ namespace FendaNo
                     ExceptionLogger.Log("LoadUserAccountInfo → Failed to display User Subscription account info. " + (result?.Message ?? "No response")
                          , null, MessageDisplayLevel.Error);
                     ExceptionLogger.LogData(clsHelper.defaultUserId, clsHelper.defaultDeviceType, clsHelper.defaultDeviceModel,
-                    Method: "LoadUserAccountInfo",
-                    Message: result?.Message ?? "No response",
-                    UserComment: "Failed to display User Scubscription account info.");
+                    pExceptionMethod: "LoadUserAccountInfo",
+                    pExceptionDetail: result?.Message ?? "No response",
+                    pOtherLog: "Failed to display User Scubscription account info.");
                 }
             }
             catch (Exception ex)
@@ -210,9 +210,9 @@ namespace FendaNo
                 clsHelper.ShowMessage("LoadUserAccountInfo → Failed to load account info: " + ex.Message, MessageDisplayLevel.Error, 5);
                 ExceptionLogger.Log("LoadUserAccountInfo → Failed to load account info", ex, MessageDisplayLevel.Error);
                 ExceptionLogger.LogData(clsHelper.defaultUserId, clsHelper.defaultDeviceType, clsHelper.defaultDeviceModel,
-                    Method: "LoadUserAccountInfo",
-                    Message: (ex.InnerException?.ToString() ?? ex.Message) + "\nStackTrace:\n" + ex.StackTrace,
-                    UserComment: "LoadUserAccountInfo → Failed to load account info");              
+                    pExceptionMethod: "LoadUserAccountInfo",
+                    pExceptionDetail: (ex.InnerException?.ToString() ?? ex.Message) + "\nStackTrace:\n" + ex.StackTrace,
+                    pOtherLog: "LoadUserAccountInfo → Failed to load account info");              
 
             }
         }

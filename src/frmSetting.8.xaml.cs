@@ -241,7 +241,7 @@ namespace FendaNo
             bool conflictFound = clsHelper.GlobalHotkeys.Any(kvp =>
             {
                 string existingHotkeyName = kvp.Key;
-                ModifierKeys existingMod = kvp.Value.Modifier;
+                ModifierKeys existingMod = kvp.Value.Mods;
                 Key existingKey = NormalizeModifier(kvp.Value.Key);
 
                 // Ignore the hotkey that is currently being edited/set
@@ -265,7 +265,7 @@ namespace FendaNo
                 var conflicting = clsHelper.GlobalHotkeys.FirstOrDefault(kvp =>
                 {
                     clsHelper.ModSide s = clsHelper.GlobalHotkeySides.TryGetValue(kvp.Key, out var x) ? x : clsHelper.ModSide.None;
-                    return kvp.Value.Modifier == newHotkey.Modifier &&
+                    return kvp.Value.Mods == newHotkey.Modifier &&
                            NormalizeModifier(kvp.Value.Key) == newHotkey.Key &&
                            clsHelper.SidesOverlap(s, currentSide);
                 });
@@ -293,7 +293,7 @@ namespace FendaNo
                 frmRecord.HotKeyManager.RegisterHotKey(hotkeyName, newHotkey.Modifier, newHotkey.Key);
                 // The tuple is rebuilt because its third field, CtrlPressCount, has to be carried
                 // over from the current entry.
-                clsHelper.GlobalHotkeys[hotkeyName] = (newHotkey.Modifier, newHotkey.Key, clsHelper.GlobalHotkeys[hotkeyName].CtrlPressCount);
+                clsHelper.GlobalHotkeys[hotkeyName] = (newHotkey.Modifier, newHotkey.Key, clsHelper.GlobalHotkeys[hotkeyName].WParamId);
             }
 
             // === Save to INI ASAP === //
@@ -343,7 +343,7 @@ namespace FendaNo
             {
                 // Fallback scenario if backup is not available, using the original hotkey
                 var originalHotkey = clsHelper.GlobalHotkeys.FirstOrDefault(kvp => kvp.Key == hotkeyName).Value;
-                targetTextBox.Text = clsHelper.BuildHotkeyText(originalHotkey.Modifier, originalHotkey.Key);
+                targetTextBox.Text = clsHelper.BuildHotkeyText(originalHotkey.Mods, originalHotkey.Key);
                 targetTextBox.Focus();
             }
         }
@@ -382,8 +382,8 @@ namespace FendaNo
             // remove from memory
             if (clsHelper.GlobalHotkeys.TryGetValue(hotkeyName, out var currentMapping))
             {
-                // The mapping is cleared to None/None but CtrlPressCount is kept.
-                clsHelper.GlobalHotkeys[hotkeyName] = (ModifierKeys.None, Key.None, currentMapping.CtrlPressCount);
+                // The mapping is cleared to None/None but the registration id is kept.
+                clsHelper.GlobalHotkeys[hotkeyName] = (ModifierKeys.None, Key.None, currentMapping.WParamId);
             }
 
             clsHelper.GlobalHotkeySides[hotkeyName] = clsHelper.ModSide.None;

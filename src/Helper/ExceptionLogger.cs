@@ -231,6 +231,14 @@ namespace FendaNo.Helper
         }
 
         /// <summary>Logs a form opening, producing a divider in the log.</summary>
+        /// <summary>
+        /// The short forms: a message alone logs at Info; the level may be named level or
+        /// messageDisplayLevel.
+        /// </summary>
+        public static void Log(string message, Exception? exception = null, clsHelper.MessageDisplayLevel? level = null,
+            clsHelper.MessageDisplayLevel? messageDisplayLevel = null)
+            => Log(message, exception, level ?? messageDisplayLevel ?? clsHelper.MessageDisplayLevel.Info);
+
         public static void LogFormOpen(string formName)
         {
             Log("━━━━━━━━━━ FORM OPENED: " + formName + " ━━━━━━━━━━", null, clsHelper.MessageDisplayLevel.Info);
