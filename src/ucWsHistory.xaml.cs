@@ -918,13 +918,10 @@ namespace FendaNo
                 }
             }
 
-            // Extract chat completions timing from response meta
-            if (s.ResponseMeta != null)
-            {
-                chatCcMs = s.ResponseMeta.RefinementMs;
-                recoveryMs = s.ResponseMeta.RecoveryMs;
-                fallbackMs = s.ResponseMeta.FallbackMs;
-            }
+            // Chat completions, recovery and fallback timings, written by SaveStopMetadata into the request meta
+            ReadMetaMs("chat_completion_ms", ref chatCcMs);
+            ReadMetaMs("recovery_ms", ref recoveryMs);
+            ReadMetaMs("fallback_ms", ref fallbackMs);
 
             // Take from RequestMeta first; where missing there, fall back to events below
             stopTailMs = 0; ReadMetaMs("stop_tail_ms", ref stopTailMs);

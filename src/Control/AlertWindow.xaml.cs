@@ -813,7 +813,7 @@ namespace FendaNo.Control
                         if (string.IsNullOrEmpty(pRefineText)) { pRefineText = strOrgText; }
 
                        result = await FendaNo.Helper.APIHelper.AlertWindowRefineText(pRefineText,
-                             "", objUserPrompt.Id, clsHelper.defaultUserToggle);
+                             "", objUserPrompt.Id, clsHelper.defaultUserToggle, CancellationToken.None);
 
                         if (result == null || result.Data == null)
                         {
@@ -972,7 +972,7 @@ namespace FendaNo.Control
                     {
                         if (string.IsNullOrEmpty(pRefineText)) { pRefineText = strOrgText; }
 
-                        result = await openAIManager.AlertWindowRefineText(pRefineText, objUserPrompt.GPTModel, objUserPrompt.PromptTitle, objUserPrompt.PromptText)!;
+                        result = await openAIManager.AlertWindowRefineText(pRefineText, objUserPrompt.GPTModel, objUserPrompt.PromptTitle, objUserPrompt.PromptText, CancellationToken.None)!;
                         // A result containing the "φφφ" marker is treated as an error message. The
                         // marker is stripped before the message is shown.
                         if (result.Contains("φφφ"))
@@ -1109,7 +1109,7 @@ namespace FendaNo.Control
 
                 // One-off requests always send the original transcript along with the user's
                 // instruction text.
-                result = await FendaNo.Helper.APIHelper.AlertWindowRefineText(strOrgText, prompttext, promptid, defaultUserToggle);
+                result = await FendaNo.Helper.APIHelper.AlertWindowRefineText(strOrgText, prompttext, promptid, defaultUserToggle, CancellationToken.None);
 
                 if (result == null || result.Data == null)
                 {

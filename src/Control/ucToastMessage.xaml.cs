@@ -321,7 +321,7 @@ namespace FendaNo.Control
         static extern int GetDpiForMonitor(IntPtr hmonitor, int dpiType, out uint dpiX, out uint dpiY);
 
         const int MDT_EFFECTIVE_DPI = 0;
-        const uint MONITOR_DEFAULTTONEAREST = 2;
+        public const uint MONITOR_DEFAULTTONEAREST = 2;
 
         public static double GetScaleFactor(IntPtr monitorHandle)
         {
