@@ -613,6 +613,7 @@ public partial class frmRecord : Window
             popup.ShowDialog();
 
         }, hasSeparator: true);
+        CreateMenuItem("Report an Issue", (_, _) => new frmReportAnIssue().Show());
         CreateMenuItem("Close", (_, _) => System.Windows.Application.Current.Shutdown());
 
         return contextMenuStrip;
