@@ -180,10 +180,8 @@ namespace FendaNo
             }
         }
 
-        async void LoadSavedNotes()
+        async Task LoadSavedNotes()
         {
-            // This is awaited but the caller does not wait for it. BindSavedNotes runs right after
-            // the call and binds whatever list clsHelper already holds at that moment.
             clsHelper.objSavedNotesModelList = await clsHelper.LoadSavedNotes();
         }
 
@@ -229,7 +227,7 @@ namespace FendaNo
             }
         }
 
-        private void TabControl_SelectionChanged(object sender, SelectionChangedEventArgs e)
+        private async void TabControl_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
             // SelectionChanged bubbles up from nested selectors as well. Checking e.Source for a
             // TabControl and the tab's name keeps inner list selections from triggering a reload.
@@ -248,7 +246,7 @@ namespace FendaNo
                 // Check if the selected tab is the ucSavedNotes
                 if (selectedTab.Name == "tabSavedNotes")
                 {
-                    LoadSavedNotes();
+                    await LoadSavedNotes();
                     BindSavedNotes("");
                 }
             }

@@ -1,6 +1,7 @@
 using System;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Media.Imaging;
 using FendaNo.Model;
 using FendaNo.Helper;
 
@@ -36,12 +37,16 @@ namespace FendaNo.Control
                 window.Left = workingArea.Width - window.Width;
                 
             }
+            DisplayCurrentText();
         }
 
         #region "Private Methods"
         private void DisplayCurrentText()
         {
             NotesModel objNotes = objSavedNoteList;
+            lblNoteTitle.Text = objNotes.NoteTitle;
+            lblNoteDesc.Text = objNotes.NoteDesc;
+            picFavourite.Source = new BitmapImage(new Uri(objNotes.IsFavourite ? "pack://application:,,,/Assets/Heart.png" : "pack://application:,,,/Assets/icons8-heart-32.png"));
         }
 
 
