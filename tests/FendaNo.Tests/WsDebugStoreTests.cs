@@ -42,4 +42,32 @@ public class WsDebugStoreTests
         Assert.True(logs.Single(s => s.Id == clean).Ok);
         Assert.False(logs.Single(s => s.Id == failed).Ok);
     }
+
+    [Fact]
+    public void StopTimingsMergeIntoTheRequestMetaTheHistoryTabReads()
+    {
+        var id = WsDebugStore.StartSession("wss://relay.test/c", new Dictionary<string, object> { ["userId"] = 7 });
+        WsDebugStore.SetRequestMeta(id, new Dictionary<string, object> { ["chat_completion_ms"] = 120L, ["recovery_ms"] = 0L });
+        WsDebugStore.SetRequestMeta(id, new Dictionary<string, object> { ["recovery_ms"] = 40L, ["fallback_ms"] = 900L });
+
+        var meta = WsDebugStore.GetLogs().Single(s => s.Id == id).RequestMeta;
+        Assert.Equal(7, meta["userId"]);
+        Assert.Equal(120L, meta["chat_completion_ms"]);
+        Assert.Equal(40L, meta["recovery_ms"]);
+        Assert.Equal(900L, meta["fallback_ms"]);
+    }
+
+    [Fact]
+    public void OnlyTheNewestThreeSessionsAreKeptAndAnEvictedIdIsIgnored()
+    {
+        var oldest = WsDebugStore.StartSession("wss://relay.test/1");
+        var newer = Enumerable.Range(2, 3).Select(i => WsDebugStore.StartSession("wss://relay.test/" + i)).ToList();
+
+        WsDebugStore.MarkError(oldest, "late");
+        WsDebugStore.SetRequestMeta(oldest, new Dictionary<string, object> { ["fallback_ms"] = 1L });
+
+        var logs = WsDebugStore.GetLogs();
+        Assert.Equal(newer, logs.Select(s => s.Id).ToList());
+        Assert.All(logs, s => Assert.Null(s.Error));
+    }
 }
