@@ -245,6 +245,8 @@ namespace FendaNo
 
         public static string DefaultAnalysisCode = "";
         public static int defaultAudioVolume = 25;
+        // Gain on the setup wizard's test recording; 1 leaves the audio as captured.
+        public static float defaultAudioGainLevel = 1f;
         public static bool defaultValidateLic = true;
         public static double defaultPlanMinute = 900; // minutes (double)
         public static string defaultPlanMinuteUsed = string.Empty;

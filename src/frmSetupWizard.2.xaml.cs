@@ -248,7 +248,7 @@ namespace FendaNo
         }
 
         /// <summary>activeLabels — logical tokens same as chip text (BuildHotkeyText-derived WPF hotkey chips).</summary>
-        internal void ApplyShortcutTestChipGlow(IReadOnlyCollection<string> activeLabels)
+        internal void ApplyShortcutTestChipGlow(IReadOnlyCollection<string> activeLabels = null)
         {
             var want = (activeLabels ?? Array.Empty<string>())
                 .Where(s => !string.IsNullOrWhiteSpace(s))
@@ -581,6 +581,36 @@ namespace FendaNo
             }
 
             RebuildWizardActiveChips();
+        }
+
+        /// <summary>Shows the chosen languages as chips (flag and name) above the search box.</summary>
+        private void RebuildWizardActiveChips()
+        {
+            WizardActiveLanguagesHost.Children.Clear();
+            foreach (var lang in _wizardActiveLanguages)
+            {
+                WizardActiveLanguagesHost.Children.Add(new Border
+                {
+                    CornerRadius = new CornerRadius(10),
+                    Padding = new Thickness(10, 6, 10, 6),
+                    Margin = new Thickness(0, 0, 8, 8),
+                    Background = new SolidColorBrush(Color.FromArgb(0x63, 0xD8, 0xE8, 0xFF)),
+                    Child = new TextBlock { Text = (lang.Flag + " " + lang.DisplayName).Trim(), Foreground = Brushes.White, FontFamily = WizardPoppinsFont },
+                });
+            }
+        }
+
+        /// <summary>
+        /// Transcription reads the chosen languages through the realtime prompt's English spelling:
+        /// the first chosen variant that setting offers (en-US, en-GB, en-CA, en-AU), else auto.
+        /// </summary>
+        private void PersistWizardLanguageSelections()
+        {
+            string spelling = _wizardActiveLanguages.Select(l => l.Code).FirstOrDefault(c => RealtimeSttOptions.SpellingOptions.Contains(c))
+                              ?? RealtimeSttOptions.SpellingAuto;
+            clsHelper.defaultRealtimeSttEnglishSpelling = spelling;
+            clsHelper.SaveValue("SystemPrompt", "RealtimeSttEnglishSpelling", spelling);
+            ExceptionLogger.Log($"[LANG-SAVE] {string.Join(",", _wizardActiveLanguages.Select(l => l.Code))} -> English spelling {spelling}", null, MessageDisplayLevel.Info);
         }
 
         private System.Windows.Media.FontFamily WizardPoppinsFont =>

@@ -519,7 +519,7 @@ namespace FendaNo
             using (var waveFileReader = new WaveFileReader(wavFilePath))
             {
 
-                using (var lameEncoder = new LameMP3FileWriter(mp3FilePath, waveFileReader.WaveFormat, AppSettings.Use48kHz ? 128 : 64))
+                using (var lameEncoder = new LameMP3FileWriter(mp3FilePath, waveFileReader.WaveFormat, clsHelper.defaultRealtimeSampleRate == 48000 ? 128 : 64))
                 {
                     var buffer = new byte[waveFileReader.WaveFormat.SampleRate * 4];
                     int bytesRead;
@@ -562,6 +562,51 @@ namespace FendaNo
             return (success, true);
         }
 
+        /// <summary>Scales each 16-bit sample by the gain, clamped to the sample range.</summary>
+        private static void ApplyGain(byte[] buffer, int bytesRead, float gain)
+        {
+            for (int i = 0; i + 1 < bytesRead; i += 2)
+            {
+                int sample = (int)(BitConverter.ToInt16(buffer, i) * gain);
+                sample = Math.Clamp(sample, short.MinValue, short.MaxValue);
+                buffer[i] = (byte)sample;
+                buffer[i + 1] = (byte)(sample >> 8);
+            }
+        }
+
+        /// <summary>
+        /// Drops the silent stretches of the MP3 (20 ms frames whose RMS stays under the 0.005
+        /// voice level of IsMostlySilent) and writes the rest back to the same file.
+        /// </summary>
+        private static void ApplyVadAndRemoveGaps(string mp3Path)
+        {
+            string voicedPath = Path.ChangeExtension(mp3Path, ".voiced.mp3");
+            using (var reader = new AudioFileReader(mp3Path))
+            using (var writer = new LameMP3FileWriter(voicedPath, reader.WaveFormat, clsHelper.defaultRealtimeSampleRate == 48000 ? 128 : 64))
+            {
+                var frame = new float[reader.WaveFormat.SampleRate / 50 * reader.WaveFormat.Channels];
+                var bytes = new byte[frame.Length * 4];
+                int read;
+                while ((read = reader.Read(frame, 0, frame.Length)) > 0)
+                {
+                    double sumSquares = 0;
+                    for (int i = 0; i < read; i++)
+                        sumSquares += frame[i] * frame[i];
+                    if (Math.Sqrt(sumSquares / read) < 0.005)
+                        continue;
+                    Buffer.BlockCopy(frame, 0, bytes, 0, read * 4);
+                    writer.Write(bytes, 0, read * 4);
+                }
+            }
+            File.Move(voicedPath, mp3Path, true);
+        }
+
+        /// <summary>The WASAPI endpoint recordings resolve for this WaveIn device (its saved name first).</summary>
+        private static IEnumerable<MMDevice> BuildWasapiMicCandidates(int micIndex)
+        {
+            var device = WasapiVoiceCapture.ResolveDevice(micIndex);
+            return device == null ? Array.Empty<MMDevice>() : new[] { device };
+        }
 
         private void ResetUIAfterTranscription()
         {

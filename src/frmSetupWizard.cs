@@ -63,6 +63,145 @@ namespace FendaNo
             return false;
         }
 
+        /// <summary>WASAPI level monitor for the device, tried when no MME format opens.</summary>
+        private bool TryStartWasapiLevelMonitor(int micIndex)
+        {
+            foreach (var device in BuildWasapiMicCandidates(micIndex))
+            {
+                try
+                {
+                    _micMonitorWasapi = new NAudio.CoreAudioApi.WasapiCapture(device);
+                    _micMonitorWasapi.DataAvailable += MicMonitor_DataAvailable;
+                    _micMonitorWasapi.RecordingStopped += MicMonitor_RecordingStopped;
+                    _micMonitorWasapi.StartRecording();
+                    return true;
+                }
+                catch (Exception ex)
+                {
+                    _micMonitorWasapi?.Dispose();
+                    _micMonitorWasapi = null;
+                    ExceptionLogger.Log($"Mic monitor WASAPI '{device.FriendlyName}' failed.", ex, clsHelper.MessageDisplayLevel.Debug);
+                }
+            }
+            return false;
+        }
+
+        /// <summary>
+        /// The meter listens only on the mic check page, and only once Window_Load has built the
+        /// pages; every other page releases the microphone for the test recording and the overlay.
+        /// </summary>
+        private void RefreshMicLevelMonitoringForCurrentPage()
+        {
+            if (!IsLoaded || _isInitializing || currentPageIndex != 0)
+            {
+                StopMicLevelMonitoring();
+                StopMicDeviceWatch();
+                return;
+            }
+
+            StartMicDeviceWatch();
+            if (_micMonitorWaveIn != null || _micMonitorWasapi != null)
+                return;
+            if (WaveInEvent.DeviceCount <= 0)
+            {
+                txtMicInputStatus.Text = "No microphone";
+                return;
+            }
+
+            int micIndex = clsHelper.ResolveCaptureDeviceIndex();
+            txtMicInputStatus.Text = "Low";
+            if (!TryStartWaveInLevelMonitor(micIndex) && !TryStartWasapiLevelMonitor(micIndex))
+                txtMicInputStatus.Text = "Unable to open mic";
+        }
+
+        private void StopMicLevelMonitoring()
+        {
+            // Handlers come off before Dispose, so no late buffer reaches the meter.
+            foreach (IWaveIn monitor in new IWaveIn[] { _micMonitorWaveIn, _micMonitorWasapi })
+            {
+                if (monitor == null)
+                    continue;
+                monitor.DataAvailable -= MicMonitor_DataAvailable;
+                monitor.RecordingStopped -= MicMonitor_RecordingStopped;
+                monitor.Dispose();
+            }
+            _micMonitorWaveIn = null;
+            _micMonitorWasapi = null;
+        }
+
+        private void MicMonitor_RecordingStopped(object sender, StoppedEventArgs e)
+        {
+            // A monitor stops by itself only when its device fails or goes away.
+            if (e.Exception == null)
+                return;
+            ExceptionLogger.Log("Mic level monitor stopped.", e.Exception, clsHelper.MessageDisplayLevel.Warning);
+            Dispatcher.BeginInvoke(new Action(() =>
+            {
+                StopMicLevelMonitoring();
+                txtMicInputStatus.Text = "Unable to open mic";
+            }));
+        }
+
+        /// <summary>
+        /// Fills the mic check's list with the WaveIn microphones recordings open (by their full
+        /// names) and selects the one clsHelper resolves for them.
+        /// </summary>
+        private void LoadWizardMicrophoneList()
+        {
+            // Filling the list is not a pick, so the handler is off meanwhile.
+            cboWizardMicrophone.SelectionChanged -= cboWizardMicrophone_SelectionChanged;
+            try
+            {
+                _lastMicDeviceCount = WaveInEvent.DeviceCount;
+                cboWizardMicrophone.ItemsSource = clsHelper.GetWeaveInSetting().Item1;
+                cboWizardMicrophone.SelectedValue = clsHelper.ResolveCaptureDeviceIndex();
+            }
+            catch (Exception ex)
+            {
+                ExceptionLogger.Log("LoadWizardMicrophoneList failed.", ex, clsHelper.MessageDisplayLevel.Warning);
+            }
+            finally
+            {
+                cboWizardMicrophone.SelectionChanged += cboWizardMicrophone_SelectionChanged;
+            }
+        }
+
+        private void cboWizardMicrophone_SelectionChanged(object sender, SelectionChangedEventArgs e)
+        {
+            if (cboWizardMicrophone.SelectedItem is not System.Collections.Generic.KeyValuePair<int, string> mic)
+                return;
+
+            // Saved where recordings and Settings read the microphone.
+            clsHelper.defaultAudioDevice = mic.Key;
+            clsHelper.defaulAudioDeviceName = mic.Value;
+            clsHelper.SaveValue("OtherSettings", "DefaultAudioDevice", mic.Key);
+            clsHelper.SaveValue("OtherSettings", "DefaultAudioDeviceName", mic.Value);
+            clsHelper.InvalidateCaptureDeviceCache();
+            StopMicLevelMonitoring();
+            RefreshMicLevelMonitoringForCurrentPage();
+        }
+
+        /// <summary>While the mic check shows, a microphone plugged in or removed reloads the list and reopens the meter.</summary>
+        private void StartMicDeviceWatch()
+        {
+            if (_micDeviceWatchTimer == null)
+            {
+                _micDeviceWatchTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(2) };
+                _micDeviceWatchTimer.Tick += (_, _) =>
+                {
+                    if (WaveInEvent.DeviceCount == _lastMicDeviceCount)
+                        return;
+                    clsHelper.InvalidateCaptureDeviceCache();
+                    LoadWizardMicrophoneList();
+                    StopMicLevelMonitoring();
+                    RefreshMicLevelMonitoringForCurrentPage();
+                };
+            }
+            _micDeviceWatchTimer.Start();
+        }
+
+        private void StopMicDeviceWatch() => _micDeviceWatchTimer?.Stop();
+
         /// <summary>
         /// Returns the RMS level of all full samples in the buffer, normalized to roughly 0..1. It
         /// returns 0 for empty input, a null format, a zero block align, or an unsupported encoding
@@ -269,6 +408,13 @@ namespace FendaNo
 
             return 0f;
         }
+
+        /// <summary>An extensible header (as WASAPI gives) is read as the PCM or float format it wraps.</summary>
+        private static WaveFormat GetEffectiveWaveFormat(WaveFormat wf) =>
+            wf is WaveFormatExtensible extensible ? extensible.ToStandardWaveFormat() : wf;
+
+        private static bool IsFloatWaveFormat(WaveFormat wf) =>
+            wf.Encoding == WaveFormatEncoding.IeeeFloat && wf.BitsPerSample == 32;
 
         /// <summary>True when the first bytes of the buffer are not all (nearly) the same value.</summary>
         private static bool BufferLooksDigitallyNonFlat(byte[] buffer, int bytesRecorded)

@@ -588,6 +588,18 @@ namespace FendaNo
         private int _lastRecordingHotkeyGatePageIndex = int.MinValue;
         private string inputFilePath = "";
 
+        /// <summary>
+        /// Every recording file lives in this one temp subfolder. The fields are static, so all
+        /// instances of the window share the same paths.
+        /// </summary>
+        private static string _strTemFolder = Path.GetTempPath() + "\\SYTABEXRecording";
+        private static string audioFilePath = Path.Combine(_strTemFolder, "chunk.wav");
+        /// <summary>
+        /// The MP3 sits beside the WAV with the same name, for example chunk.wav and chunk.mp3.
+        /// </summary>
+        private static string mp3FilePath = Path.ChangeExtension(audioFilePath, ".mp3");
+        public static bool IsSpellingGrammarSettingComplete = false;
+
         private int currentPageIndex = 0;
         private UIElement[] pages;
         private int _lastTrackedWizardPage = -1;
@@ -615,6 +627,9 @@ namespace FendaNo
         private bool _repinningOverlay;
         private IWaveIn recordingCapture;
         private List<float> audioRmsList = new List<float>();
+
+        /// <summary>Analytics names of the pages of pages[], in order.</summary>
+        private static readonly string[] WizardStepNames = { "mic_check", "choose_languages", "shortcut_test", "shortcut_preview", "use_anywhere" };
 
         private static string WizardStepName(int index)
         {

@@ -475,6 +475,17 @@ namespace FendaNo
                    ?? app?.Windows.OfType<frmSetupWizard>().LastOrDefault();
         }
 
+        /// <summary>The overlay's keyboard hook reaches the wizard through this; false when none is open.</summary>
+        public static bool TryGetActiveInstance(out frmSetupWizard wizard)
+        {
+            wizard = ActiveWizard();
+            return wizard != null;
+        }
+
+        /// <summary>The hotkey the shortcut test shows: QuickRecording unless normal mode is chosen.</summary>
+        internal string CurrentSetupShortcutModeNameOnOff() =>
+            string.IsNullOrEmpty(clsHelper.wizardTestHotkeyName) ? "QuickRecording" : clsHelper.wizardTestHotkeyName;
+
         /// <summary>
         /// Sets the dictation preview text on the active wizard from anywhere in the process.
         /// </summary>

@@ -194,7 +194,7 @@ namespace FendaNo.Helper
         // Capture endpoint. "System Default" follows the default communications mic;
         // otherwise the saved device name is matched exactly, then loosely, then the
         // winmm device number is mapped by product name or index.
-        private static MMDevice ResolveDevice(int waveInDeviceNumber)
+        internal static MMDevice ResolveDevice(int waveInDeviceNumber)
         {
             var enumr = new MMDeviceEnumerator();
             try
