@@ -26,6 +26,25 @@ namespace FendaNo.Helper
         public List<string> misspellings { get; set; }
     }
 
+    // Request bodies of the DictionaryWords routes, under the names the server sends back:
+    // { "dictionaryWord": ... } and { "dictionaryWord": ..., "misspellings": [...] }.
+    internal sealed class u<T>
+    {
+        public u(T dictionaryWord) { this.dictionaryWord = dictionaryWord; }
+        public T dictionaryWord { get; }
+    }
+
+    internal sealed class z<T1, T2>
+    {
+        public z(T1 dictionaryWord, T2 misspellings)
+        {
+            this.dictionaryWord = dictionaryWord;
+            this.misspellings = misspellings;
+        }
+        public T1 dictionaryWord { get; }
+        public T2 misspellings { get; }
+    }
+
     public static class DictionaryStore
     {
         /// <summary>

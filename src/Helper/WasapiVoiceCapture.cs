@@ -126,10 +126,9 @@ namespace FendaNo.Helper
             WaveFormat fmt = _capture.WaveFormat;
             // Holds up to 2 s of native-format audio; on overflow new data is dropped rather than
             // throwing, so a stalled consumer loses audio instead of faulting the capture thread.
-            _inputBuffer = new BufferedWaveProvider(fmt)
+            _inputBuffer = new BufferedWaveProvider(fmt, TimeSpan.FromSeconds(2))
             {
-                ReadFully = false, DiscardOnBufferOverflow = true,
-                BufferDuration = TimeSpan.FromSeconds(2)
+                ReadFully = false, DiscardOnBufferOverflow = true
             };
             ISampleProvider chain = _inputBuffer.ToSampleProvider();
             // Only input channel 0 is routed to the single output, so on stereo devices the other

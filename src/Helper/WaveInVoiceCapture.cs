@@ -42,11 +42,10 @@ namespace FendaNo.Helper
             ExceptionLogger.Log(
                 $"[MIC] winmm device[{waveInDeviceNumber}] capture rate={_captureFormat.SampleRate}Hz",
                 null, clsHelper.MessageDisplayLevel.Info);
-            _inputBuffer = new BufferedWaveProvider(_captureFormat)
+            _inputBuffer = new BufferedWaveProvider(_captureFormat, TimeSpan.FromSeconds(2))
             {
                 ReadFully = false,
-                DiscardOnBufferOverflow = true,
-                BufferDuration = TimeSpan.FromSeconds(2)
+                DiscardOnBufferOverflow = true
             };
             ISampleProvider chain = _inputBuffer.ToSampleProvider();
             if (_captureFormat.SampleRate != TargetRate)
