@@ -401,7 +401,7 @@ namespace FendaNo
         /// `host` is everything after "://", trimmed of slashes and lower-cased
         /// (e.g. for "fendano://signup-success", host == "signup-success").
         /// </summary>
-        private static void HandleDeepLink(string url)
+        internal static void HandleDeepLink(string url)
         {
             // Called through the Dispatcher, so any exception here is logged and does not reach
             // the global dispatcher handler.

@@ -507,10 +507,11 @@ namespace FendaNo
                 // including the spaces and " - Copy".
                 var resourceName = "FendaNo.Fonts.Poppins-Regular - Copy.ttf";
 
-                // GetManifestResourceStream returns null when the name does not match, and the
-                // Length read would then throw.
+                // GetManifestResourceStream returns null when the font is not embedded; Poppins10
+                // then stays null and its users fall back to the system font.
                 using (Stream fontStream = assembly.GetManifestResourceStream(resourceName))
                 {
+                    if (fontStream == null) return;
                     byte[] fontData = new byte[fontStream.Length];
                     fontStream.Read(fontData, 0, (int)fontStream.Length);
 

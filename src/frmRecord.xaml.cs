@@ -559,6 +559,12 @@ namespace FendaNo
             // Global Hotkey Hook
             HookGlobalHotkey();
 
+            // A fendano:// link that started the app is handled once, now that this window exists.
+            string pendingDeepLink = App.PendingDeepLink;
+            App.PendingDeepLink = null;
+            if (!string.IsNullOrEmpty(pendingDeepLink))
+                Dispatcher.BeginInvoke(new Action(() => App.HandleDeepLink(pendingDeepLink)), DispatcherPriority.Background);
+
             try { InitializeMixpanel(); }
             catch (Exception ex) { ExceptionLogger.Log("[Mixpanel] init failed", ex, clsHelper.MessageDisplayLevel.Warning); }
             // Snapshot the current plan on every launch.

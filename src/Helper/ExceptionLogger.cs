@@ -230,7 +230,6 @@ namespace FendaNo.Helper
             return System.Text.RegularExpressions.Regex.Replace(message, @"━{2,}", "━━━━━━━━━━");
         }
 
-        /// <summary>Logs a form opening, producing a divider in the log.</summary>
         /// <summary>
         /// The short forms: a message alone logs at Info; the level may be named level or
         /// messageDisplayLevel.
@@ -239,6 +238,7 @@ namespace FendaNo.Helper
             clsHelper.MessageDisplayLevel? messageDisplayLevel = null)
             => Log(message, exception, level ?? messageDisplayLevel ?? clsHelper.MessageDisplayLevel.Info);
 
+        /// <summary>Logs a form opening, producing a divider in the log.</summary>
         public static void LogFormOpen(string formName)
         {
             Log("━━━━━━━━━━ FORM OPENED: " + formName + " ━━━━━━━━━━", null, clsHelper.MessageDisplayLevel.Info);

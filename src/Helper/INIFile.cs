@@ -9,12 +9,14 @@ namespace FendaNo
 {
     /// <summary>
     /// Reads and writes config.ini: [Section] lines followed by key=value lines. Names are
-    /// case-insensitive. SetValue changes the copy in memory; Flush writes the file.
+    /// case-insensitive. SetValue changes the copy in memory; Flush writes those changes to the file.
     /// </summary>
     public class INIFile
     {
         private readonly string _path;
         private readonly List<(string Name, List<KeyValuePair<string, string>> Keys)> _sections = new();
+        // What SetValue changed since the last Flush, in order.
+        private readonly List<(string Section, string Key, string Value)> _changes = new();
 
         public INIFile(string path)
         {
@@ -58,12 +60,21 @@ namespace FendaNo
 
         public void SetValue<T>(string section, string key, T value)
         {
-            Set(Section(section, true), key, Convert.ToString(value, CultureInfo.InvariantCulture) ?? "");
+            string text = Convert.ToString(value, CultureInfo.InvariantCulture) ?? "";
+            Set(Section(section, true), key, text);
+            _changes.Add((section, key, text));
         }
 
-        /// <summary>Writes every section to the file, creating its folder when needed.</summary>
+        /// <summary>Writes the values set here into the file as it is now, so keys that another
+        /// writer saved after this one read the file are kept; creates its folder when needed.</summary>
         public void Flush()
         {
+            var file = new INIFile(_path);
+            foreach (var (section, key, value) in _changes) Set(file.Section(section, true), key, value);
+            _changes.Clear();
+            _sections.Clear();
+            _sections.AddRange(file._sections);
+
             var sb = new StringBuilder();
             foreach (var (name, keys) in _sections)
             {

@@ -43,15 +43,7 @@ namespace FendaNo.Helper
                 using HttpClient client = new HttpClient();
                 string content = await client.GetStringAsync(UpdateFileUrl);
 
-                // Parse update file
-                LatestVersion = ParseVersion(content);
-                DownloadUrl = ParseField(content, @"URL\s*=\s*(.*)");
-                Feature = ParseField(content, @"Feature\s*=\s*(.*)");
-                Feature1 = ParseField(content, @"Feature1\s*=\s*(.*)");
-                BugFix = ParseField(content, @"BugFix\s*=\s*(.*)");
-                BugFix1 = ParseField(content, @"BugFix1\s*=\s*(.*)");
-                ServerFileName = ParseField(content, @"ServerFileName\s*=\s*(.*)");
-                Sha256 = ParseField(content, @"SHA256\s*=\s*(.*)");
+                ParseUpdateFile(content);
 
                 Version currentVersion = System.Reflection.Assembly.GetExecutingAssembly().GetName().Version;
 
@@ -69,11 +61,27 @@ namespace FendaNo.Helper
         }
 
         /// <summary>
+        /// Parses update file content: one "Name=value" line per field; a field left empty stays
+        /// empty (the value never runs on into the next line).
+        /// </summary>
+        private static void ParseUpdateFile(string content)
+        {
+            LatestVersion = ParseVersion(content);
+            DownloadUrl = ParseField(content, @"URL\s*=[ \t]*(.*)");
+            Feature = ParseField(content, @"Feature\s*=[ \t]*(.*)");
+            Feature1 = ParseField(content, @"Feature1\s*=[ \t]*(.*)");
+            BugFix = ParseField(content, @"BugFix\s*=[ \t]*(.*)");
+            BugFix1 = ParseField(content, @"BugFix1\s*=[ \t]*(.*)");
+            ServerFileName = ParseField(content, @"ServerFileName\s*=[ \t]*(.*)");
+            Sha256 = ParseField(content, @"SHA256\s*=[ \t]*(.*)");
+        }
+
+        /// <summary>
         /// Parses the version number from update file content
         /// </summary>
         private static Version ParseVersion(string content)
         {
-            return new Version(ParseField(content, @"Version\s*=\s*(.*)"));
+            return new Version(ParseField(content, @"Version\s*=[ \t]*(.*)"));
         }
 
         /// <summary>
