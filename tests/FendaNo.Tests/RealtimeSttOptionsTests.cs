@@ -1,0 +1,38 @@
+using FendaNo.Helper;
+using Xunit;
+
+namespace FendaNo.Tests;
+
+// The realtime options as readConfig normalises what config.ini holds.
+public class RealtimeSttOptionsTests
+{
+    [Fact]
+    public void StoredOptionsReadBackAsAValidOne()
+    {
+        Assert.Equal(16000, RealtimeSttOptions.NormalizeSampleRate(16000));
+        Assert.Equal(24000, RealtimeSttOptions.NormalizeSampleRate(44100));
+        Assert.Equal(10, RealtimeSttOptions.ClampChunkDurationMs(5));
+        Assert.Equal(3000, RealtimeSttOptions.ClampChunkDurationMs(5000));
+        Assert.Equal("far_field", RealtimeSttOptions.NormalizeNoiseReduction("far_field"));
+        Assert.Equal("disabled", RealtimeSttOptions.NormalizeNoiseReduction("Near_Field"));
+        Assert.Equal("disabled", RealtimeSttOptions.NormalizeNoiseReduction(null));
+        Assert.Equal("manual", RealtimeSttOptions.NormalizePromptMode("manual"));
+        Assert.Equal("dynamic", RealtimeSttOptions.NormalizePromptMode("custom"));
+        Assert.Equal("en-CA", RealtimeSttOptions.NormalizeSpelling("en-CA"));
+        Assert.Equal("auto", RealtimeSttOptions.NormalizeSpelling("US"));
+        Assert.Equal("auto", RealtimeSttOptions.NormalizeSpelling(null));
+    }
+
+    [Fact]
+    public void ACountryPicksItsSpellingAndAnythingElseUkSpelling()
+    {
+        Assert.Equal("en-CA", RealtimeSttOptions.SpellingForCountry(RealtimeSttOptions.NormalizeCountry(" ca ")));
+        Assert.Equal("en-US", RealtimeSttOptions.SpellingForCountry(RealtimeSttOptions.NormalizeCountry("PR")));
+        Assert.Equal("en-GB", RealtimeSttOptions.SpellingForCountry(RealtimeSttOptions.NormalizeCountry("DE")));
+        Assert.Null(RealtimeSttOptions.NormalizeCountry("USA"));
+        Assert.Null(RealtimeSttOptions.NormalizeCountry("U1"));
+        Assert.Equal("en-GB", RealtimeSttOptions.SpellingForCountry(null));
+        Assert.Contains("Australian English", RealtimeSttOptions.EnglishSpellingPrompt("en-AU"));
+        Assert.Contains("UK English", RealtimeSttOptions.EnglishSpellingPrompt("xx"));
+    }
+}
