@@ -324,8 +324,8 @@ namespace FendaNo
         }
 
         /// <summary>
-        /// Resolves today's transcription log path. Legacy shared-name logs are migrated to the
-        /// per-user-keyed name on first use; if neither exists, the most recently modified log is returned.
+        /// Resolves today's transcription log path. The shared-name log is copied to the
+        /// per-user-keyed name; if neither exists, the most recently modified log is returned.
         /// </summary>
         public static string GetTodayLogFilePath()
         {
@@ -342,13 +342,11 @@ namespace FendaNo
             // gives "0_log_<date>.txt".
             string todayUserKeyed = Path.Combine(logsFolder, $"{defaultUserId}_log_{dateKey}.txt");
 
-            // One-time migration: promote legacy shared-name log to the user-keyed name
-            if (File.Exists(todayLegacy) && !File.Exists(todayUserKeyed))
+            // ExceptionLogger keeps writing the shared-name log, so it is copied to the user-keyed
+            // name on every call and the copy holds everything logged so far today.
+            if (File.Exists(todayLegacy))
             {
-                // The legacy file is copied, not moved, so it stays on disk. Because the
-                // user-keyed file exists afterwards, the copy never repeats for the same day and
-                // user.
-                File.Copy(todayLegacy, todayUserKeyed);
+                File.Copy(todayLegacy, todayUserKeyed, true);
             }
 
             if (File.Exists(todayUserKeyed))
