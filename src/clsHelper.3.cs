@@ -157,7 +157,7 @@ namespace FendaNo
                         new KeyValuePair<string, string>("grant_type", "refresh_token")
                     });
 
-                    var refreshResponse = await httpClient.PostAsync("https://oauth2.googleapis.com/token", refreshRequest);
+                    var refreshResponse = await httpClient.PostAsync(defaultGoogleTokenUrl, refreshRequest);
                     var refreshResponseJson = JObject.Parse(await refreshResponse.Content.ReadAsStringAsync());
 
                     if (refreshResponseJson["access_token"] != null)
@@ -199,7 +199,7 @@ namespace FendaNo
                     listener.Prefixes.Add(redirectUri);
                     listener.Start();
 
-                    var authUrl = $"https://accounts.google.com/o/oauth2/v2/auth?" +
+                    var authUrl = $"{defaultGoogleAuthUrl}?" +
                                       $"response_type=code" +
                                       $"&client_id={clientId}" +
                                       $"&redirect_uri={HttpUtility.UrlEncode(redirectUri)}" +
@@ -274,7 +274,7 @@ namespace FendaNo
                     try
                     {
                         using var httpClient = new HttpClient { Timeout = TimeSpan.FromSeconds(15) };
-                        var tokenResponse = await httpClient.PostAsync("https://oauth2.googleapis.com/token", tokenRequest);
+                        var tokenResponse = await httpClient.PostAsync(defaultGoogleTokenUrl, tokenRequest);
                         var responseJson = JObject.Parse(await tokenResponse.Content.ReadAsStringAsync());
 
                         if (responseJson["access_token"] != null)
@@ -335,7 +335,7 @@ namespace FendaNo
                 client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", accessToken);
 
 
-                var userInfoResponse = await client.GetAsync("https://www.googleapis.com/oauth2/v2/userinfo");
+                var userInfoResponse = await client.GetAsync(defaultGoogleUserInfoUrl);
                 string userInfoJson = await userInfoResponse.Content.ReadAsStringAsync();
 
                 // Don't write a profile from an errored userinfo response; keep the previously saved profile.

@@ -103,7 +103,7 @@ namespace FendaNo
                                 new KeyValuePair<string, string>("scope", "openid profile email User.Read offline_access")
                             });
 
-                            HttpResponseMessage response = await client.PostAsync("https://login.microsoftonline.com/common/oauth2/v2.0/token", content);
+                            HttpResponseMessage response = await client.PostAsync(defaultMicrosoftLoginUrl + "token", content);
                             string responseBody = await response.Content.ReadAsStringAsync();
 
                             JObject newToken = JObject.Parse(responseBody);
@@ -187,7 +187,7 @@ namespace FendaNo
                     }
 
                     //6.2. Open browser for login/consent directly with PKCE parameters
-                    string authUrl = $"https://login.microsoftonline.com/common/oauth2/v2.0/authorize?" +
+                    string authUrl = $"{defaultMicrosoftLoginUrl}authorize?" +
                                      $"response_type=code" +
                                      $"&client_id={_microsoftClientId}" +
                                      $"&redirect_uri={HttpUtility.UrlEncode(redirectUri)}" +
@@ -280,7 +280,7 @@ namespace FendaNo
                             Timeout = TimeSpan.FromSeconds(15)
                         };
 
-                        HttpResponseMessage tokenResponse = await client.PostAsync("https://login.microsoftonline.com/common/oauth2/v2.0/token", tokenRequest);
+                        HttpResponseMessage tokenResponse = await client.PostAsync(defaultMicrosoftLoginUrl + "token", tokenRequest);
                         JObject tokenObj = JObject.Parse(await tokenResponse.Content.ReadAsStringAsync());
 
                         if (tokenObj["access_token"] != null)
@@ -351,7 +351,7 @@ namespace FendaNo
                 using (HttpClient client = def)
                 {
                     client.DefaultRequestHeaders.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", accessToken);
-                    HttpResponseMessage response = await client.GetAsync("https://graph.microsoft.com/v1.0/me");
+                    HttpResponseMessage response = await client.GetAsync(defaultMicrosoftGraphUrl + "me");
 
                     // Throwing lands in the outer catch with the HTTP status in the message, which
                     // is shown to the user.
@@ -377,7 +377,7 @@ namespace FendaNo
                         // A 404 here means the account has no photo. Both that and an exception
                         // leave profileImageBase64 null, and the placeholder below is used
                         // instead.
-                        HttpResponseMessage photoResponse = await client.GetAsync("https://graph.microsoft.com/v1.0/me/photo/$value");
+                        HttpResponseMessage photoResponse = await client.GetAsync(defaultMicrosoftGraphUrl + "me/photo/$value");
                         if (photoResponse.IsSuccessStatusCode)
                         {
                             byte[] photoBytes = await photoResponse.Content.ReadAsByteArrayAsync();

@@ -243,6 +243,17 @@ namespace FendaNo
         public static int _promptTokens = 0;
         public static int _completionTokens = 0;
 
+        // Addresses of the servers the program talks to, read from config.ini [Servers] by
+        // readConfig; the defaults are the live servers.
+        public static string defaultApiBaseUrl = "https://apiv2.telnoro.example/api/";
+        public static string defaultCheckoutSessionUrl = "https://telnoro.example/backend/api/stripe/create-subscription-session";
+        public static string defaultUpdateFileUrl = "https://updates.example/appupdate/update.txt";
+        public static string defaultGoogleAuthUrl = "https://accounts.google.com/o/oauth2/v2/auth";
+        public static string defaultGoogleTokenUrl = "https://oauth2.googleapis.com/token";
+        public static string defaultGoogleUserInfoUrl = "https://www.googleapis.com/oauth2/v2/userinfo";
+        public static string defaultMicrosoftLoginUrl = "https://login.microsoftonline.com/common/oauth2/v2.0/";
+        public static string defaultMicrosoftGraphUrl = "https://graph.microsoft.com/v1.0/";
+
         public static string DefaultAnalysisCode = "";
         public static int defaultAudioVolume = 25;
         // Gain on the setup wizard's test recording; 1 leaves the audio as captured.

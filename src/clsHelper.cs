@@ -368,6 +368,15 @@ namespace FendaNo
             {
                 INIFile iniFile = new INIFile(filePath);
 
+                defaultApiBaseUrl = iniFile.GetValue("Servers", "ApiBaseUrl", defaultApiBaseUrl);
+                defaultCheckoutSessionUrl = iniFile.GetValue("Servers", "CheckoutSessionUrl", defaultCheckoutSessionUrl);
+                defaultUpdateFileUrl = iniFile.GetValue("Servers", "UpdateFileUrl", defaultUpdateFileUrl);
+                defaultGoogleAuthUrl = iniFile.GetValue("Servers", "GoogleAuthUrl", defaultGoogleAuthUrl);
+                defaultGoogleTokenUrl = iniFile.GetValue("Servers", "GoogleTokenUrl", defaultGoogleTokenUrl);
+                defaultGoogleUserInfoUrl = iniFile.GetValue("Servers", "GoogleUserInfoUrl", defaultGoogleUserInfoUrl);
+                defaultMicrosoftLoginUrl = iniFile.GetValue("Servers", "MicrosoftLoginUrl", defaultMicrosoftLoginUrl);
+                defaultMicrosoftGraphUrl = iniFile.GetValue("Servers", "MicrosoftGraphUrl", defaultMicrosoftGraphUrl);
+
                 string lastFormX = iniFile.GetValue("FormSetting", "LastFormX", "0")?.Trim() ?? "0";
                 string lastFormY = iniFile.GetValue("FormSetting", "LastFormY", "0")?.Trim() ?? "0";
 

@@ -448,7 +448,7 @@ namespace FendaNo
                 httpClient.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", accessToken);
 
                 // Make the request to get the profile picture
-                string url = "https://graph.microsoft.com/v1.0/me/photo/$value";
+                string url = clsHelper.defaultMicrosoftGraphUrl + "me/photo/$value";
                 HttpResponseMessage response = await httpClient.GetAsync(url);
 
                 // Check if the response is successful

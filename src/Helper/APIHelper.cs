@@ -23,7 +23,7 @@ namespace FendaNo.Helper
     {
         #region varibales
 
-        private static readonly string apiBaseURL = "https://apiv2.telnoro.example/api/";
+        private static string apiBaseURL => clsHelper.defaultApiBaseUrl;
         private static readonly HttpClient client = new HttpClient(
             new TimeZoneQueryHandler(
                 new SocketsHttpHandler
@@ -398,7 +398,7 @@ namespace FendaNo.Helper
                 });
                 using (var request = new HttpRequestMessage(
                     HttpMethod.Post,
-                    "https://telnoro.example/backend/api/stripe/create-subscription-session"))
+                    clsHelper.defaultCheckoutSessionUrl))
                 {
                     // The JWT is sent to a host outside apiBaseURL, so the timezone handler adds
                     // no parameter and there is no 401 refresh path.

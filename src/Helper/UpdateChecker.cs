@@ -14,7 +14,7 @@ namespace FendaNo.Helper
     public static class UpdateChecker
     {
         // Version file containing the installer information.
-        private const string UpdateFileUrl = "https://updates.example/appupdate/update.txt";
+        private static string UpdateFileUrl => clsHelper.defaultUpdateFileUrl;
 
         // Guards against launching the installer twice; only the first caller proceeds.
         private static int _installInProgress;
