@@ -27,7 +27,7 @@ public partial class frmRecord : Window
     /// that is not a manual cancel ends in ProcessOldEngineAfterWsFailure, so the user still gets a
     /// transcript.
     /// </summary>
-    private async Task StopWebSocketFlow()
+    private async Task StopWebSocketFlow(bool isQuickMode = false)
     {
         ExceptionLogger.Log("[WS] ⏹ STOP SEQUENCE STARTED", null, MessageDisplayLevel.Info);
         Stopwatch swStop = Stopwatch.StartNew();

@@ -51,8 +51,8 @@ namespace FendaNo
 
 
         private CancellationTokenSource? cts;
-        clsHelper.QuickRecordingState quickRecordingState = clsHelper.QuickRecordingState.None;
-        clsHelper.RecordingState recordingState = clsHelper.RecordingState.Stopped;
+        clsHelper.QuickRecordingState quickRecordingState = clsHelper.QuickRecordingState.Idle;
+        clsHelper.RecordingState recordingState = clsHelper.RecordingState.Idle;
 
         volatile bool isStarting = false, isStopping = false, isPausing = false, isDisposed = false, isRestarting = false;
         private volatile bool _wsPaused = false;

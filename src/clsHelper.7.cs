@@ -122,6 +122,8 @@ namespace FendaNo
         public static bool defaultShowSpellingSuggestions = true;
 
         // === Realtime WebSocket streaming STT settings (UI-configurable) ===
+        // Realtime transcription relay; each connection appends access_token (and session_id) as query parameters.
+        public static string defaultRealtimeRelayUrl = "wss://realtime.dictation.example/transcribe";
         public static string defaultRealtimeSttSystemPrompt =
             "Transcribe speech verbatim. Preserve exact wording. Do not summarise, rephrase, or normalise.";
 
@@ -595,6 +597,10 @@ namespace FendaNo
             DictionaryEcho,
             /// <summary>User's transcription hours are exhausted.</summary>
             SubscriptionExhausted,
+            /// <summary>No valid sign-in token for the request.</summary>
+            Unauthorized,
+            /// <summary>Failure of no known kind, or still failing after every retry.</summary>
+            Unknown,
         }
 
         public enum AlertType

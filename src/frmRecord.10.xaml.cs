@@ -183,7 +183,7 @@ namespace FendaNo
 
                 // Audio capture is left running; only the socket and session resources are torn
                 // down here.
-                await DisposeAll(stopAudioCapture: false);
+                await DisposeAll(forceDisposeMic: false);
 
                 _startSessionTask = null;
 
@@ -221,7 +221,7 @@ namespace FendaNo
                 System.Net.WebSockets.ClientWebSocket? fws = null;
                 try
                 {
-                    var uri = $"wss://realtime.speech-relay.example/transcribe?access_token={Uri.EscapeDataString(jwt)}&session_id={Uri.EscapeDataString(sessionId)}";
+                    var uri = $"{clsHelper.defaultRealtimeRelayUrl}?access_token={Uri.EscapeDataString(jwt)}&session_id={Uri.EscapeDataString(sessionId)}";
                     fws = new System.Net.WebSockets.ClientWebSocket();
                     fws.Options.Proxy = null;
                     fws.Options.SetRequestHeader("Authorization", "Bearer " + jwt);
@@ -350,7 +350,7 @@ namespace FendaNo
                         // The final-result waiter is completed with true instead of cancelled, so
                         // anything awaiting it moves on.
                         _finalReceived?.TrySetResult(true);
-                        await DisposeAll(stopAudioCapture: false);
+                        await DisposeAll(forceDisposeMic: false);
                         await Dispatcher.InvokeAsync(() =>
                         {
                             try
@@ -427,7 +427,7 @@ namespace FendaNo
 
                 // Build the URL + JWT. If a token refresh just succeeded, defaultJWTToken
                 // is now the newer value — the next attempt picks it up automatically.
-                var uri = $"wss://realtime.speech-relay.example/transcribe?access_token={Uri.EscapeDataString(clsHelper.defaultJWTToken)}";
+                var uri = $"{clsHelper.defaultRealtimeRelayUrl}?access_token={Uri.EscapeDataString(clsHelper.defaultJWTToken)}";
                 // The session id is appended only when resuming; a fresh connect sends just the
                 // token.
                 if (isResume) uri += $"&session_id={Uri.EscapeDataString(sessionId!)}";
@@ -461,7 +461,7 @@ namespace FendaNo
                 _wsHealthy = true;
 
                 // Start the new receive loop NOW so we can consume session.ready.
-                _ = Task.Run(() => WsReceiveLoop(ct));
+                _ = Task.Run(() => ReceiveLoopAsync(ct));
 
                 if (!isResume)
                 {
@@ -532,7 +532,7 @@ namespace FendaNo
                 if (ReferenceEquals(_ws, newWs)) _ws = null;
 
                 var cls = ClassifyWebSocketError(ex.Message);
-                if (cls == WsErrorClass.Auth)
+                if (cls == WsErrorClass.AuthExpired)
                 {
                     try
                     {

@@ -245,12 +245,12 @@ namespace FendaNo
 
                 ExceptionLogger.Log("\n[WS-FLOW] ▶ STEP 3: WS CONNECT (bootstrap)");
 
-                string wsUrl = "wss://realtime.voice-relay.example/transcribe?access_token=" +
+                string wsUrl = defaultRealtimeRelayUrl + "?access_token=" +
                                Uri.EscapeDataString(defaultJWTToken);
 
                 // Create debug session for HTTP 400 capture ✅
                 _wsDebugSessionId = WsDebugStore.StartSession(
-                    "wss://realtime.voice-relay.example/transcribe?access_token=***",
+                    defaultRealtimeRelayUrl + "?access_token=***",
                     new Dictionary<string, object> { ["userId"] = defaultUserId, ["lang"] = "en" });
 
                 // ========= CONNECT =========
@@ -343,7 +343,7 @@ namespace FendaNo
                                     level: MessageDisplayLevel.Info);
                                 // The URL carries the token, so it is rebuilt after a refresh; the
                                 // Authorization header is rebuilt on each new socket.
-                                wsUrl = "wss://realtime.voice-relay.example/transcribe?access_token=" +
+                                wsUrl = defaultRealtimeRelayUrl + "?access_token=" +
                                         Uri.EscapeDataString(defaultJWTToken);
                             }
                             catch (Exception refreshEx)
@@ -459,7 +459,7 @@ namespace FendaNo
                 _recordingStartedAt = DateTime.UtcNow;
                 // Both loops run on the session token captured here, so a later session's new
                 // source does not keep them alive.
-                _ = Task.Run(() => WsReceiveLoop(sessionCts.Token));
+                _ = Task.Run(() => ReceiveLoopAsync(sessionCts.Token));
 
                 // Start continuous WebSocket chunk sender thread ✅
                 _wsSendTask = Task.Run(() => WsSendLoop(sessionCts.Token));

@@ -82,7 +82,7 @@ namespace FendaNo
                 _serverReady = false;
 
                 // 2. Establish new WebSocket connection
-                string wsUrl = $"wss://realtime.speech-service.example/transcribe?access_token={Uri.EscapeDataString(clsHelper.defaultJWTToken)}";
+                string wsUrl = $"{clsHelper.defaultRealtimeRelayUrl}?access_token={Uri.EscapeDataString(clsHelper.defaultJWTToken)}";
                 reWs = new ClientWebSocket();
                 reWs.Options.Proxy = null;
                 reWs.Options.SetRequestHeader("Authorization", "Bearer " + clsHelper.defaultJWTToken);
@@ -107,7 +107,7 @@ namespace FendaNo
                 _wsHealthy = true;
 
                 // 3. Start receiver loop
-                _ = Task.Run(() => WsReceiveLoop(ct));
+                _ = Task.Run(() => ReceiveLoopAsync(ct));
 
                 // 4. Send session config — sample_rate MUST match the WAV
                 int reRate = SAMPLE_RATE;

@@ -46,7 +46,7 @@ namespace FendaNo
                 clsHelper.stopwatchStep.Start();
 
                 // Audio file processing
-                finalAudio = await Task.Run(() => StopPromptRecordingAndGetAudio(promptId));
+                finalAudio = await Task.Run(() => PrepareAudioFileForNormalRec());
                 if (string.IsNullOrEmpty(finalAudio))
                 {
                     this.ResetAfterNoAudio("No audio detected. Tap to try again");
@@ -55,7 +55,7 @@ namespace FendaNo
 
                 // The local silence check runs only when the setting is on. The && short-circuits,
                 // so with the setting off the file is never scanned.
-                bool isBlank = clsHelper.defaultLocalBlankDetectionFile && await Task.Run(() => clsHelper.IsBlankAudioFile(finalAudio));
+                bool isBlank = clsHelper.defaultLocalBlankDetectionFile && await Task.Run(() => AudioTools.IsBlankAudio(finalAudio));
                 if (isBlank)
                 {
                     _isNormalRecording = false;
@@ -83,7 +83,7 @@ namespace FendaNo
 
                 // Assign inputfile path 
                 inputFilePath = finalAudio;
-                await this.Dispatcher.InvokeAsync(() => ShowHideTranscribingEffect(), DispatcherPriority.Loaded);
+                await this.Dispatcher.InvokeAsync(() => ShowProcessingTooltip(), DispatcherPriority.Loaded);
 
                 ExceptionLogger.Log($"\n[WHISPER-FLOW] ▶ STEP 5: SENDING TO WHISPER API (file={inputFilePath}, prompt='{prompt.PromptTitle}')", null, clsHelper.MessageDisplayLevel.Info);
                 CancellationToken token = this.cts.Token;

@@ -118,13 +118,13 @@ namespace FendaNo
                                 // Disposal runs before the paywall prompt, so streaming stops
                                 // before the user sees it.
                                 await DisposeAll(false);
-                                await Dispatcher.InvokeAsync(() => ShowSubscriptionExhaustedPrompt(desc));
+                                await Dispatcher.InvokeAsync(() => OnServerCloseMinutesExhausted(desc));
                             }
                             else if (closeClass == WsErrorClass.AuthExpired)
                             {
                                 // The token refresh runs off this loop. The loop returns right
                                 // after, and the refresh task takes over the reconnect.
-                                _ = Task.Run(() => RefreshTokenAndReconnectAsync(desc));
+                                _ = Task.Run(() => RefreshJwtAndReconnectAfterAuthExpiredAsync(desc));
                             }
                             else
                             {
@@ -203,8 +203,8 @@ namespace FendaNo
                         case "relay.upstream":
                             {
                                 JsonElement upRoot = root;
-                                string mode = UpstreamField("mode", upRoot);
-                                string upstreamInfo = $"OpenAI #{UpstreamField("connection_number", upRoot)}{(mode == "parallel" ? " (parallel)" : (mode == "race" ? " (race)" : ""))} · {UpstreamField("stage", upRoot).Replace('_', ' ')}";
+                                string mode = ReadUpRootValue("mode", upRoot);
+                                string upstreamInfo = $"OpenAI #{ReadUpRootValue("connection_number", upRoot)}{(mode == "parallel" ? " (parallel)" : (mode == "race" ? " (race)" : ""))} · {ReadUpRootValue("stage", upRoot).Replace('_', ' ')}";
                                 if (upRoot.TryGetProperty("eligible_for_client", out var eligibleEl) && eligibleEl.ValueKind == JsonValueKind.False && mode == "comparison")
                                 {
                                     upstreamInfo += " · logging only";
@@ -217,7 +217,7 @@ namespace FendaNo
                         case "session.retrying":
                             {
                                 JsonElement rtRoot = root;
-                                string retryInfo = $"Retry {RetryField("retry", rtRoot)}/{RetryField("max_retries", rtRoot)} · first-word limit {RetryField("timeout_ms", rtRoot)}ms";
+                                string retryInfo = $"Retry {ReadRtRootValue("retry", rtRoot)}/{ReadRtRootValue("max_retries", rtRoot)} · first-word limit {ReadRtRootValue("timeout_ms", rtRoot)}ms";
                                 WsDebugStore.RecordInfo(_wsDebugSessionId, "session.retrying", retryInfo);
                                 ExceptionLogger.Log("[WS-RELAY] " + retryInfo, null, clsHelper.MessageDisplayLevel.Info);
                                 break;
@@ -262,7 +262,7 @@ namespace FendaNo
                                     }
                                 }
 
-                                string retryConfig = $"retryActive={_wsRelayRetryActive} first_word_timeout_ms={ReadyField("first_word_timeout_ms", rdRoot)} parallel_connections={ReadyField("parallel_connections", rdRoot)} keep={ReadyField("keep_retry_connections", rdRoot)} race={ReadyField("race_retry_connections", rdRoot)} finalWait={_wsFinalWaitTimeoutMs}ms";
+                                string retryConfig = $"retryActive={_wsRelayRetryActive} first_word_timeout_ms={ReadRdRootValue("first_word_timeout_ms", rdRoot)} parallel_connections={ReadRdRootValue("parallel_connections", rdRoot)} keep={ReadRdRootValue("keep_retry_connections", rdRoot)} race={ReadRdRootValue("race_retry_connections", rdRoot)} finalWait={_wsFinalWaitTimeoutMs}ms";
                                 ExceptionLogger.Log("[WS-RETRY] session.ready " + retryConfig, null, clsHelper.MessageDisplayLevel.Info);
                                 WsDebugStore.RecordInfo(_wsDebugSessionId, "session.retry_config", retryConfig);
                                 _sessionReadyTcs?.TrySetResult(true);
@@ -478,7 +478,7 @@ namespace FendaNo
                                     // Resources are disposed before the prompt is shown, so no
                                     // further audio is streamed while the user sees it.
                                     await DisposeAll(false);
-                                    await Dispatcher.InvokeAsync(() => ShowFreeQuotaExhaustedPrompt(errMsg));
+                                    await Dispatcher.InvokeAsync(() => OnMinutesExhausted(errMsg));
                                     return;
                                 }
 
@@ -585,7 +585,7 @@ namespace FendaNo
                     // runs in the background, so waiters do not hang on it.
                     _sessionCancelled = true;
                     _finalReceived?.TrySetResult(true);
-                    _ = Task.Run(() => AbortOnSubscriptionExhaustedAsync(ex));
+                    _ = Task.Run(() => OnReceiveLoopMinutesExhaustedAsync(ex));
                 }
                 else
                 {

@@ -127,7 +127,7 @@ namespace FendaNo
                                 // During setup wizard page 3, the unpinned path does not restore
                                 // lastWindowPosition, which leaves the window where the wizard put
                                 // it.
-                                AdjustMicPositionToRight(true, animate: false);
+                                AdjustMicPositionToRight(true, runSync: false);
                             }
                             else if (!clsHelper.isSetupWizardOpen || clsHelper.setupWizardCurrentPageIndex != 3)
                             {
@@ -153,7 +153,7 @@ namespace FendaNo
                             // Keep the quick mic fixed at the default PinToRight X.
                             if (clsHelper.defaultPinToRight)
                             {
-                                AdjustMicPositionToRight(true, animate: false);
+                                AdjustMicPositionToRight(true, runSync: false);
                             }
                             else if (!clsHelper.isSetupWizardOpen || clsHelper.setupWizardCurrentPageIndex != 3)
                             {
@@ -202,7 +202,7 @@ namespace FendaNo
                     {
                         if (clsHelper.defaultPinToRight)
                         {
-                            AdjustMicPositionToRight(true, animate: true);
+                            AdjustMicPositionToRight(true, runSync: true);
                         }
                         else if (!clsHelper.isSetupWizardOpen || clsHelper.setupWizardCurrentPageIndex != 3)
                         {
@@ -362,15 +362,19 @@ namespace FendaNo
         {
             this.Dispatcher.Invoke(() =>
             {
-                // Hotkeys act only while the overlay is in the normal-mode state that matches the
-                // current transcribe setting. In any other state they are ignored.
-                if (recordingState == (isTranscribeMode ? clsHelper.RecordingState.NormalModeTranscribe : clsHelper.RecordingState.NormalMode))
+                // The names are those HotKeyActionHandler passes; it has already checked the state
+                // each hotkey needs.
                 {
 
                     switch (hotkeyName)
                     {
-                        case "Stop Recording":
-                            SafeStopRecordingAsync();
+                        case "StartStopRecord":
+                            // HotKeyActionHandler has just flipped _isNormalRecording: on starts a
+                            // normal recording, off stops it.
+                            if (_isNormalRecording)
+                                SafeStartRecordingAsync();
+                            else
+                                SafeStopRecordingAsync();
                             break;
                         case "Upload Recording":
                             // Uploading is refused in WebSocketBase transcribe mode, and a warning
@@ -384,17 +388,30 @@ namespace FendaNo
                             }
                             else
                             {
-                                frmRecord_Upload_Click(null, null);
+                                UploadFile_Click(null, null);
                             }
                             break;
-                        case "Pause Recording":
-                            Pause_Click(null, null);
+                        case "PauseRecord":
+                            // The same hotkey pauses and resumes; _isPlayPausePressed holds which.
+                            if (_isPlayPausePressed)
+                                Pause_Click(null, null);
+                            else
+                                Resume_Click(null, null);
                             break;
                         case "Resume Recording":
-                            btnResume_Click(null, null);
+                            Resume_Click(null, null);
                             break;
-                        case "Cancel Recording":
+                        case "RestartRecord":
+                            Restart_Click(null, null);
+                            break;
+                        case "CancelAction":
                             Cancel_Click(null, null);
+                            break;
+                        case "CopyRefineResult":
+                            CopyRefineText();
+                            break;
+                        case "CopyOriginalText":
+                            CopyOriginalText();
                             break;
                         case "Press to Navigate Last Action Log":
                             ShowMessage(

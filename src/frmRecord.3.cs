@@ -246,7 +246,7 @@ namespace FendaNo
                 // Streaming sessions are torn down through DisposeAll without streaming totals.
                 // File recordings go through CleanupAudio. In both cases the recorded audio is
                 // discarded.
-                this.DisposeAll(useStreamingTotals: false);
+                this.DisposeAll(forceDisposeMic: false);
             }
             else
             {
@@ -404,7 +404,7 @@ namespace FendaNo
                 {
                     ShowToast("Kindly record the audio first!", 2);
                 }
-                else if (this.quickRecordingState == clsHelper.QuickRecordingState.Stop && this.recordingState == clsHelper.RecordingState.Idle)
+                else if (this.quickRecordingState == clsHelper.QuickRecordingState.Idle && this.recordingState == clsHelper.RecordingState.Idle)
                 {
                     this.ShowTooltip("Kindly record the audio first!", this.GridQuickRecMic, 2);
                 }
@@ -436,7 +436,7 @@ namespace FendaNo
 
                 // When idle with quick recording stopped, the tooltip is anchored to the quick
                 // mic. In any other state it is anchored to the expanded normal tray.
-                if (this.quickRecordingState == clsHelper.QuickRecordingState.Stop && this.recordingState == clsHelper.RecordingState.Idle)
+                if (this.quickRecordingState == clsHelper.QuickRecordingState.Idle && this.recordingState == clsHelper.RecordingState.Idle)
                 {
                     this.ShowTooltip("Transcribe text copied to the clipboard!", this.GridQuickRecMic, 2);
                 }
@@ -487,7 +487,7 @@ namespace FendaNo
                 {
                     ShowToast("Kindly record the audio first!", 2);
                 }
-                else if (this.quickRecordingState == clsHelper.QuickRecordingState.Stop && this.recordingState == clsHelper.RecordingState.Idle)
+                else if (this.quickRecordingState == clsHelper.QuickRecordingState.Idle && this.recordingState == clsHelper.RecordingState.Idle)
                 {
                     this.ShowTooltip("Kindly record the audio first!", this.GridQuickRecMic, 2);
                 }
@@ -515,7 +515,7 @@ namespace FendaNo
                     }
                 }
 
-                if (this.quickRecordingState == clsHelper.QuickRecordingState.Stop && this.recordingState == clsHelper.RecordingState.Idle)
+                if (this.quickRecordingState == clsHelper.QuickRecordingState.Idle && this.recordingState == clsHelper.RecordingState.Idle)
                 {
                     this.ShowTooltip("Refine text copied to the clipboard!", this.GridQuickRecMic, 2);
                 }
@@ -558,7 +558,7 @@ namespace FendaNo
                         // The file is deleted only after DisposeAll completes, so the streaming
                         // resources are released first. The continuation runs on the thread pool,
                         // not the UI thread.
-                        DisposeAll(useStreamingTotals: false)
+                        DisposeAll(forceDisposeMic: false)
                             .ContinueWith(_ => DeleteOutputFileIfExists(audioToDelete), TaskScheduler.Default);
                     }
                     else
@@ -733,7 +733,7 @@ namespace FendaNo
                 if (clsHelper.defaultPinToRight)
                 {
                     _userDraggedManually = false;
-                    AdjustMicPositionToRight(forceShow: true, false);
+                    AdjustMicPositionToRight(isPinned: true, false);
                 }
 
                 // If the setup wizard is open, any streaming or quick session is cancelled, every

@@ -254,32 +254,32 @@ namespace FendaNo
                     CloseTooltip(GridQuickRecMic);
 
                 // ── 1. Hide all interactive elements first ───────────────────
-                SetVis(GridQuickRecMic);
-                // SetVis with no state hides each element first so every branch below only has to
+                CollapseAndResetElement(GridQuickRecMic);
+                // CollapseAndResetElement hides each element first so every branch below only has to
                 // show what it needs.
-                SetVis(GridQuickRecExpandTray);
+                CollapseAndResetElement(GridQuickRecExpandTray);
 
                 // The expanded tray is kept for the states that show it anyway, so
                 // it is not toggled off and on again within one update.
                 if (!(recState == clsHelper.RecordingState.Recording || recState == clsHelper.RecordingState.Pause
                       || recState == clsHelper.RecordingState.NormalMode || recState == clsHelper.RecordingState.OptionsYesNo))
-                    SetVis(GridNormalRecExpandedTray);
+                    CollapseAndResetElement(GridNormalRecExpandedTray);
 
-                SetVis(GridMiciconLoaderAnimation);
-                SetVis(PulseBorderAnimation);
-                SetVis(MicIcon);
-                SetVis(MicHoverIcon);
-                SetVis(btnStartMic);
-                SetVis(btnStop);
-                SetVis(btnPrompt);
-                SetVis(btnCancel);
-                SetVis(btnOptions);
-                SetVis(btnPause);
-                SetVis(btnResume);
-                SetVis(btnRestart);
-                SetVis(btnUploadFile);
-                SetVis(lblTimer);
-                SetVis(btnLoader);
+                CollapseAndResetElement(GridMiciconLoaderAnimation);
+                CollapseAndResetElement(PulseBorderAnimation);
+                CollapseAndResetElement(MicIcon);
+                CollapseAndResetElement(MicHoverIcon);
+                CollapseAndResetElement(btnStartMic);
+                CollapseAndResetElement(btnStop);
+                CollapseAndResetElement(btnPrompt);
+                CollapseAndResetElement(btnCancel);
+                CollapseAndResetElement(btnOptions);
+                CollapseAndResetElement(btnPause);
+                CollapseAndResetElement(btnResume);
+                CollapseAndResetElement(btnRestart);
+                CollapseAndResetElement(btnUploadFile);
+                CollapseAndResetElement(lblTimer);
+                CollapseAndResetElement(btnLoader);
 
                 // ── 2. Enable interactives for the active state ──────────────
                 if (recState == clsHelper.RecordingState.Idle)

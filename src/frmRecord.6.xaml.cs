@@ -713,7 +713,7 @@ namespace FendaNo
             {
                 // Passes the prompt chosen this session; with -1 the no-argument overload is used.
                 if (_selectedPromptId != -1)
-                    await TranscribeAndPaste(_selectedPromptId);
+                    await TranscribeAndPasteSelectedPrompt(_selectedPromptId);
                 else
                     await TranscribeAndPaste();
 

@@ -340,7 +340,7 @@ namespace FendaNo
                     if (!isRestarting && _selectedPromptId != -1)
                     {
                         ExceptionLogger.Log("[WHISPER-FLOW] Routing to TranscribeAndPaste (selected prompt)", null, MessageDisplayLevel.Info);
-                        await TranscribeAndPaste(_selectedPromptId);
+                        await TranscribeAndPasteSelectedPrompt(_selectedPromptId);
                     }
                     else if (!isRestarting)
                     {
@@ -464,8 +464,8 @@ namespace FendaNo
             {
                 token.ThrowIfCancellationRequested();
 
-                string jwt = await ServiceManager.GetValidJwtAsync();
-                _ = RefreshIndicatorsAsync(force: true);
+                string jwt = await clsHelper.EnsureFreshTokenAsync("whisper") ? clsHelper.defaultJWTToken : null;
+                RefreshBalanceIndicator();
                 if (string.IsNullOrEmpty(jwt))
                 {
                     return new WhisperResult
@@ -476,8 +476,7 @@ namespace FendaNo
                     };
                 }
 
-                var result = await ServiceManager
-                    .ConvertSpeechToTextSTT_Async(promptId, inputFilePath, jwt, token);
+                var result = await TranscribeAudioFileAsync(logPrefix, promptId, inputFilePath, token);
 
                 if (result.IsSuccess)
                     return result;
@@ -489,7 +488,7 @@ namespace FendaNo
                 {
 
 
-                    case WhisperFailureType.ServerError:
+                    case WhisperFailureType.Network:
                     case WhisperFailureType.Unknown:
                     case WhisperFailureType.Cancelled:
                         break;
@@ -500,13 +499,12 @@ namespace FendaNo
                         if (attempt >= maxRetries)
                             return result;
 
-                        ServiceManager.InvalidateToken();
-                        _ = RefreshIndicatorsAsync(force: true);
-                        jwt = await ServiceManager.GetValidJwtAsync();
+                        await clsHelper.RefreshJwtAtDayStartAsync("whisper-401");
+                        RefreshBalanceIndicator();
+                        jwt = await clsHelper.EnsureFreshTokenAsync("whisper") ? clsHelper.defaultJWTToken : null;
                         if (string.IsNullOrEmpty(jwt))
                             return result;
-                        result = await ServiceManager
-                            .ConvertSpeechToTextSTT_Async(promptId, inputFilePath, jwt, token);
+                        result = await TranscribeAudioFileAsync(logPrefix, promptId, inputFilePath, token);
                         ExceptionLogger.Log($"[WHISPER-FLOW] Whisper attempt {attempt + 1} failed ({result.FailureType}: {result.ErrorMessage}) — token refreshed, retrying", null, MessageDisplayLevel.Info);
 
                         if (result.IsSuccess)
@@ -592,7 +590,7 @@ namespace FendaNo
                 .ToList();
         }
 
-        private async Task CopyPasteAndAlert(string refinedText, string rawText, int promptId, string promptTitle, string promptText)
+        private async Task CopyPasteAndAlert(string refinedText, string rawText, int promptId, string promptTitle, string promptText = "")
         {
             List<DictionaryChange> dictChanges = ApplyDictionaryCheck(ref refinedText, ref rawText);
             string finalText = string.IsNullOrEmpty(refinedText) ? rawText : refinedText;

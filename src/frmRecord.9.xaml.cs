@@ -724,7 +724,7 @@ namespace FendaNo
                 ResetHotkeyState();
 
                 // Finish WebSocket quick recording
-                await StopWebSocketRecordingInternalAsync(isQuickMode);
+                await StopWebSocketFlow(isQuickMode);
 
                 ExceptionLogger.Log("[StopCommon] Completed successfully", null, MessageDisplayLevel.Info);
             }

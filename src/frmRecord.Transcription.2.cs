@@ -40,8 +40,7 @@ namespace FendaNo
                 clsHelper.stopwatchStep.Start();
 
                 // Step 4 — read + encode audio off the UI thread
-                string finalAudio = await Task.Run(() => ReadFinalAudio(
-                    defaultLocalBlankDetectionFile, _audioFilePath, _sessionId));
+                string finalAudio = await Task.Run(() => PrepareAudioFileForNormalRec());
                 if (string.IsNullOrEmpty(finalAudio))
                 {
                     ExceptionLogger.Log(
@@ -53,7 +52,7 @@ namespace FendaNo
 
                 // Local VAD: skip the API round-trip if there is no speech in the audio.
                 bool blankResult = defaultLocalBlankDetectionFile
-                    ? await Task.Run(() => IsBlankAudioLocal(finalAudio))
+                    ? await Task.Run(() => AudioTools.IsBlankAudio(finalAudio))
                     : false;
 
                 if (blankResult)
@@ -90,7 +89,7 @@ namespace FendaNo
                     null, MessageDisplayLevel.Info);
 
                 // Show processing spinner/tooltip before API
-                await Dispatcher.InvokeAsync(() => ShowProcessingState(), System.Windows.Threading.DispatcherPriority.Loaded);
+                await Dispatcher.InvokeAsync(() => ShowProcessingTooltip(), System.Windows.Threading.DispatcherPriority.Loaded);
 
                 // The token is captured once, so the post-call check below tests this request's
                 // source even if cts is later replaced by another flow.
@@ -99,7 +98,7 @@ namespace FendaNo
                 // Step 5/6 — API call with the default prompt (no prompt refinement)
                 WhisperResult result = await ExecuteWhisperAsync(
                     defaultPromptId, inputFilePath, apiCancelToken,
-                    caller: "[Normal recording]");
+                    logPrefix: "[Normal recording]");
 
                 if (result == null || !result.IsSuccess)
                 {
@@ -282,9 +281,9 @@ namespace FendaNo
 
                 APIHelper.WarmConnection("file-upload");
 
-                // Local blank detection is always off here (false), and audio prep runs on the
-                // calling thread, unlike the default path which uses Task.Run.
-                string finalAudio = ReadFinalAudio(false, inputFilePath, _sessionId);
+                // Audio prep runs on the calling thread here, unlike the default path which uses
+                // Task.Run.
+                string finalAudio = PrepareAudioFileForNormalRec();
                 if (string.IsNullOrEmpty(finalAudio))
                 {
                     ExceptionLogger.Log(
@@ -316,13 +315,13 @@ namespace FendaNo
                 }
 
                 // ── HTTP: show processing UI only after checks above.
-                await Dispatcher.InvokeAsync(ShowProcessingState);
+                await Dispatcher.InvokeAsync(ShowProcessingTooltip);
 
                 // Same TranscriptionAPI wrapper as the default-prompt path — the
                 // prompt-card path differs only in which prompt the Whisper call runs.
                 WhisperResult result = await ExecuteWhisperAsync(
                     promptId, inputFilePath, cts.Token,
-                    caller: $"[Prompt Studio P{promptId}:{userPromptViewModel?.Title ?? "?"}]");
+                    logPrefix: $"[Prompt Studio P{promptId}:{userPromptViewModel?.Title ?? "?"}]");
 
                 if (result == null || !result.IsSuccess)
                 {

@@ -49,7 +49,7 @@ namespace FendaNo
                 // spent on it.
                 if (clsHelper.defaultLocalBlankDetectionFile)
                 {
-                    bool blankDetected = await Task.Run(() => AudioHelper.IsProbablyBlankAudioFile(finalAudio));
+                    bool blankDetected = await Task.Run(() => AudioTools.IsBlankAudio(finalAudio));
                     if (blankDetected)
                     {
                         // Clear the quick-recording flag before resetting the UI so the reset does

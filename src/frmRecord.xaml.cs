@@ -267,7 +267,7 @@ namespace FendaNo
 
             try
             {
-                await ws.ConnectAsync(new Uri("wss://realtime.example/transcribe?access_token=" + Uri.EscapeDataString(clsHelper.defaultJWTToken)), ct);
+                await ws.ConnectAsync(new Uri(clsHelper.defaultRealtimeRelayUrl + "?access_token=" + Uri.EscapeDataString(clsHelper.defaultJWTToken)), ct);
                 // The receive loop starts before the session config is sent, so the session.*
                 // reply cannot arrive before anyone is listening.
                 _ = Task.Run(ReceiveLoopAsync);

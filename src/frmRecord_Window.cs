@@ -513,7 +513,7 @@ namespace FendaNo
                 try { if (_micWatchdogTimer != null) { _micWatchdogTimer.Stop(); _micWatchdogTimer.Tick -= MicWatchdog_Tick; _micWatchdogTimer = null; } } catch { }
                 try { if (_muteWatchDevice != null) { _muteWatchDevice.Dispose(); _muteWatchDevice = null; } } catch { }
 
-                DisposeAll(is_AppClosing: true);
+                DisposeAll(forceDisposeMic: true);
 
                 ExceptionLogger.Log("[frmRecord] OnClosed → cleanup completed", null,
                     clsHelper.MessageDisplayLevel.Info);
