@@ -553,7 +553,7 @@ public partial class frmRecord : Window
                 return;
             }
             // The usage refresh is fire-and-forget, so it runs without delaying the paste.
-            _ = Task.Run(() => CheckSignoutUsageFinalUpdate(useCache: false)); // Refresh the hard stop without blocking first paste.
+            _ = Task.Run(() => TrackSubscriptionSnapshotAsync("ws_final")); // Refresh the hard stop without blocking first paste.
             ExceptionLogger.Log($"\n[WS-FLOW] ▶ STEP 11: PASTE TRANSCRIPT (mode={wsSelectedPromptTitle})", null, MessageDisplayLevel.Info);
             mp3AudioProcess = 0;
 
@@ -564,7 +564,7 @@ public partial class frmRecord : Window
                 // CRITICAL: Use dispatcher high-priority inline invoke, not .Run() — eliminates 250-350ms queue delay on paste hot path
                 var uiSw = Stopwatch.StartNew();
                 // DispatcherPriority.Send runs the UI reset ahead of queued dispatcher work.
-                await Dispatcher.InvokeAsync(OpenMicButtonRow, System.Windows.Threading.DispatcherPriority.Send);
+                await Dispatcher.InvokeAsync(ResetAfterTranscription, System.Windows.Threading.DispatcherPriority.Send);
                 ExceptionLogger.Log($"[WS-PASTE-TIMING] uiReset={uiSw.ElapsedMilliseconds}ms (parallel with paste)", null, MessageDisplayLevel.Info);
 
                 _ = Task.Run(ClearCachedData); // Fire-and-forget — isolated 20MB gen2 GC must not stall transcribing
@@ -593,7 +593,7 @@ public partial class frmRecord : Window
                     Mixpanel?.TrackDictationPromptAppliedAsync(wsSelectedPromptId, wsSelectedPromptTitle);
 
                 if ((clsHelper.defaultAPIToggle ?? string.Empty).Equals("Translate", StringComparison.OrdinalIgnoreCase))
-                    Mixpanel?.TrackTranslationUsedAsync(translationMode: "audio", outcome: "translated");
+                    Mixpanel?.TrackTranslationUsedAsync("audio", "translated");
             }
             catch (Exception wsMetricEx) { ExceptionLogger.Log("[Mixpanel] WS post-paste track failed: " + wsMetricEx.Message, null, MessageDisplayLevel.Warning); }
 
@@ -613,5 +613,15 @@ public partial class frmRecord : Window
             long msOld = swOld.ElapsedMilliseconds;
             SaveStopMetadata(msTail, msMicDrain, msSendQueue, msCommitWait, swStop.ElapsedMilliseconds, msPaste, 0, msOld, msFinalWaitRaw);
         }
+    }
+
+    /// <summary>
+    /// Drops the finished session's replay audio and collects it, away from the paste.
+    /// </summary>
+    private void ClearCachedData()
+    {
+        _wsReplayBuffer = null;
+        _replayEnqueueCount = 0L;
+        GC.Collect(2, GCCollectionMode.Optimized, blocking: false);
     }
 }

@@ -98,6 +98,9 @@ namespace FendaNo
         private const uint SWP_ASYNCWINDOWPOS = 0x4000;
 
         private volatile bool _processingCancelled = false;
+        // Raised while a prompt-card transcription waits to paste, so focus is not taken back.
+        private int _suppressReactivationCount = 0;
+        private OverlayIdleDest _overlayIdleDestination = OverlayIdleDest.MicOnly;
         private const int PROCESSING_WATCHDOG_BASE_SEC = 180;
         private int _processingWatchdogGen = 0;
         private int _micHoverAnimToken = 0;

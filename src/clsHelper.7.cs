@@ -80,10 +80,18 @@ namespace FendaNo
         //Storing Present Window texbox focus event text
         public static string rowText = "";
         public static string refineText = "";
+        // What the overlay sends for transcription ("Audio" from the mic, "Text" when text is
+        // sent instead) and the files attached to that request.
+        public static string InputActions = "Audio";
+        public static List<string> Attachments = new List<string>();
+
+        public static bool isTextType(string inputAction) => string.Equals(inputAction, "Text", StringComparison.OrdinalIgnoreCase);
 
         public static bool isLogout = false;
         public static bool IsSettingOpen = false;
         public static bool IsUpdateAvailable = false;
+        // True while the overlay's own toast is on screen.
+        public static bool isNotificationVisible = false;
         public static int LastFormX = 0;
         public static int LastFormY = 0;
 
@@ -603,6 +611,17 @@ namespace FendaNo
             Unknown,
         }
 
+        /// <summary>
+        /// Reasons a transcription did not run; result texts carry their names.
+        /// </summary>
+        public enum TranscribeActionCode
+        {
+            Audio_is_Weak,
+            Audio_Not_Available,
+            Network_Error,
+            Request_Canceled_Timeout
+        }
+
         public enum AlertType
         {
             Success,
@@ -732,6 +751,18 @@ namespace FendaNo
             // The result is clamped to 0–100, so overuse shows as 100. Example: used 150 of total
             // 100 gives 100.
             return Math.Min(Math.Max(percent, 0), 100);
+        }
+    }
+
+    public static class APIEndpointOption
+    {
+        /// <summary>
+        /// The speech model behind an API option, as Settings and the setup wizard pair them:
+        /// "Translate" uses whisper-1, any other option gpt-4o-mini-transcribe.
+        /// </summary>
+        public static string GetModelForApi(string apiOption)
+        {
+            return string.Equals(apiOption, "Translate", StringComparison.OrdinalIgnoreCase) ? "whisper-1" : "gpt-4o-mini-transcribe";
         }
     }
     #endregion

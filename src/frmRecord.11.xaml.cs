@@ -105,6 +105,52 @@ namespace FendaNo
         }
 
         /// <summary>
+        /// Opens the session mic ahead of the socket. The prewarmed capture is reused unless it is
+        /// marked for rebuild or bound to another device; the whole session is also written to
+        /// the WAV the file fallback uploads. A call from a superseded session does nothing.
+        /// </summary>
+        private void StartWebSocketMicEarly(int sessionGen)
+        {
+            if (sessionGen != Volatile.Read(ref _wsSessionGen)) return;
+
+            int idx = ResolveCaptureDeviceIndex();
+            if (_webSocketWaveIn == null || _micNeedsRebuild || _webSocketWaveInDeviceIndex != idx)
+            {
+                ForceDisposeWebSocketMic();
+                var capture = new WasapiVoiceCapture(idx, RealtimeSttOptions.EffectiveSampleRate);
+                capture.InitializeDevice();
+                _webSocketWaveIn = capture;
+                _webSocketWaveInDeviceIndex = idx;
+                _micNeedsRebuild = false;
+            }
+
+            GenerateUniqueAudioFileNames();
+            _webSocketWaveWriter = new NAudio.Wave.WaveFileWriter(_audioFilePath, _webSocketWaveIn.WaveFormat);
+            BeginAudioCompare(_webSocketWaveIn);
+            _bleedDetector = new SpeakerBleedDetector();
+            _bleedDetector.Start();
+
+            // Removed before added, so a reused capture keeps one subscription each.
+            _webSocketWaveIn.DataAvailable -= WebSocketWaveIn_DataAvailable;
+            _webSocketWaveIn.RecordingStopped -= WebSocketWaveIn_Stopped;
+            _webSocketWaveIn.DataAvailable += WebSocketWaveIn_DataAvailable;
+            _webSocketWaveIn.RecordingStopped += WebSocketWaveIn_Stopped;
+            try
+            {
+                _webSocketWaveIn.StartRecording();
+            }
+            catch (UnauthorizedAccessException)
+            {
+                HandleMicAccessDenied();
+                return;
+            }
+
+            Dispatcher.BeginInvoke(new Action(PlayStartSoundAndStartTimer), DispatcherPriority.Send);
+            Dispatcher.BeginInvoke(new Action(EnsureDeviceWatcherStarted));
+            ExceptionLogger.Log($"[WS] Mic started early (device {idx}, {_webSocketWaveIn.WaveFormat.SampleRate} Hz)", level: MessageDisplayLevel.Info);
+        }
+
+        /// <summary>
         /// Start WebSocket-based ASR session (Android WebSocketManager.startSessionPromise parity).
         /// Sequence: mic → JWT pre-flight → connect JSON session.config.
         /// </summary>
@@ -531,11 +577,12 @@ namespace FendaNo
             if (_realtimePrewarmStarted) return;
             _realtimePrewarmStarted = true;
             RealtimeSttOptions.RefreshCountryAsync(true);
+            string relayHost = new Uri(defaultRealtimeRelayUrl).Host;
             try
             {
                 using var tcp = new System.Net.Sockets.TcpClient();
                 // Bound the TCP connect with a 5s timeout.
-                var connectTask = tcp.ConnectAsync("realtime.voice-relay.example", 443);
+                var connectTask = tcp.ConnectAsync(relayHost, 443);
                 var timeoutTask = Task.Delay(5000);
                 // The timed-out connect task is left running; the using on tcp closes it when the
                 // method returns.
@@ -548,8 +595,8 @@ namespace FendaNo
                 // Complete the TLS handshake before disposing; the SslStream owns the
                 // NetworkStream and both are disposed when this method unwinds.
                 using var ssl = new System.Net.Security.SslStream(tcp.GetStream(), leaveInnerStreamOpen: false);
-                await ssl.AuthenticateAsClientAsync("realtime.voice-relay.example");
-                ExceptionLogger.Log("[WS-PREWARM] DNS+TLS warmed for realtime.voice-relay.example",
+                await ssl.AuthenticateAsClientAsync(relayHost);
+                ExceptionLogger.Log("[WS-PREWARM] DNS+TLS warmed for " + relayHost,
                     level: MessageDisplayLevel.Info);
             }
             catch (Exception ex)

@@ -201,6 +201,9 @@ namespace FendaNo
             return x.Id == _selectedPromptId;
         }
 
+        // The prompt card chosen on the overlay, or null when none is chosen or the list is not loaded.
+        private UserPromptViewModel userPromptViewModel => clsHelper.objUserPromptList?.FirstOrDefault(IsSelectedPrompt);
+
         /// <summary>
         /// Failures are logged as warnings and never rethrown, so a fire-and-forget call cannot
         /// fault unobserved.

@@ -75,7 +75,7 @@ namespace FendaNo
                     Mixpanel?.TrackDictationCancelledAsync(
                         IsRecording ? "recording" : "processing",
                         (int)Math.Round(stopwatch.Elapsed.TotalSeconds),
-                        _triggerMode == OverlayTriggerMode.Quick ? "quick" : "normal");
+                        _triggerMode == clsHelper.TriggerMode.Hold ? "quick" : "normal");
                 }
             }
             catch (Exception mpEx)
@@ -83,7 +83,7 @@ namespace FendaNo
                 ExceptionLogger.Log($"[Mixpanel] dictation_cancelled track failed: {mpEx.Message}", null, clsHelper.MessageDisplayLevel.Warning);
             }
 
-            bool isQuickRecording = clsHelper._IsQuickRecording || _triggerMode == OverlayTriggerMode.Quick || quickRecordingState != clsHelper.QuickRecordingState.Idle;
+            bool isQuickRecording = clsHelper._IsQuickRecording || _triggerMode == clsHelper.TriggerMode.Hold || quickRecordingState != clsHelper.QuickRecordingState.Idle;
             _isNormalRecording = false;
 
             clsHelper._IsQuickRecording = false;

@@ -506,7 +506,7 @@ public partial class frmRecord : Window
         CreateMenuItem("View Transcribe History", RecentAlert_Click, hasSeparator: true);
         CreateMenuItem("Open form in center", (s, e) =>
         {
-            CloseAllSettingPanel();
+            BottomPanelHide();
 
             Window popup = new Window
             {

@@ -55,5 +55,13 @@ namespace FendaNo
             Transient,
             SubscriptionExhausted
         }
+
+        /// <summary>
+        /// What the overlay returns to when a session ends.
+        /// </summary>
+        private enum OverlayIdleDest
+        {
+            MicOnly
+        }
     }
 }

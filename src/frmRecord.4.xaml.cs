@@ -975,7 +975,7 @@ namespace FendaNo
                 GetWindowTextDiag(h, sb, sb.Capacity);
 
                 bool isTopmostFlag =
-                    (GetWindowLong(h, GWL_EXSTYLE) & WS_EX_TOPMOST) != 0;
+                    (GetWindowLong(h, GWL_EXSTYLE) & WS_EX_TOPMOST_DIAG) != 0;
 
                 ExceptionLogger.Log(
                      $"[TOPMOST-DIAG] " +

@@ -269,10 +269,10 @@ namespace FendaNo
                 ExceptionLogger.Log(
                     $"[STEP4-SETUP] inputType={(clsHelper.isTextType(clsHelper.InputActions) ? "Text" : "Audio")}, " +
                     $"attachmentCount={clsHelper.Attachments?.Count ?? 0}, " +
-                    $"preambleLen={clsHelper.WhisperUserPrompt?.Length ?? 0}, " +
-                    $"model={APIEndpointOption.GetModelForApi(clsHelper.SelectedAPIEndpointOption)}, " +
+                    $"preambleLen={clsHelper.defaultSpecialWordsPrompt?.Length ?? 0}, " +
+                    $"model={APIEndpointOption.GetModelForApi(clsHelper.defaultAPIToggle)}, " +
                     $"promptId={promptId}, " +
-                    $"promptModelTag={clsHelper.activePromptModelName}",
+                    $"promptModelTag={clsHelper.defaultPromptModel}",
                     null, MessageDisplayLevel.Info);
 
                 ExceptionLogger.Log(
@@ -321,7 +321,7 @@ namespace FendaNo
                 // prompt-card path differs only in which prompt the Whisper call runs.
                 WhisperResult result = await ExecuteWhisperAsync(
                     promptId, inputFilePath, cts.Token,
-                    logPrefix: $"[Prompt Studio P{promptId}:{userPromptViewModel?.Title ?? "?"}]");
+                    logPrefix: $"[Prompt Studio P{promptId}:{userPromptViewModel?.PromptTitle ?? "?"}]");
 
                 if (result == null || !result.IsSuccess)
                 {
@@ -360,13 +360,13 @@ namespace FendaNo
 
                 // The title may still be empty if the prompt list hasn't loaded. The fetch below
                 // fills it in the background, but this paste and its analytics use the empty name.
-                var promptName = userPromptViewModel?.Title;
+                var promptName = userPromptViewModel?.PromptTitle;
                 // The continuation marshals to the dispatcher and sets Title only if it is still
                 // empty, so a title set in the meantime is not overwritten. The returned task is
                 // discarded and its failures are ignored.
                 if (string.IsNullOrEmpty(promptName) && userPromptViewModel != null)
                     _ = FendaNo.Helper.APIHelper.GetUserPromptAsync(promptId)
-                        .ContinueWith(t => { if (t.Status == TaskStatus.RanToCompletion && t.Result != null) Dispatcher.InvokeAsync(() => { if (string.IsNullOrEmpty(userPromptViewModel?.Title)) userPromptViewModel.Title = t.Result.Title; }); });
+                        .ContinueWith(t => { if (t.Status == TaskStatus.RanToCompletion && t.Result != null) Dispatcher.InvokeAsync(() => { if (string.IsNullOrEmpty(userPromptViewModel?.PromptTitle)) userPromptViewModel.PromptTitle = t.Result.PromptTitle; }); });
                 ApplyResult(result);
                 CopyPasteAndAlert(clsHelper.refineText, clsHelper.rowText, attBeforeApi, promptName);
 
@@ -388,12 +388,12 @@ namespace FendaNo
 
                     // Trim removes the separator when either part is empty, e.g. " · Email"
                     // becomes "Email".
-                    var cardLabel = $"{clsHelper.activePromptModelName} · {promptName}".Trim(' ', '·');
+                    var cardLabel = $"{clsHelper.defaultPromptModel} · {promptName}".Trim(' ', '·');
                     var metaInput = new Dictionary<string, object?>
                     {
                         ["audio_seconds"] = audioSeconds,
-                        ["prompt_length"] = clsHelper.WhisperUserPrompt.Length,
-                        ["model"] = clsHelper.SelectedAPIEndpointOption?.ToString() ?? clsHelper.Model
+                        ["prompt_length"] = clsHelper.defaultSpecialWordsPrompt.Length,
+                        ["model"] = clsHelper.defaultAPIToggle?.ToString() ?? clsHelper.defaultwhisperModel
                     };
                     // The step stopwatch is stopped so the elapsed time passed with the event is
                     // fixed at this point. The fire-and-forget task gets CancellationToken.None,

@@ -571,6 +571,16 @@ namespace FendaNo
                 ToastAnimation.Begin();
             });
         }
+
+        private void HideToast(object sender, EventArgs e)
+        {
+            // ShowToast subscribes on every call, so each finished run removes one subscription.
+            // FadeIn holds the border visible until it is stopped.
+            ToastAnimation.Completed -= HideToast;
+            FadeIn.Stop();
+            ToastBorder.Visibility = Visibility.Collapsed;
+            clsHelper.isNotificationVisible = false;
+        }
         private void CollapsePopupAndResetQuickSettings()
         {
             if (MicIconPopup.IsOpen)

@@ -506,6 +506,13 @@ namespace FendaNo.Helper
             }
         }
 
+        //to get a prompt by its id as a prompt card; null when the server returns none
+        public static async Task<UserPromptViewModel> GetUserPromptAsync(int pId)
+        {
+            ResponseModel objResponse = await GetPromptById(pId);
+            return objResponse?.Data != null ? JsonSerializer.Deserialize<UserPromptViewModel>(objResponse.Data.ToString()) : null;
+        }
+
         //to delete a prompt by its id
         public static async Task<ResponseModel> UserPromptDeleteByID(int pId)
         {
