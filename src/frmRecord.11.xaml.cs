@@ -124,6 +124,7 @@ namespace FendaNo
                 _micNeedsRebuild = false;
             }
 
+            DisposeWaveWriterSafe();
             GenerateUniqueAudioFileNames();
             _webSocketWaveWriter = new NAudio.Wave.WaveFileWriter(_audioFilePath, _webSocketWaveIn.WaveFormat);
             BeginAudioCompare(_webSocketWaveIn);

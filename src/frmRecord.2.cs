@@ -402,7 +402,10 @@ namespace FendaNo
                             Resume_Click(null, null);
                             break;
                         case "RestartRecord":
-                            Restart_Click(null, null);
+                            // Only a recording in progress is restarted; from any other state a
+                            // restart would open the mic past the free-quota gate of the start path.
+                            if (recordingState == clsHelper.RecordingState.Recording || recordingState == clsHelper.RecordingState.Pause)
+                                Restart_Click(null, null);
                             break;
                         case "CancelAction":
                             Cancel_Click(null, null);

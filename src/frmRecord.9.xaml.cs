@@ -122,7 +122,7 @@ namespace FendaNo
                 if (frmSetupWizard.TryGetActiveInstance(out var wiz)
                     && wiz.CurrentSetupShortcutModeNameOnOff() == hotkeyKey)
                 {
-                    wiz.SetShortcutDemoTestPresses(ctrlDown, shiftDown, altDown, winDown, mainDown);
+                    ApplyShortcutTestChipGlow(ctrlDown, shiftDown, altDown, winDown, mainDown, main);
                 }
             });
         }
