@@ -148,6 +148,8 @@ namespace FendaNo
 
             Dispatcher.BeginInvoke(new Action(PlayStartSoundAndStartTimer), DispatcherPriority.Send);
             Dispatcher.BeginInvoke(new Action(EnsureDeviceWatcherStarted));
+            // The mic check runs apart from the start, as the file path does it.
+            _ = Task.Run(CancelQuickRecordingOnMicrophoneStatus);
             ExceptionLogger.Log($"[WS] Mic started early (device {idx}, {_webSocketWaveIn.WaveFormat.SampleRate} Hz)", level: MessageDisplayLevel.Info);
         }
 

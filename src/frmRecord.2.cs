@@ -119,6 +119,7 @@ namespace FendaNo
 
                             GridQuickMicAnimation.Visibility = Visibility.Visible;
                             StartQuickWaveform();
+                            StartMicIconAnimation();
 
                             // Keep the quick mic fixed at the default PinToRight X
                             // (identical to the normal mic).
