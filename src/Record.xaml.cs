@@ -98,7 +98,7 @@ namespace FendaNo
         private const uint SWP_ASYNCWINDOWPOS = 0x4000;
 
         private volatile bool _processingCancelled = false;
-        // Raised while a prompt-card transcription waits to paste, so focus is not taken back.
+        // Prompt-card transcriptions in flight (TranscribeAndTranslate).
         private int _suppressReactivationCount = 0;
         private OverlayIdleDest _overlayIdleDestination = OverlayIdleDest.MicOnly;
         private const int PROCESSING_WATCHDOG_BASE_SEC = 180;

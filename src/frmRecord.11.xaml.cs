@@ -128,6 +128,8 @@ namespace FendaNo
             GenerateUniqueAudioFileNames();
             _webSocketWaveWriter = new NAudio.Wave.WaveFileWriter(_audioFilePath, _webSocketWaveIn.WaveFormat);
             BeginAudioCompare(_webSocketWaveIn);
+            // A detector left running by the last session is reported and closed first.
+            try { _bleedDetector?.StopAndReport("session"); _bleedDetector?.Dispose(); } catch { }
             _bleedDetector = new SpeakerBleedDetector();
             _bleedDetector.Start();
 
