@@ -51,8 +51,8 @@ namespace FendaNo
 
 
         private CancellationTokenSource? cts;
-        clsHelper.QuickRecordingState quickRecordingState = clsHelper.QuickRecordingState.None;
-        clsHelper.RecordingState recordingState = clsHelper.RecordingState.Stopped;
+        clsHelper.QuickRecordingState quickRecordingState = clsHelper.QuickRecordingState.Idle;
+        clsHelper.RecordingState recordingState = clsHelper.RecordingState.Idle;
 
         volatile bool isStarting = false, isStopping = false, isPausing = false, isDisposed = false, isRestarting = false;
         private volatile bool _wsPaused = false;
@@ -98,6 +98,9 @@ namespace FendaNo
         private const uint SWP_ASYNCWINDOWPOS = 0x4000;
 
         private volatile bool _processingCancelled = false;
+        // Prompt-card transcriptions in flight (TranscribeAndTranslate).
+        private int _suppressReactivationCount = 0;
+        private OverlayIdleDest _overlayIdleDestination = OverlayIdleDest.MicOnly;
         private const int PROCESSING_WATCHDOG_BASE_SEC = 180;
         private int _processingWatchdogGen = 0;
         private int _micHoverAnimToken = 0;

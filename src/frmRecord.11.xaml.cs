@@ -105,6 +105,57 @@ namespace FendaNo
         }
 
         /// <summary>
+        /// Opens the session mic ahead of the socket. The prewarmed capture is reused unless it is
+        /// marked for rebuild or bound to another device; the whole session is also written to
+        /// the WAV the file fallback uploads. A call from a superseded session does nothing.
+        /// </summary>
+        private void StartWebSocketMicEarly(int sessionGen)
+        {
+            if (sessionGen != Volatile.Read(ref _wsSessionGen)) return;
+
+            int idx = ResolveCaptureDeviceIndex();
+            if (_webSocketWaveIn == null || _micNeedsRebuild || _webSocketWaveInDeviceIndex != idx)
+            {
+                ForceDisposeWebSocketMic();
+                var capture = new WasapiVoiceCapture(idx, RealtimeSttOptions.EffectiveSampleRate);
+                capture.InitializeDevice();
+                _webSocketWaveIn = capture;
+                _webSocketWaveInDeviceIndex = idx;
+                _micNeedsRebuild = false;
+            }
+
+            DisposeWaveWriterSafe();
+            GenerateUniqueAudioFileNames();
+            _webSocketWaveWriter = new NAudio.Wave.WaveFileWriter(_audioFilePath, _webSocketWaveIn.WaveFormat);
+            BeginAudioCompare(_webSocketWaveIn);
+            // A detector left running by the last session is reported and closed first.
+            try { _bleedDetector?.StopAndReport("session"); _bleedDetector?.Dispose(); } catch { }
+            _bleedDetector = new SpeakerBleedDetector();
+            _bleedDetector.Start();
+
+            // Removed before added, so a reused capture keeps one subscription each.
+            _webSocketWaveIn.DataAvailable -= WebSocketWaveIn_DataAvailable;
+            _webSocketWaveIn.RecordingStopped -= WebSocketWaveIn_Stopped;
+            _webSocketWaveIn.DataAvailable += WebSocketWaveIn_DataAvailable;
+            _webSocketWaveIn.RecordingStopped += WebSocketWaveIn_Stopped;
+            try
+            {
+                _webSocketWaveIn.StartRecording();
+            }
+            catch (UnauthorizedAccessException)
+            {
+                HandleMicAccessDenied();
+                return;
+            }
+
+            Dispatcher.BeginInvoke(new Action(PlayStartSoundAndStartTimer), DispatcherPriority.Send);
+            Dispatcher.BeginInvoke(new Action(EnsureDeviceWatcherStarted));
+            // The mic check runs apart from the start, as the file path does it.
+            _ = Task.Run(CancelQuickRecordingOnMicrophoneStatus);
+            ExceptionLogger.Log($"[WS] Mic started early (device {idx}, {_webSocketWaveIn.WaveFormat.SampleRate} Hz)", level: MessageDisplayLevel.Info);
+        }
+
+        /// <summary>
         /// Start WebSocket-based ASR session (Android WebSocketManager.startSessionPromise parity).
         /// Sequence: mic → JWT pre-flight → connect JSON session.config.
         /// </summary>
@@ -245,12 +296,12 @@ namespace FendaNo
 
                 ExceptionLogger.Log("\n[WS-FLOW] ▶ STEP 3: WS CONNECT (bootstrap)");
 
-                string wsUrl = "wss://realtime.voice-relay.example/transcribe?access_token=" +
+                string wsUrl = defaultRealtimeRelayUrl + "?access_token=" +
                                Uri.EscapeDataString(defaultJWTToken);
 
                 // Create debug session for HTTP 400 capture ✅
                 _wsDebugSessionId = WsDebugStore.StartSession(
-                    "wss://realtime.voice-relay.example/transcribe?access_token=***",
+                    defaultRealtimeRelayUrl + "?access_token=***",
                     new Dictionary<string, object> { ["userId"] = defaultUserId, ["lang"] = "en" });
 
                 // ========= CONNECT =========
@@ -343,7 +394,7 @@ namespace FendaNo
                                     level: MessageDisplayLevel.Info);
                                 // The URL carries the token, so it is rebuilt after a refresh; the
                                 // Authorization header is rebuilt on each new socket.
-                                wsUrl = "wss://realtime.voice-relay.example/transcribe?access_token=" +
+                                wsUrl = defaultRealtimeRelayUrl + "?access_token=" +
                                         Uri.EscapeDataString(defaultJWTToken);
                             }
                             catch (Exception refreshEx)
@@ -459,7 +510,7 @@ namespace FendaNo
                 _recordingStartedAt = DateTime.UtcNow;
                 // Both loops run on the session token captured here, so a later session's new
                 // source does not keep them alive.
-                _ = Task.Run(() => WsReceiveLoop(sessionCts.Token));
+                _ = Task.Run(() => ReceiveLoopAsync(sessionCts.Token));
 
                 // Start continuous WebSocket chunk sender thread ✅
                 _wsSendTask = Task.Run(() => WsSendLoop(sessionCts.Token));
@@ -531,11 +582,12 @@ namespace FendaNo
             if (_realtimePrewarmStarted) return;
             _realtimePrewarmStarted = true;
             RealtimeSttOptions.RefreshCountryAsync(true);
+            string relayHost = new Uri(defaultRealtimeRelayUrl).Host;
             try
             {
                 using var tcp = new System.Net.Sockets.TcpClient();
                 // Bound the TCP connect with a 5s timeout.
-                var connectTask = tcp.ConnectAsync("realtime.voice-relay.example", 443);
+                var connectTask = tcp.ConnectAsync(relayHost, 443);
                 var timeoutTask = Task.Delay(5000);
                 // The timed-out connect task is left running; the using on tcp closes it when the
                 // method returns.
@@ -548,8 +600,8 @@ namespace FendaNo
                 // Complete the TLS handshake before disposing; the SslStream owns the
                 // NetworkStream and both are disposed when this method unwinds.
                 using var ssl = new System.Net.Security.SslStream(tcp.GetStream(), leaveInnerStreamOpen: false);
-                await ssl.AuthenticateAsClientAsync("realtime.voice-relay.example");
-                ExceptionLogger.Log("[WS-PREWARM] DNS+TLS warmed for realtime.voice-relay.example",
+                await ssl.AuthenticateAsClientAsync(relayHost);
+                ExceptionLogger.Log("[WS-PREWARM] DNS+TLS warmed for " + relayHost,
                     level: MessageDisplayLevel.Info);
             }
             catch (Exception ex)

@@ -40,8 +40,7 @@ namespace FendaNo
                 clsHelper.stopwatchStep.Start();
 
                 // Step 4 — read + encode audio off the UI thread
-                string finalAudio = await Task.Run(() => ReadFinalAudio(
-                    defaultLocalBlankDetectionFile, _audioFilePath, _sessionId));
+                string finalAudio = await Task.Run(() => PrepareAudioFileForNormalRec());
                 if (string.IsNullOrEmpty(finalAudio))
                 {
                     ExceptionLogger.Log(
@@ -53,7 +52,7 @@ namespace FendaNo
 
                 // Local VAD: skip the API round-trip if there is no speech in the audio.
                 bool blankResult = defaultLocalBlankDetectionFile
-                    ? await Task.Run(() => IsBlankAudioLocal(finalAudio))
+                    ? await Task.Run(() => AudioTools.IsBlankAudio(finalAudio))
                     : false;
 
                 if (blankResult)
@@ -90,7 +89,7 @@ namespace FendaNo
                     null, MessageDisplayLevel.Info);
 
                 // Show processing spinner/tooltip before API
-                await Dispatcher.InvokeAsync(() => ShowProcessingState(), System.Windows.Threading.DispatcherPriority.Loaded);
+                await Dispatcher.InvokeAsync(() => ShowProcessingTooltip(), System.Windows.Threading.DispatcherPriority.Loaded);
 
                 // The token is captured once, so the post-call check below tests this request's
                 // source even if cts is later replaced by another flow.
@@ -99,7 +98,7 @@ namespace FendaNo
                 // Step 5/6 — API call with the default prompt (no prompt refinement)
                 WhisperResult result = await ExecuteWhisperAsync(
                     defaultPromptId, inputFilePath, apiCancelToken,
-                    caller: "[Normal recording]");
+                    logPrefix: "[Normal recording]");
 
                 if (result == null || !result.IsSuccess)
                 {
@@ -270,10 +269,10 @@ namespace FendaNo
                 ExceptionLogger.Log(
                     $"[STEP4-SETUP] inputType={(clsHelper.isTextType(clsHelper.InputActions) ? "Text" : "Audio")}, " +
                     $"attachmentCount={clsHelper.Attachments?.Count ?? 0}, " +
-                    $"preambleLen={clsHelper.WhisperUserPrompt?.Length ?? 0}, " +
-                    $"model={APIEndpointOption.GetModelForApi(clsHelper.SelectedAPIEndpointOption)}, " +
+                    $"preambleLen={clsHelper.defaultSpecialWordsPrompt?.Length ?? 0}, " +
+                    $"model={APIEndpointOption.GetModelForApi(clsHelper.defaultAPIToggle)}, " +
                     $"promptId={promptId}, " +
-                    $"promptModelTag={clsHelper.activePromptModelName}",
+                    $"promptModelTag={clsHelper.defaultPromptModel}",
                     null, MessageDisplayLevel.Info);
 
                 ExceptionLogger.Log(
@@ -282,9 +281,9 @@ namespace FendaNo
 
                 APIHelper.WarmConnection("file-upload");
 
-                // Local blank detection is always off here (false), and audio prep runs on the
-                // calling thread, unlike the default path which uses Task.Run.
-                string finalAudio = ReadFinalAudio(false, inputFilePath, _sessionId);
+                // Audio prep runs on the calling thread here, unlike the default path which uses
+                // Task.Run.
+                string finalAudio = PrepareAudioFileForNormalRec();
                 if (string.IsNullOrEmpty(finalAudio))
                 {
                     ExceptionLogger.Log(
@@ -316,13 +315,13 @@ namespace FendaNo
                 }
 
                 // ── HTTP: show processing UI only after checks above.
-                await Dispatcher.InvokeAsync(ShowProcessingState);
+                await Dispatcher.InvokeAsync(ShowProcessingTooltip);
 
                 // Same TranscriptionAPI wrapper as the default-prompt path — the
                 // prompt-card path differs only in which prompt the Whisper call runs.
                 WhisperResult result = await ExecuteWhisperAsync(
                     promptId, inputFilePath, cts.Token,
-                    caller: $"[Prompt Studio P{promptId}:{userPromptViewModel?.Title ?? "?"}]");
+                    logPrefix: $"[Prompt Studio P{promptId}:{userPromptViewModel?.PromptTitle ?? "?"}]");
 
                 if (result == null || !result.IsSuccess)
                 {
@@ -361,13 +360,13 @@ namespace FendaNo
 
                 // The title may still be empty if the prompt list hasn't loaded. The fetch below
                 // fills it in the background, but this paste and its analytics use the empty name.
-                var promptName = userPromptViewModel?.Title;
+                var promptName = userPromptViewModel?.PromptTitle;
                 // The continuation marshals to the dispatcher and sets Title only if it is still
                 // empty, so a title set in the meantime is not overwritten. The returned task is
                 // discarded and its failures are ignored.
                 if (string.IsNullOrEmpty(promptName) && userPromptViewModel != null)
                     _ = FendaNo.Helper.APIHelper.GetUserPromptAsync(promptId)
-                        .ContinueWith(t => { if (t.Status == TaskStatus.RanToCompletion && t.Result != null) Dispatcher.InvokeAsync(() => { if (string.IsNullOrEmpty(userPromptViewModel?.Title)) userPromptViewModel.Title = t.Result.Title; }); });
+                        .ContinueWith(t => { if (t.Status == TaskStatus.RanToCompletion && t.Result != null) Dispatcher.InvokeAsync(() => { if (string.IsNullOrEmpty(userPromptViewModel?.PromptTitle)) userPromptViewModel.PromptTitle = t.Result.PromptTitle; }); });
                 ApplyResult(result);
                 CopyPasteAndAlert(clsHelper.refineText, clsHelper.rowText, attBeforeApi, promptName);
 
@@ -389,12 +388,12 @@ namespace FendaNo
 
                     // Trim removes the separator when either part is empty, e.g. " · Email"
                     // becomes "Email".
-                    var cardLabel = $"{clsHelper.activePromptModelName} · {promptName}".Trim(' ', '·');
+                    var cardLabel = $"{clsHelper.defaultPromptModel} · {promptName}".Trim(' ', '·');
                     var metaInput = new Dictionary<string, object?>
                     {
                         ["audio_seconds"] = audioSeconds,
-                        ["prompt_length"] = clsHelper.WhisperUserPrompt.Length,
-                        ["model"] = clsHelper.SelectedAPIEndpointOption?.ToString() ?? clsHelper.Model
+                        ["prompt_length"] = clsHelper.defaultSpecialWordsPrompt.Length,
+                        ["model"] = clsHelper.defaultAPIToggle?.ToString() ?? clsHelper.defaultwhisperModel
                     };
                     // The step stopwatch is stopped so the elapsed time passed with the event is
                     // fixed at this point. The fire-and-forget task gets CancellationToken.None,

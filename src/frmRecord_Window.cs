@@ -513,7 +513,7 @@ namespace FendaNo
                 try { if (_micWatchdogTimer != null) { _micWatchdogTimer.Stop(); _micWatchdogTimer.Tick -= MicWatchdog_Tick; _micWatchdogTimer = null; } } catch { }
                 try { if (_muteWatchDevice != null) { _muteWatchDevice.Dispose(); _muteWatchDevice = null; } } catch { }
 
-                DisposeAll(is_AppClosing: true);
+                DisposeAll(forceDisposeMic: true);
 
                 ExceptionLogger.Log("[frmRecord] OnClosed → cleanup completed", null,
                     clsHelper.MessageDisplayLevel.Info);
@@ -570,6 +570,16 @@ namespace FendaNo
                 // Run animation
                 ToastAnimation.Begin();
             });
+        }
+
+        private void HideToast(object sender, EventArgs e)
+        {
+            // ShowToast subscribes on every call, so each finished run removes one subscription.
+            // FadeIn holds the border visible until it is stopped.
+            ToastAnimation.Completed -= HideToast;
+            FadeIn.Stop();
+            ToastBorder.Visibility = Visibility.Collapsed;
+            clsHelper.isNotificationVisible = false;
         }
         private void CollapsePopupAndResetQuickSettings()
         {
