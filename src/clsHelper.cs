@@ -370,6 +370,7 @@ namespace FendaNo
 
                 defaultApiBaseUrl = iniFile.GetValue("Servers", "ApiBaseUrl", defaultApiBaseUrl);
                 defaultCheckoutSessionUrl = iniFile.GetValue("Servers", "CheckoutSessionUrl", defaultCheckoutSessionUrl);
+                defaultRealtimeRelayUrl = iniFile.GetValue("Servers", "RealtimeRelayUrl", defaultRealtimeRelayUrl);
                 defaultUpdateFileUrl = iniFile.GetValue("Servers", "UpdateFileUrl", defaultUpdateFileUrl);
                 defaultGoogleAuthUrl = iniFile.GetValue("Servers", "GoogleAuthUrl", defaultGoogleAuthUrl);
                 defaultGoogleTokenUrl = iniFile.GetValue("Servers", "GoogleTokenUrl", defaultGoogleTokenUrl);

@@ -582,12 +582,13 @@ namespace FendaNo
             if (_realtimePrewarmStarted) return;
             _realtimePrewarmStarted = true;
             RealtimeSttOptions.RefreshCountryAsync(true);
-            string relayHost = new Uri(defaultRealtimeRelayUrl).Host;
+            var relayUri = new Uri(defaultRealtimeRelayUrl);
+            string relayHost = relayUri.Host;
             try
             {
                 using var tcp = new System.Net.Sockets.TcpClient();
                 // Bound the TCP connect with a 5s timeout.
-                var connectTask = tcp.ConnectAsync(relayHost, 443);
+                var connectTask = tcp.ConnectAsync(relayHost, relayUri.Port);
                 var timeoutTask = Task.Delay(5000);
                 // The timed-out connect task is left running; the using on tcp closes it when the
                 // method returns.

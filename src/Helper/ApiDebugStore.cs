@@ -162,11 +162,10 @@ namespace FendaNo.Helper
         /// </summary>
         public static Dictionary<string, string> GetConfigSnapshot()
         {
-            // The realtime WSS URL is a static label.
             return new Dictionary<string, string>
             {
                 ["API Base URL"]            = APIHelper.ApiBaseUrl,
-                ["Realtime WS"]             = "wss://realtime.dictation.example/transcribe",
+                ["Realtime WS"]             = clsHelper.defaultRealtimeRelayUrl,
                 ["App Version"]             = clsHelper.defaultAppVersion ?? "—",
                 ["User Id"]                 = Convert.ToString(clsHelper.defaultUserId) ?? "—",
                 ["Auth"]                    = "bearer-user-token",
