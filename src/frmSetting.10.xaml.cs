@@ -151,7 +151,7 @@ namespace FendaNo
         /// sidebar icon and label is reset and every page is collapsed first, so exactly one page
         /// ends up highlighted; an unknown or null prompt leaves all pages hidden.
         /// </summary>
-        async Task ChangeUIVisibilityAsync (string prompt)
+        async Task UpdatePromptUI(string prompt)
         {
             try
             {

@@ -31,6 +31,17 @@ namespace FendaNo
     /// </summary>
     public partial class frmSetting : Window
     {
+        // Seconds in a plan minute (1 credit = 60 s), and the number of dictionary tags added per batch.
+        private const int BatchSize = 60;
+        private bool _isOnTrial;
+        // Set while a checkout opened in the browser has not yet turned the plan paid.
+        private DateTime? _checkoutPendingSince;
+
+        // The prompt lists bind to these through DataContext = this.
+        public IEnumerable<UserPromptViewModel> DefaultPrompts => localPromptList?.Where(p => p.IsDefaultPrompt) ?? Enumerable.Empty<UserPromptViewModel>();
+        public IEnumerable<UserPromptViewModel> UserPrompts => localPromptList?.Where(p => !p.IsDefaultPrompt) ?? Enumerable.Empty<UserPromptViewModel>();
+        private ObservableCollection<UserPromptViewModel> localPromptList = new ObservableCollection<UserPromptViewModel>();
+
         /// <summary>
         /// Load the current logged-in User Plan Type information - Free, trial or paid.
         /// </summary>
@@ -463,6 +474,50 @@ namespace FendaNo
                     }
                 }
             }
+        }
+
+        /// <summary>
+        /// Takes over a checkout opened from another window (clsHelper.StartProCheckoutAsync) as
+        /// this window's pending checkout.
+        /// </summary>
+        private void AdoptExternalCheckout()
+        {
+            if (!_checkoutPendingSince.HasValue && clsHelper.CheckoutOpenedAtUtc.HasValue)
+                _checkoutPendingSince = clsHelper.CheckoutOpenedAtUtc;
+        }
+
+        /// <summary>
+        /// Shows the banner that waits for the checkout in the browser to finish.
+        /// </summary>
+        private void ResumeCheckoutWait()
+        {
+            CheckoutWaitBanner.Visibility = Visibility.Visible;
+        }
+
+        /// <summary>
+        /// Ends the pending checkout and hides its banner.
+        /// </summary>
+        private void HideCheckoutBanner()
+        {
+            _checkoutPendingSince = null;
+            clsHelper.CheckoutOpenedAtUtc = null;
+            CheckoutWaitBanner.Visibility = Visibility.Collapsed;
+        }
+
+        /// <summary>
+        /// The plan turned paid while a checkout was pending: the checkout is done, the banner
+        /// goes, the Pro summary replaces the free one and the account figures are reloaded.
+        /// </summary>
+        private async Task CheckCheckoutConfirmedAsync()
+        {
+            HideCheckoutBanner();
+            clsHelper.ShowMessage("You're on ZT Pro now.", MessageDisplayLevel.Info, 5);
+            if (FreeSubscriptionAccountSummary.Visibility == Visibility.Visible)
+            {
+                FreeSubscriptionAccountSummary.Visibility = Visibility.Collapsed;
+                ProSubscriptionAccountSummary.Visibility = Visibility.Visible;
+            }
+            await LoadUserAccountInfo();
         }
 
         private void LoadPrompts(bool isNewPromptAdded = false)

@@ -27,6 +27,13 @@ namespace FendaNo
     /// </summary>
     public partial class frmSetting : Window
     {
+        // One entry per speaker in clsHelper._speakerDevices, at the same index.
+        private readonly List<string> _speakerDeviceIds = new List<string>();
+        private readonly List<string> _speakerDeviceNames = new List<string>();
+        private readonly List<bool> _speakerDeviceIsActive = new List<bool>();
+        // Set while the microphone list is swapped for one with a fresh label.
+        private bool _suppressMicSelectionSave;
+
         private void SetupUI()
         {
             ExceptionLogger.Log("SetupUI START");
@@ -467,6 +474,36 @@ namespace FendaNo
             {
                 ExceptionLogger.Log("RefreshSystemDefaultMicLabelAsync failed", ex, clsHelper.MessageDisplayLevel.Debug);
             }
+        }
+
+        /// <summary>
+        /// Saves the microphone the user picked; the loads above detach this handler while they
+        /// select on their own.
+        /// </summary>
+        private void cboAudioDevice_SelectionChanged(object sender, SelectionChangedEventArgs e)
+        {
+            if (_isInitializing || _suppressMicSelectionSave || cboAudioDevice.SelectedItem is not ComboBoxItem item)
+                return;
+            defaultAudioDevice = item.Id;
+            defaulAudioDeviceName = item.Name;
+            SaveValue("OtherSettings", "DefaultAudioDevice", item.Id);
+            SaveValue("OtherSettings", "DefaultAudioDeviceName", item.Name);
+        }
+
+        /// <summary>
+        /// Saves the speaker the user picked. The selected value is the position in
+        /// _speakerDeviceIds, or -1 for System Default, as in LoadSpeakerConfigAsync.
+        /// </summary>
+        private void cboSpeakerConfig_SelectionChanged(object sender, SelectionChangedEventArgs e)
+        {
+            if (_isInitializing || cboSpeakerConfig.SelectedValue is not int index)
+                return;
+            bool systemDefault = index < 0;
+            defaultSpeakerDeviceId = systemDefault ? "System Default" : _speakerDeviceIds[index];
+            defaultSpeakerDeviceName = systemDefault ? "System Default" : _speakerDeviceNames[index];
+            SaveValue("OtherSettings", "DefaultSpeakerDevice", defaultSpeakerDeviceId);
+            SaveValue("OtherSettings", "DefaultSpeakerDeviceName", defaultSpeakerDeviceName);
+            AudioManager.SelectedSpeaker = !systemDefault && _speakerDeviceIsActive[index] ? clsHelper._speakerDevices[index] : null;
         }
 
         private void cboAudioDevice_DropDownOpened(object sender, EventArgs e)

@@ -28,6 +28,12 @@ namespace FendaNo
     /// </summary>
     public partial class frmSetting : Window
     {
+        // The prompt clicked to become the default, the prompt waiting for delete confirmation,
+        // and whether frmPromptEdit opens to add (true) or to edit (false).
+        private UserPromptViewModel _selectedPrompt;
+        private UserPromptViewModel _pendingDeletePrompt;
+        private bool strPrompt;
+
         /// <summary>
         /// Builds the speaker list as parallel collections: Devices, DeviceIds, DeviceNames and
         /// DeviceIsActive share one index, and ComboItems is shifted by one because "System

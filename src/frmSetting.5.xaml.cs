@@ -35,6 +35,16 @@ namespace FendaNo
     /// </summary>
     public partial class frmSetting : Window
     {
+        // Drag-to-reorder state of the prompt list.
+        private WpfPoint _dragStartPoint;
+        private UserPromptViewModel _draggedItem;
+        private bool _isDragging;
+        private int _currentDropIndex = -1;
+        private AdornerLayer _adornerLayer;
+        private DragGhostAdorner _ghost;
+        // Upper bound (ms) of the speech tail delay, the same bound clsHelper applies on load.
+        private const int WS_TAIL_MAX = 1000;
+
         #region User Prompt Setting
 
         private void RefreshPromptListUI()

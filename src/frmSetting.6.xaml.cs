@@ -19,6 +19,10 @@ namespace FendaNo
 {
     public partial class frmSetting : System.Windows.Window
     {
+        private bool _rtCountrySubscribed;
+        // Step (ms) of the first-words timeout buttons.
+        private const int RT_FIRST_WORD_STEP = 100;
+
         /// <summary>
         /// Populates the Audio Processing page's controls from the in-memory settings.
         /// One radio per group is checked by its tag; the tag values come from the
@@ -348,10 +352,10 @@ namespace FendaNo
         /// </summary>
         private void ResetAudioProcessingToDefaults()
         {
-            int changed = 0;
-            // This local function forwards to ReportReset with `changed` passed by ref, so every
+            var tracker = new XxLogSettingAccountabilityTracker { owner = this };
+            // This local function forwards to SaveRtSetting with the tracker passed by ref, so every
             // call adds to the same counter.
-            void Revert<T>(string name, string section, T current, T def, Action<T> set) => ReportReset(ref changed, name, current, def, set);
+            void Revert<T>(string name, string section, T current, T def, Action<T> set) => SaveRtSetting(name, section, current, def, set, ref tracker);
 
             // The defaults are listed here. Changing a default means editing both this list and
             // the place where the value is first loaded.
@@ -375,6 +379,7 @@ namespace FendaNo
             Revert("Format text (formatted transcript)", "UseFormattedTranscript", clsHelper.defaultUseFormattedTranscript, false, v => clsHelper.defaultUseFormattedTranscript = v);
             Revert("Local blank detection (WebSocket)", "LocalBlankDetectionWs", clsHelper.defaultLocalBlankDetectionWs, false, v => clsHelper.defaultLocalBlankDetectionWs = v);
             Revert("Local blank detection (file mode)", "LocalBlankDetectionFile", clsHelper.defaultLocalBlankDetectionFile, false, v => clsHelper.defaultLocalBlankDetectionFile = v);
+            int changed = tracker.changed;
 
             // Snap the tab back onto the restored in-memory values without saving.
             bool wasInitializing = _isInitializing;

@@ -11,6 +11,7 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Animation;
 using System.Windows.Media.Effects;
+using System.Windows.Media.Imaging;
 using FendaNo.Helper;
 using static FendaNo.frmSetting;
 using Color = System.Windows.Media.Color;
@@ -23,6 +24,11 @@ namespace FendaNo
     /// </summary>
     public partial class frmSetting : Window
     {
+        // The dictionary words (sorted), the ones the search matches, and how many of those are shown.
+        private List<string> allWords = new List<string>();
+        private string[] filteredWords = Array.Empty<string>();
+        private int currentIndex = 0;
+
         /// <summary>
         /// Latency colour bands: under 300 ms is green, under 1000 ms is amber, and slower is red.
         /// A missing duration is grey.
@@ -418,6 +424,9 @@ namespace FendaNo
                 await SaveWordsToAPI();
             };
 
+            // Clicking the word opens the list of spellings dictation mishears it as.
+            txtWord.MouseLeftButtonUp += (s, e) => Control.DictionaryHearsWindow.ShowFor(this, word, () => { });
+
             sp.Children.Add(txtWord);
             sp.Children.Add(btnDelete);
             tagBorder.Child = sp;
@@ -560,6 +569,44 @@ namespace FendaNo
         private void brdrTranslator_Click(object sender, MouseButtonEventArgs e)
         {
             btnTranslator_Click(sender, e);
+        }
+
+        private void btnTranscriber_Click(object sender, RoutedEventArgs e) => SelectTranscribeTranslator("Transcribe");
+        private void btnTranslator_Click(object sender, RoutedEventArgs e) => SelectTranscribeTranslator("Translate");
+
+        /// <summary>
+        /// Applies the chosen mode and saves it to the server, as the setup wizard does.
+        /// </summary>
+        private async void SelectTranscribeTranslator(string mode)
+        {
+            ApplyTranscribeTranslatorUI(mode);
+            try
+            {
+                if (await APIHelper.UpdateAudioTranscribeAPIToUse(clsHelper.defaultAPIToggle) != null)
+                    await clsHelper.LoadPromptSettings();
+            }
+            catch (Exception ex)
+            {
+                clsHelper.ShowMessage("Error occurred while save user preferenece Transcibe/Translate." + ex.Message, clsHelper.MessageDisplayLevel.Error, 5);
+                ExceptionLogger.Log("Error occurred while save user preferenece Transcibe/Translate.", ex, clsHelper.MessageDisplayLevel.Error);
+            }
+        }
+
+        /// <summary>
+        /// Sets defaultAPIToggle and marks the chosen card; any other mode changes nothing.
+        /// </summary>
+        private void ApplyTranscribeTranslatorUI(string mode)
+        {
+            if (mode != "Transcribe" && mode != "Translate")
+                return;
+            clsHelper.defaultAPIToggle = mode;
+            bool transcribe = mode == "Transcribe";
+            Brush selected = (Brush)FindResource("GoogleGradientBrush");
+            Brush plain = new SolidColorBrush(Color.FromRgb(46, 46, 46));
+            brdrTranscriber.BorderBrush = transcribe ? selected : plain;
+            brdrTranslator.BorderBrush = transcribe ? plain : selected;
+            imgTranscriber.Source = new BitmapImage(new Uri(transcribe ? "pack://application:,,,/Resources/BlueTranscribe.png" : "pack://application:,,,/Resources/Transcriber.png"));
+            imgTranslator.Source = new BitmapImage(new Uri(transcribe ? "pack://application:,,,/Resources/Translator.png" : "pack://application:,,,/Resources/BlueTranslator.png"));
         }
     }
 }

@@ -20,6 +20,83 @@ namespace FendaNo
 {
     public partial class frmSetting : Window
     {
+        private const int VK_LWIN = 0x5B;
+        private const int VK_RWIN = 0x5C;
+
+        [DllImport("user32.dll")]
+        private static extern short GetAsyncKeyState(int vKey);
+
+        // Widest chord seen since all keys were last released.
+        private int _captureMaxChordWidth;
+        // A lone Windows key waits here for Ctrl or Alt; the warning shows once every key is up.
+        private string _pendingHotkeyWarning;
+        private TextBox _pendingHotkeyTextBox;
+        private string _pendingHotkeyName;
+
+        private void txtHotkeyStartRecord_PreviewKeyDown(object sender, KeyEventArgs e) => CaptureHotkey(e, txtHotkeyStartRecord, "StartStopRecord", ref clsHelper.hotkeyStartRecord);
+        private void txtHotkeyPauseRecord_PreviewKeyDown(object sender, KeyEventArgs e) => CaptureHotkey(e, txtHotkeyPauseRecord, "PauseRecord", ref clsHelper.hotkeyPauseRecord);
+        private void txtHotkeyRestartRecord_PreviewKeyDown(object sender, KeyEventArgs e) => CaptureHotkey(e, txtHotkeyRestartRecord, "RestartRecord", ref clsHelper.hotkeyRestartRecord);
+        private void txtHotkeyCopyResult_PreviewKeyDown(object sender, KeyEventArgs e) => CaptureHotkey(e, txtHotkeyCopyResult, "CopyRefineResult", ref clsHelper.hotkeyCopyResult);
+        private void txtHotkeyCopyOrgText_PreviewKeyDown(object sender, KeyEventArgs e) => CaptureHotkey(e, txtHotkeyCopyOrgText, "CopyOriginalText", ref clsHelper.hotkeyCopyOrgText);
+        private void txtHotkeyCancelAction_PreviewKeyDown(object sender, KeyEventArgs e) => CaptureHotkey(e, txtHotkeyCancelAction, "CancelAction", ref clsHelper.hotkeyCancelAction);
+        private void txtHotkeyQuickRecording_PreviewKeyDown(object sender, KeyEventArgs e) => CaptureHotkey(e, txtHotkeyQuickRecording, "QuickRecording", ref clsHelper.hotkeyQuickRecording);
+
+        private void btnStartRecordCancel_Click(object sender, RoutedEventArgs e) => CancelHotkey(txtHotkeyStartRecord, "StartStopRecord", ref clsHelper.hotkeyStartRecord);
+        private void btnPauseRecordCancel_Click(object sender, RoutedEventArgs e) => CancelHotkey(txtHotkeyPauseRecord, "PauseRecord", ref clsHelper.hotkeyPauseRecord);
+        private void btnPauseRestartRecord_Click(object sender, RoutedEventArgs e) => CancelHotkey(txtHotkeyRestartRecord, "RestartRecord", ref clsHelper.hotkeyRestartRecord);
+        private void btnCopyResultCancel_Click(object sender, RoutedEventArgs e) => CancelHotkey(txtHotkeyCopyResult, "CopyRefineResult", ref clsHelper.hotkeyCopyResult);
+        private void btnCopyOrgTextCancel_Click(object sender, RoutedEventArgs e) => CancelHotkey(txtHotkeyCopyOrgText, "CopyOriginalText", ref clsHelper.hotkeyCopyOrgText);
+        private void btnCancelActionCancel_Click(object sender, RoutedEventArgs e) => CancelHotkey(txtHotkeyCancelAction, "CancelAction", ref clsHelper.hotkeyCancelAction);
+        private void btnQuickRecording_Click(object sender, RoutedEventArgs e) => CancelHotkey(txtHotkeyQuickRecording, "QuickRecording", ref clsHelper.hotkeyQuickRecording);
+
+        /// <summary>
+        /// Every key pressed in a hotkey box goes to the capture, none into the text. Alt chords
+        /// arrive as Key.System, and the Windows key is read from the OS.
+        /// </summary>
+        private void CaptureHotkey(KeyEventArgs e, TextBox targetTextBox, string hotkeyName, ref string hotkeyVariable)
+        {
+            e.Handled = true;
+            ModifierKeys mods = Keyboard.Modifiers | (IsWindowsKeyPressed() ? ModifierKeys.Windows : ModifierKeys.None);
+            ApplyHotkeyCapture(targetTextBox, hotkeyName, ref hotkeyVariable,
+                e.Key == Key.System ? e.SystemKey : e.Key, e.IsRepeat, mods, Keyboard.IsKeyDown);
+        }
+
+        /// <summary>
+        /// Once every key is up the chord is over: a Windows key left without Ctrl or Alt shows
+        /// its warning and the old hotkey comes back, and the hotkeys as they now stand become
+        /// the ones a refused chord restores.
+        /// </summary>
+        private void HotkeyTextBox_PreviewKeyUp(object sender, KeyEventArgs e)
+        {
+            e.Handled = true;
+            if (Keyboard.Modifiers != ModifierKeys.None || IsWindowsKeyPressed())
+                return;
+            if (_pendingHotkeyWarning != null)
+            {
+                clsHelper.ShowMessage(_pendingHotkeyWarning, clsHelper.MessageDisplayLevel.Warning, 5);
+                RestoreOldHotkey(_pendingHotkeyTextBox, _pendingHotkeyName);
+                ClearPendingHotkeyWarning();
+            }
+            BeginHotkeyChord();
+        }
+
+        private void HotkeyTextBox_GotKeyboardFocus(object sender, KeyboardFocusChangedEventArgs e) => BeginHotkeyChord();
+
+        private void HotkeyTextBox_LostKeyboardFocus(object sender, KeyboardFocusChangedEventArgs e) => ClearPendingHotkeyWarning();
+
+        private void BeginHotkeyChord()
+        {
+            _captureMaxChordWidth = 0;
+            clsHelper.PreviousHotkeysBackup = new Dictionary<string, (ModifierKeys Mods, Key Key, int WParamId)>(clsHelper.GlobalHotkeys);
+        }
+
+        private void ClearPendingHotkeyWarning()
+        {
+            _pendingHotkeyWarning = null;
+            _pendingHotkeyTextBox = null;
+            _pendingHotkeyName = null;
+        }
+
         private void ApplyHotkeyCapture(
     TextBox targetTextBox,
     string hotkeyName,
@@ -34,7 +111,7 @@ namespace FendaNo
             // Chord width counts held modifiers plus one for a non-modifier key. Example:
             // Ctrl+Shift held and K pressed gives 2 + 1 = 3; Ctrl held and Shift pressed gives 1 +
             // 0 = 1.
-            var newWidth = CountModifiers(mods) + (IsModifierKey(NormalizeModifier(pressedKey)) ? 0 : 1);
+            var newWidth = CountModifiers(mods) + (IsModifierKey(frmRecord.HotKeyManager.NormalizeKey(pressedKey)) ? 0 : 1);
             // Auto-repeat events are dropped unless they widen the chord beyond the widest seen so
             // far, so holding a combo does not re-run validation and re-register on every repeat.
             if (isRepeat && newWidth <= _captureMaxChordWidth)
@@ -45,7 +122,7 @@ namespace FendaNo
             // Normalization must come after the width check above, which normalizes on its own,
             // and before every later comparison against LeftCtrl, LWin and the other modifier
             // keys.
-            pressedKey = NormalizeModifier(pressedKey);
+            pressedKey = frmRecord.HotKeyManager.NormalizeKey(pressedKey);
             bool isModifier = IsModifierKey(pressedKey);
 
             // Windows key is active (pressed explicitly or type HOTKEY_WIN) but no real modifier (Ctrl/Alt)
@@ -103,7 +180,7 @@ namespace FendaNo
                 newHotkey = (mods, pressedKey);
             }
 
-            newHotkey = (newHotkey.Modifier, NormalizeModifier(newHotkey.Key));
+            newHotkey = (newHotkey.Modifier, frmRecord.HotKeyManager.NormalizeKey(newHotkey.Key));
 
             // Side flags are set only when exactly one of the two physical keys is down; if both
             // sides are held, that modifier adds no side flag, and the match below depends on how
@@ -242,7 +319,7 @@ namespace FendaNo
             {
                 string existingHotkeyName = kvp.Key;
                 ModifierKeys existingMod = kvp.Value.Mods;
-                Key existingKey = NormalizeModifier(kvp.Value.Key);
+                Key existingKey = frmRecord.HotKeyManager.NormalizeKey(kvp.Value.Key);
 
                 // Ignore the hotkey that is currently being edited/set
                 if (existingHotkeyName == hotkeyName)
@@ -266,7 +343,7 @@ namespace FendaNo
                 {
                     clsHelper.ModSide s = clsHelper.GlobalHotkeySides.TryGetValue(kvp.Key, out var x) ? x : clsHelper.ModSide.None;
                     return kvp.Value.Mods == newHotkey.Modifier &&
-                           NormalizeModifier(kvp.Value.Key) == newHotkey.Key &&
+                           frmRecord.HotKeyManager.NormalizeKey(kvp.Value.Key) == newHotkey.Key &&
                            clsHelper.SidesOverlap(s, currentSide);
                 });
                 // The dictionary keys are the action names, so the clashing action's key is shown
@@ -330,12 +407,12 @@ namespace FendaNo
                 var oldMapping = clsHelper.PreviousHotkeysBackup[hotkeyName];
                 // The side comes from GlobalHotkeySides because the backup tuple holds only
                 // modifier, key and count.
-                string oldText = clsHelper.BuildHotkeyText(oldMapping.Modifier, oldMapping.Key, clsHelper.GlobalHotkeySides.TryGetValue(hotkeyName, out var oldSide) ? oldSide : clsHelper.ModSide.None);
+                string oldText = clsHelper.BuildHotkeyText(oldMapping.Mods, oldMapping.Key, clsHelper.GlobalHotkeySides.TryGetValue(hotkeyName, out var oldSide) ? oldSide : clsHelper.ModSide.None);
                 targetTextBox.Text = oldText;
 
                 if (clsHelper.GlobalHotkeys.ContainsKey(hotkeyName))
                 {
-                    frmRecord.HotKeyManager.RegisterHotKey(hotkeyName, oldMapping.Modifier, oldMapping.Key);
+                    frmRecord.HotKeyManager.RegisterHotKey(hotkeyName, oldMapping.Mods, oldMapping.Key);
                     clsHelper.GlobalHotkeys[hotkeyName] = oldMapping;
                 }
             }
@@ -510,6 +587,22 @@ namespace FendaNo
             }
         }
 
+        /// <summary>
+        /// Developer Mode decides whether the stored realtime settings or their defaults are used,
+        /// and shows the Developer Mode page.
+        /// </summary>
+        private void tglDeveloperMode_Click(object sender, RoutedEventArgs e)
+        {
+            if (_isInitializing)
+                return;
+            clsHelper.defaulttglDeveloperMode = tglDevleopermode.IsChecked == true;
+            clsHelper.SaveValue("OtherSettings", "DeveloperMode", clsHelper.defaulttglDeveloperMode);
+            RealtimeSettingsLog.RecordDevMode(clsHelper.defaulttglDeveloperMode);
+            brdrDeveloperMode.Visibility = grdWsTailDelay.Visibility = brdrWsTailDelaySeparator.Visibility =
+                clsHelper.defaulttglDeveloperMode ? Visibility.Visible : Visibility.Collapsed;
+            RefreshRealtimeSettingsLog();
+        }
+
         private void tglSpellingGrammar_Checked(object sender, RoutedEventArgs e)
         {
             if (_isInitializing)
@@ -524,7 +617,7 @@ namespace FendaNo
             {
                 // This sends the value already held in defaultCustomPromptToUseCheck; the handler
                 // itself does not read the toggle.
-                string allResponseJson = await APIHelper.SaveUserConfig(Convert.ToString(clsHelper.defaultCustomPromptToUseCheck), "CustomPromptToUse");
+                var allResponseJson = await APIHelper.SaveUserConfig(Convert.ToString(clsHelper.defaultCustomPromptToUseCheck), "CustomPromptToUse");
                 clsHelper.CurrentSettingPrmptLog();
             }
             catch (Exception ex)

@@ -15,6 +15,10 @@ namespace FendaNo
     // Recording timer handlers and the "Log" tab viewer and renderers (API / WebSocket / App config).
     public partial class frmSetting : System.Windows.Window
     {
+        private bool _rtCompareSubscribed;
+        // Longest line (in characters) of the log document being built.
+        private int _logMaxChars;
+
         private void Increase_RecordingTime_Click(object sender, RoutedEventArgs e)
         {
             // Capped at 120 seconds; a non-numeric box is left unchanged, but the setting is still

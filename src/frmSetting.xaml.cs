@@ -16,6 +16,72 @@ namespace FendaNo
     //frmSetting.xaml.cs
     public partial class frmSetting : Window
     {
+        // True until Window_Load has put the saved values into the controls, so the handlers
+        // those assignments raise do not save them back.
+        private bool _isInitializing = true;
+        private DateTime _lastActivatePlanCheck;
+        private string _lastTrackedScreen;
+        private FrameworkElement _usageReturnPage;
+        // The page Window_Load opens (ShowSetting index); -1 opens the first page.
+        private int defaultSystemPage = -1;
+
+        /// <summary>
+        /// Opens the settings window on the page with the given ShowSetting index.
+        /// </summary>
+        public frmSetting(frmRecord recordWindow, int mode)
+        {
+            defaultSystemPage = mode;
+            InitializeComponent();
+        }
+
+        /// <summary>
+        /// The open settings window, or a new one on the given page.
+        /// </summary>
+        public static frmSetting GetInstance(Window owner, int mode)
+        {
+            return Application.Current.Windows.OfType<frmSetting>().FirstOrDefault()
+                ?? new frmSetting(owner as frmRecord, mode);
+        }
+
+        /// <summary>
+        /// Shows the shortcuts frmShortcutPicker has just saved.
+        /// </summary>
+        public void SyncStartStopHotkeyFromHelper() => txtHotkeyStartRecord.Text = clsHelper.hotkeyStartRecord;
+        public void SyncQuickRecordingHotkeyFromHelper() => txtHotkeyQuickRecording.Text = clsHelper.hotkeyQuickRecording;
+
+        /// <summary>
+        /// The user image is either an http(s) URL or Base64 image bytes.
+        /// </summary>
+        private void LoadUserImage()
+        {
+            try
+            {
+                var image = new System.Windows.Media.Imaging.BitmapImage();
+                if (clsHelper.defaultUserImage.StartsWith("http", StringComparison.OrdinalIgnoreCase))
+                {
+                    image.BeginInit();
+                    image.UriSource = new Uri(clsHelper.defaultUserImage, UriKind.Absolute);
+                    image.CacheOption = System.Windows.Media.Imaging.BitmapCacheOption.OnLoad;
+                    image.EndInit();
+                }
+                else
+                {
+                    using (var ms = new MemoryStream(Convert.FromBase64String(clsHelper.defaultUserImage)))
+                    {
+                        image.BeginInit();
+                        image.StreamSource = ms;
+                        image.CacheOption = System.Windows.Media.Imaging.BitmapCacheOption.OnLoad;
+                        image.EndInit();
+                    }
+                }
+                picImage.Source = image;
+            }
+            catch (Exception ex)
+            {
+                ExceptionLogger.Log("Error loading user profile image.", ex, clsHelper.MessageDisplayLevel.Error);
+            }
+        }
+
         /// <summary>
         /// Refreshes the plan when the window regains focus, at most once per 10 seconds, and
         /// decides whether to re-render the subscription page, confirm a pending checkout, or only
