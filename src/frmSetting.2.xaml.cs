@@ -37,9 +37,10 @@ namespace FendaNo
         // Set while a checkout opened in the browser has not yet turned the plan paid.
         private DateTime? _checkoutPendingSince;
 
-        // The prompt lists bind to these through DataContext = this.
-        public IEnumerable<UserPromptViewModel> DefaultPrompts => localPromptList?.Where(p => p.IsDefaultPrompt) ?? Enumerable.Empty<UserPromptViewModel>();
-        public IEnumerable<UserPromptViewModel> UserPrompts => localPromptList?.Where(p => !p.IsDefaultPrompt) ?? Enumerable.Empty<UserPromptViewModel>();
+        // The prompt lists bind to these through DataContext = this: live views of localPromptList,
+        // the default prompt in one and the others in the other.
+        public System.ComponentModel.ICollectionView DefaultPrompts => new ListCollectionView(localPromptList) { Filter = p => ((UserPromptViewModel)p).IsDefaultPrompt };
+        public System.ComponentModel.ICollectionView UserPrompts => new ListCollectionView(localPromptList) { Filter = p => !((UserPromptViewModel)p).IsDefaultPrompt };
         private ObservableCollection<UserPromptViewModel> localPromptList = new ObservableCollection<UserPromptViewModel>();
 
         /// <summary>
