@@ -424,7 +424,8 @@ namespace FendaNo
                 await SaveWordsToAPI();
             };
 
-            // Clicking the word opens the list of spellings dictation mishears it as.
+            // Clicking the word opens the list of spellings dictation mishears it as; the tags show
+            // no spellings, so nothing here needs redrawing when that list changes.
             txtWord.MouseLeftButtonUp += (s, e) => Control.DictionaryHearsWindow.ShowFor(this, word, () => { });
 
             sp.Children.Add(txtWord);
