@@ -340,6 +340,15 @@ namespace FendaNo
         }
 
         /// <summary>
+        /// Runs the failed load again, with the controls' handlers held off as on the first load.
+        /// </summary>
+        private void btnRetry_Click(object sender, RoutedEventArgs e)
+        {
+            _isInitializing = true;
+            Window_Load(sender, e);
+        }
+
+        /// <summary>
         /// Event handler for close button click.
         /// </summary>
         private void Close_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
