@@ -36,3 +36,17 @@ public class RealtimeSttOptionsTests
         Assert.Contains("UK English", RealtimeSttOptions.EnglishSpellingPrompt("xx"));
     }
 }
+
+// The log viewer's raw-vs-processed section colours the words of these diffs.
+public class RealtimeSettingsLogDiffTests
+{
+    [Fact]
+    public void WordsMatchIgnoringCaseAndPunctuationAndDeletionsComeFirst()
+    {
+        var diff = RealtimeSettingsLog.DiffWords("Hello, world", "hello there world");
+        Assert.Equal(new[] { ("Hello,", 0), ("there", 2), ("world", 0) }, diff.Select(t => (t.Word, t.Side)));
+
+        var tie = RealtimeSettingsLog.DiffWords("a b", "a c");
+        Assert.Equal(new[] { ("a", 0), ("b", 1), ("c", 2) }, tie.Select(t => (t.Word, t.Side)));
+    }
+}
