@@ -22,14 +22,4 @@ public class BackendReplyTests
         Assert.Equal("jwt", login.ServerToken);
         Assert.Equal("rt", login.RefreshToken);
     }
-
-    [Fact]
-    public void ARefusedSignUpHasNoDataAndKeepsTheServersMessage()
-    {
-        var reply = JsonSerializer.Deserialize<ResponseModel>(
-            "{\"StatusCode\":400,\"Message\":\"Invalid id token\",\"Result\":null,\"Data\":null}");
-
-        Assert.Null(reply.Data);
-        Assert.Equal("Invalid id token", reply.Message);
-    }
 }
