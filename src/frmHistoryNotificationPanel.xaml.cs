@@ -213,6 +213,9 @@ namespace FendaNo
 
         private void SearchBox_TextChanged(object sender, TextChangedEventArgs e)
         {
+            // The XAML sets the "Search" text, so this fires inside InitializeComponent before
+            // tabControl exists; the Loaded handler binds the list itself.
+            if (!IsLoaded) return;
             // The placeholder text counts as no query, so the current tab rebinds its full list.
             string searchText = txtSearch.Text == "Search" ? "" : txtSearch.Text;
 

@@ -696,6 +696,9 @@ namespace FendaNo
                 if (trigger == "post_dictation")
                     clsHelper.MaybeWarnFreeUsage(TimeUtil.CalculatePercent(usedSeconds, totalMinutes * 60),
                         Math.Max(0, totalMinutes - usedMinutes), currentPlan.EndDate);
+                // The renewal card checks the Pro plan code, the trial/grace flags and its own
+                // once-per-expiry key itself.
+                clsHelper.MaybeWarnProExpiry(currentPlan.EndDate, currentPlan.IsTrialPeriod, currentPlan.IsGracePeriod);
 
                 // Mixpanel can be null if startup init failed, so it is created here if needed. If
                 // creation fails again, tracking is skipped.
