@@ -72,7 +72,7 @@ namespace FendaNo
                 RefIDNoteCategory = RefIDNoteCategory,
                 NoteCategory = objNoteCategory,
                 NoteTitle = txtNoteTitle.Text,
-                NoteDesc = userDataToSave.RefineText,
+                NoteDesc = txtNoteDescription.Text,
                 GPTModel = userDataToSave.GPTModel,
                 PromptText = userDataToSave.PromptType,
                 IsFavourite = IsFavourite,
