@@ -613,7 +613,11 @@ namespace FendaNo
 
                 if (quickRecordingState == clsHelper.QuickRecordingState.Recording)
                 {
-                    WebSocketQuickRecordingStop();
+                    // The stop path must match the start path, as on hotkey release.
+                    if (clsHelper.defaultAudioProcessingMode == "WebSocketBase" && clsHelper.defaultAPIToggle == "Transcribe")
+                        WebSocketQuickRecordingStop();
+                    else
+                        QuickRecordingStop();
                 }
                 else if (recordingState == clsHelper.RecordingState.Recording)
                 {

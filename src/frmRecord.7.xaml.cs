@@ -141,7 +141,9 @@ namespace FendaNo
 
                 ExceptionLogger.Log("Recording started successfully.", null, MessageDisplayLevel.Info);
 
-                EnsureDeviceWatcherStarted();
+                // A normal recording starts here on a pool thread; the watchdog timer must be made
+                // on the UI thread, whose dispatcher runs it.
+                Dispatcher.BeginInvoke(new Action(EnsureDeviceWatcherStarted));
 
                 tcs.SetResult(true);
             }
