@@ -37,10 +37,11 @@ namespace FendaNo
         // Set while a checkout opened in the browser has not yet turned the plan paid.
         private DateTime? _checkoutPendingSince;
 
-        // The prompt lists bind to these through DataContext = this: live views of localPromptList,
-        // the default prompt in one and the others in the other.
+        // The prompt lists bind to these through DataContext = this: the default prompt as a live
+        // view of localPromptList, the others as a snapshot that the code refreshes, so a drag
+        // moves nothing until PromptItem_Drop reorders and saves.
         public System.ComponentModel.ICollectionView DefaultPrompts => new ListCollectionView(localPromptList) { Filter = p => ((UserPromptViewModel)p).IsDefaultPrompt };
-        public System.ComponentModel.ICollectionView UserPrompts => new ListCollectionView(localPromptList) { Filter = p => !((UserPromptViewModel)p).IsDefaultPrompt };
+        public IEnumerable<UserPromptViewModel> UserPrompts => localPromptList?.Where(p => !p.IsDefaultPrompt) ?? Enumerable.Empty<UserPromptViewModel>();
         private ObservableCollection<UserPromptViewModel> localPromptList = new ObservableCollection<UserPromptViewModel>();
 
         /// <summary>
