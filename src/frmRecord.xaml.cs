@@ -475,6 +475,8 @@ namespace FendaNo
             Dispatcher.BeginInvoke(
                 new Action(() =>{
                         InitializeAudioFileCleanupTimer();
+                        // The cues load at the volume saved in Settings (OtherSettings/AudioVolume).
+                        AudioManager.AudioVolume = clsHelper.defaultAudioVolume;
                         AudioManager.LoadAllSounds();
                         clsHelper.FontLoader.LoadEmbeddedFont();
                         clsHelper.LoadHotkeysFromIni();
