@@ -276,9 +276,12 @@ namespace FendaNo
         }
 
         // Runtime key tokens sometimes differ from the chip label (Windows key is reported as
-        // "Windows"/"LWin"/"RWin" while the chip says "Win"). Fold those aliases together.
+        // "Windows"/"LWin"/"RWin" while the chip says "Win", and a shortcut saved with a side
+        // shows "L Ctrl"/"R Shift" while the token says "Ctrl"/"Shift"). Fold those aliases together.
         private static bool ChipGlowLabelsMatch(string chipLabel, string pressedLabel)
         {
+            if (chipLabel.StartsWith("L ", StringComparison.Ordinal) || chipLabel.StartsWith("R ", StringComparison.Ordinal))
+                chipLabel = chipLabel.Substring(2);
             if (string.Equals(chipLabel, pressedLabel, StringComparison.OrdinalIgnoreCase))
                 return true;
             var cmp = StringComparer.OrdinalIgnoreCase;
