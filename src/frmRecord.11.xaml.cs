@@ -106,7 +106,8 @@ namespace FendaNo
 
         /// <summary>
         /// Opens the session mic ahead of the socket. The prewarmed capture is reused unless it is
-        /// marked for rebuild or bound to another device; the whole session is also written to
+        /// marked for rebuild, bound to another device or captured at another sample rate than the
+        /// realtime setting; the whole session is also written to
         /// the WAV the file fallback uploads. A call from a superseded session does nothing.
         /// </summary>
         private void StartWebSocketMicEarly(int sessionGen)
@@ -114,7 +115,8 @@ namespace FendaNo
             if (sessionGen != Volatile.Read(ref _wsSessionGen)) return;
 
             int idx = ResolveCaptureDeviceIndex();
-            if (_webSocketWaveIn == null || _micNeedsRebuild || _webSocketWaveInDeviceIndex != idx)
+            if (_webSocketWaveIn == null || _micNeedsRebuild || _webSocketWaveInDeviceIndex != idx
+                || _webSocketWaveIn.WaveFormat.SampleRate != RealtimeSttOptions.EffectiveSampleRate)
             {
                 ForceDisposeWebSocketMic();
                 var capture = new WasapiVoiceCapture(idx, RealtimeSttOptions.EffectiveSampleRate);

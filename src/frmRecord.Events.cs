@@ -40,6 +40,8 @@ namespace FendaNo
                 return; // ignore click while dragging
             }
 
+            if (RefuseResumeIfQuotaExhausted(nameof(Restart_Click))) return;
+
             // Order matters: stop and release the old capture first, then reset the timer, then
             // start a new session, so two devices or sockets never run at the same time.
             try
@@ -58,12 +60,9 @@ namespace FendaNo
                 {
                     ExceptionLogger.Log("[Restart_Click] Stopping normal recording", null, clsHelper.MessageDisplayLevel.Info);
 
-                    // Errors on stop are ignored; the capture objects are still disposed and set
-                    // to null right after.
-                    try { waveIn?.StopRecording(); } catch { }
-
-                    waveIn?.Dispose(); waveIn = null;
-                    waveWriter?.Dispose(); waveWriter = null;
+                    // CleanupAudio detaches the handlers before it releases the capture, so the
+                    // old device's stop is not taken for the end of the restarted recording.
+                    CleanupAudio();
                 }
 
                 // Dimmed while the restart runs and restored to full at the end; a failed restart
