@@ -646,7 +646,7 @@ namespace FendaNo
         /// session instead of signing out. The flag is reset here, so a second call right after
         /// does sign out.
         /// </summary>
-        public static void OpenLoginWindow()
+        public static void OpenLoginWindow(string message = "Your session has expired or could not be verified. Please sign in again.")
         {
             if (LastRefreshFailedTransiently && (DateTime.UtcNow - _lastRefreshFailureUtc).TotalSeconds < 15)
             {
@@ -675,7 +675,7 @@ namespace FendaNo
             {
                 Application.Current.Dispatcher.Invoke(() =>
                 {
-                    ShowMessage("Your session has expired or could not be verified. Please sign in again.", MessageDisplayLevel.Warning, 4);
+                    ShowMessage(message, MessageDisplayLevel.Warning, 4);
                 });
             }
             catch

@@ -183,12 +183,7 @@ namespace FendaNo
                 "Holding the hotkey for up to " + defaultQuickRecoringTimer.ToString() + " seconds will initiate recording automatically after the configured interval.";
 
             // ----- Time for Alert Message (Auto Close) -----
-            if (defaultAutoCloseAlertWindow == 0)
-                lblAutoCloseAlertWindow.Text = "You choose to close the alert message window manually!";
-            else
-                lblAutoCloseAlertWindow.Text = "Auto close the alert message window after " + defaultAutoCloseAlertWindow.ToString() + " seconds.";
-            // A value of 0 means the window is closed manually, as the label above states.
-            txtAlertAutoClose.Text = defaultAutoCloseAlertWindow.ToString();
+            ShowAlertAutoClose();
 
             // ----- Time for Recording Message (Auto Close) -----
             if (defaultAutoCloseRecordingWindow == 0)
@@ -225,6 +220,31 @@ namespace FendaNo
                 }
             }
             ExceptionLogger.Log("SetupUI END");
+        }
+
+        private void ShowAlertAutoClose()
+        {
+            if (defaultAutoCloseAlertWindow == 0)
+                lblAutoCloseAlertWindow.Text = "You choose to close the alert message window manually!";
+            else
+                lblAutoCloseAlertWindow.Text = "Auto close the alert message window after " + defaultAutoCloseAlertWindow.ToString() + " seconds.";
+            // A value of 0 means the window is closed manually, as the label above states.
+            txtAlertAutoClose.Text = defaultAutoCloseAlertWindow.ToString();
+        }
+
+        /// <summary>
+        /// The alert window's auto-close time changes by one second, never below 0 (close by
+        /// hand), and is saved under OtherSettings/AutoCloseAlertWindows.
+        /// </summary>
+        private void Increase_AlertAutoClose_Click(object sender, RoutedEventArgs e) => SetAlertAutoClose(defaultAutoCloseAlertWindow + 1);
+
+        private void Decrease_AlertAutoClose_Click(object sender, RoutedEventArgs e) => SetAlertAutoClose(Math.Max(0, defaultAutoCloseAlertWindow - 1));
+
+        private void SetAlertAutoClose(int seconds)
+        {
+            defaultAutoCloseAlertWindow = seconds;
+            SaveValue("OtherSettings", "AutoCloseAlertWindows", seconds);
+            ShowAlertAutoClose();
         }
 
         /// <summary>

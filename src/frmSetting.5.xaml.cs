@@ -362,6 +362,9 @@ namespace FendaNo
             {
                 SetPromptIconAndFlags(item);
             }
+            // A search, delete or default change assigns lstUserPrompts.ItemsSource directly, which
+            // drops its binding; it is bound again so the list shows the refreshed order.
+            lstUserPrompts.SetBinding(ItemsControl.ItemsSourceProperty, nameof(UserPrompts));
             // Force DataContext refresh
             DataContext = null;
             DataContext = this;

@@ -572,6 +572,32 @@ namespace FendaNo
             UpdateSelectionUI("AccountSettings");
         }
 
+        /// <summary>
+        /// Log out: Settings closes as after a logout, and clsHelper.OpenLoginWindow removes the
+        /// saved session and restarts the program, which then asks for sign-in.
+        /// </summary>
+        private void btnUserLogOut_Click(object sender, RoutedEventArgs e)
+        {
+            ExceptionLogger.Log("btnUserLogOut_Click triggered", null, clsHelper.MessageDisplayLevel.Info);
+            clsHelper.isLogout = true;
+            // A recent transient refresh failure must not keep a session the user chose to end.
+            clsHelper.LastRefreshFailedTransiently = false;
+            this.Close();
+            clsHelper.OpenLoginWindow("You have been signed out. Please sign in again.");
+        }
+
+        /// <summary>
+        /// Upgrade from the free plan page: once the checkout is open in the browser, this window
+        /// takes it over and waits for the plan to turn paid. A refused checkout shows its message.
+        /// </summary>
+        private async void btnFreePlanUpgrade_Click(object sender, RoutedEventArgs e)
+        {
+            ExceptionLogger.Log("btnFreePlanUpgrade_Click triggered", null, clsHelper.MessageDisplayLevel.Info);
+            if (!await clsHelper.StartProCheckoutAsync(_checkoutAnnual, "settings")) return;
+            AdoptExternalCheckout();
+            ResumeCheckoutWait();
+        }
+
         // ── View All Usage ────────────────────────────────────────────────────────
 
         private void btnViewAllUsage_Click(object sender, RoutedEventArgs e)
