@@ -258,6 +258,7 @@ namespace FendaNo
         public static string defaultApiBaseUrl = "https://apiv2.telnoro.example/api/";
         public static string defaultCheckoutSessionUrl = "https://telnoro.example/backend/api/stripe/create-subscription-session";
         public static string defaultUpdateFileUrl = "https://updates.example/appupdate/update.txt";
+        public static string defaultConnectivityCheckUrl = "https://www.google.com";
         public static string defaultGoogleAuthUrl = "https://accounts.google.com/o/oauth2/v2/auth";
         public static string defaultGoogleTokenUrl = "https://oauth2.googleapis.com/token";
         public static string defaultGoogleUserInfoUrl = "https://www.googleapis.com/oauth2/v2/userinfo";

@@ -372,6 +372,7 @@ namespace FendaNo
                 defaultCheckoutSessionUrl = iniFile.GetValue("Servers", "CheckoutSessionUrl", defaultCheckoutSessionUrl);
                 defaultRealtimeRelayUrl = iniFile.GetValue("Servers", "RealtimeRelayUrl", defaultRealtimeRelayUrl);
                 defaultUpdateFileUrl = iniFile.GetValue("Servers", "UpdateFileUrl", defaultUpdateFileUrl);
+                defaultConnectivityCheckUrl = iniFile.GetValue("Servers", "ConnectivityCheckUrl", defaultConnectivityCheckUrl);
                 defaultGoogleAuthUrl = iniFile.GetValue("Servers", "GoogleAuthUrl", defaultGoogleAuthUrl);
                 defaultGoogleTokenUrl = iniFile.GetValue("Servers", "GoogleTokenUrl", defaultGoogleTokenUrl);
                 defaultGoogleUserInfoUrl = iniFile.GetValue("Servers", "GoogleUserInfoUrl", defaultGoogleUserInfoUrl);

@@ -25,7 +25,7 @@ namespace FendaNo.Helper
             try
             {
                 // A HEAD request fetches only headers, which keeps each probe small.
-                using var request = new HttpRequestMessage(HttpMethod.Head, "https://www.google.com");
+                using var request = new HttpRequestMessage(HttpMethod.Head, clsHelper.defaultConnectivityCheckUrl);
                 using var response = await _httpClient.SendAsync(request, cancellationToken).ConfigureAwait(false);
                 // Redirects are followed by default. A non-success status counts as no internet
                 // even though the host was reached.
