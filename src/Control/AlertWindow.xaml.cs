@@ -1,6 +1,7 @@
 using System.Windows.Threading;
 using FendaNo.Helper;
 using FendaNo.Model;
+using System.Globalization;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
@@ -838,26 +839,26 @@ namespace FendaNo.Control
                         JsonElement whisperTimeElement;
                         // Timings may come back as seconds with a trailing "s". For example,
                         // "1.25s" becomes 1.25, and a missing or unparsable value becomes 0.
-                        clsHelper.whisperAPIProcess = data.TryGetProperty("whisperTime", out whisperTimeElement) && double.TryParse(whisperTimeElement.ToString().TrimEnd('s'), out double whisperTimeVal)
+                        clsHelper.whisperAPIProcess = data.TryGetProperty("whisperTime", out whisperTimeElement) && double.TryParse(whisperTimeElement.ToString().TrimEnd('s'), NumberStyles.Float, CultureInfo.InvariantCulture, out double whisperTimeVal)
                             ? whisperTimeVal
                             : 0;
                         JsonElement completionTimeElement;
-                        clsHelper.chatComplitionAPIProcess = data.TryGetProperty("completionTime", out completionTimeElement) && double.TryParse(completionTimeElement.ToString().TrimEnd('s'), out double completionTimeVal)
+                        clsHelper.chatComplitionAPIProcess = data.TryGetProperty("completionTime", out completionTimeElement) && double.TryParse(completionTimeElement.ToString().TrimEnd('s'), NumberStyles.Float, CultureInfo.InvariantCulture, out double completionTimeVal)
                             ? completionTimeVal
                             : 0;
 
                         System.Windows.Clipboard.SetText(clsHelper.refineText);
 
                         // Re-running a prompt that is already listed replaces that entry's text in
-                        // place and updates the labels directly. The return also skips the logging
-                        // and history steps.
+                        // place and shows it, then logs and saves it below.
                         var existingResult = responseText.FirstOrDefault(x => x.PromptID == promptId);
                         if (existingResult != null)
                         {
                             existingResult.RefineText = clsHelper.refineText;
                             lblPromptType.Text = objUserPrompt.PromptTitle;
                             lblPromptText.Text = clsHelper.refineText;
-                            return;
+                            resultIdx = responseText.IndexOf(existingResult);
+                            DisplayCurrentText();
                         }
                         else
                         {
@@ -1043,7 +1044,7 @@ namespace FendaNo.Control
         private void txtOneOffPrompt_GotFocus(object sender, RoutedEventArgs e)
         {
             // The placeholder lives in the Text itself, so it is cleared on focus. An unchanged
-            // placeholder still counts as non-empty text when OK is pressed.
+            // placeholder is treated as empty text when OK is pressed.
             if (lblOneOffPromptText.Text == "Enter One-off Prompt text")
             {
                 lblOneOffPromptText.Text = "";
@@ -1072,7 +1073,7 @@ namespace FendaNo.Control
             OneOffPrompt.Visibility = Visibility.Collapsed;
             Pagination.Visibility = Visibility.Visible;
 
-            if (!string.IsNullOrEmpty(lblOneOffPromptText.Text.Trim()))
+            if (!string.IsNullOrEmpty(lblOneOffPromptText.Text.Trim()) && lblOneOffPromptText.Text != "Enter One-off Prompt text")
             {
                 try
                 {
@@ -1091,6 +1092,8 @@ namespace FendaNo.Control
             }
             else
             {
+                picRefrain.Visibility = Visibility.Visible;
+                btnLoader.Visibility = Visibility.Collapsed;
                 ShowMessage("Please enter a One-Off prompt!", MessageDisplayLevel.Info, 5);
                 return;
             }
@@ -1130,11 +1133,11 @@ namespace FendaNo.Control
                 JsonElement completionResultText = data.GetProperty("completionResultText");
                 clsHelper.refineText = completionResultText.GetString() ?? string.Empty;
                 JsonElement whisperTimeElement;
-                clsHelper.whisperAPIProcess = data.TryGetProperty("whisperTime", out whisperTimeElement) && double.TryParse(whisperTimeElement.ToString().TrimEnd('s'), out double whisperTimeVal)
+                clsHelper.whisperAPIProcess = data.TryGetProperty("whisperTime", out whisperTimeElement) && double.TryParse(whisperTimeElement.ToString().TrimEnd('s'), NumberStyles.Float, CultureInfo.InvariantCulture, out double whisperTimeVal)
                     ? whisperTimeVal
                     : 0;
                 JsonElement completionTimeElement;
-                clsHelper.chatComplitionAPIProcess = data.TryGetProperty("completionTime", out completionTimeElement) && double.TryParse(completionTimeElement.ToString().TrimEnd('s'), out double completionTimeVal)
+                clsHelper.chatComplitionAPIProcess = data.TryGetProperty("completionTime", out completionTimeElement) && double.TryParse(completionTimeElement.ToString().TrimEnd('s'), NumberStyles.Float, CultureInfo.InvariantCulture, out double completionTimeVal)
                     ? completionTimeVal
                     : 0;
                 // The card adds the one-off result once, under its id. Each later one-off request
