@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Globalization;
 using System.Linq;
 using System.Net.Http.Headers;
 using System.Text;
@@ -123,10 +124,10 @@ namespace FendaNo.Control
                 // Timings may carry a trailing "s". For example, "1.25s" parses as 1.25; a missing
                 // or unparseable value becomes 0.
                 clsHelper.whisperAPIProcess = apiResponse.TryGetProperty("whisperTime", out JsonElement whisperProc) &&
-                                          double.TryParse(whisperProc.ToString().TrimEnd('s'), out double whisperVal) ? whisperVal : 0;
+                                          double.TryParse(whisperProc.ToString().TrimEnd('s'), NumberStyles.Float, CultureInfo.InvariantCulture, out double whisperVal) ? whisperVal : 0;
 
                 clsHelper.chatComplitionAPIProcess = apiResponse.TryGetProperty("completionTime", out JsonElement chatProc) &&
-                                              double.TryParse(chatProc.ToString().TrimEnd('s'), out double chatVal) ? chatVal : 0;
+                                              double.TryParse(chatProc.ToString().TrimEnd('s'), NumberStyles.Float, CultureInfo.InvariantCulture, out double chatVal) ? chatVal : 0;
 
                 lblPromptText.Text = clsHelper.refineText;
                 // Updates the in-memory version before the file so the card stays right even if
@@ -646,10 +647,10 @@ namespace FendaNo.Control
                     clsHelper.rowText = strOrgText;
                     clsHelper.refineText = apiResponse.GetProperty("completionResultText").GetString() ?? string.Empty;
                     clsHelper.whisperAPIProcess = apiResponse.TryGetProperty("whisperTime", out JsonElement whisperProc) &&
-                                              double.TryParse(whisperProc.ToString().TrimEnd('s'), out double whisperVal) ? whisperVal : 0;
+                                              double.TryParse(whisperProc.ToString().TrimEnd('s'), NumberStyles.Float, CultureInfo.InvariantCulture, out double whisperVal) ? whisperVal : 0;
 
                     clsHelper.chatComplitionAPIProcess = apiResponse.TryGetProperty("completionTime", out JsonElement chatProc) &&
-                                                  double.TryParse(chatProc.ToString().TrimEnd('s'), out double chatVal) ? chatVal : 0;
+                                                  double.TryParse(chatProc.ToString().TrimEnd('s'), NumberStyles.Float, CultureInfo.InvariantCulture, out double chatVal) ? chatVal : 0;
 
                     AlertWindowResponseModel? selectedResponse = objNotificationList.FirstOrDefault(x => x.PromptID == selectedPrompt.Id);
 
@@ -681,19 +682,18 @@ namespace FendaNo.Control
                         objNotificationList.Add(newResponse);
                         lblPromptType.Text = newResponse.PromptType;
                         lblPromptText.Text = clsHelper.refineText;
+                        resultIdx = objNotificationList.Count - 1;
                     }
                     else
                     {
                         selectedResponse.RefineText = clsHelper.refineText;
                         lblPromptType.Text = selectedResponse.PromptType;
                         lblPromptText.Text = clsHelper.refineText;
-                        // An existing version is updated only in memory and on screen. This path
-                        // returns before logging and saving, and the pager label is not redrawn.
+                        // An existing version is updated in place, then redrawn, logged and saved
+                        // below.
                         resultIdx = objNotificationList.IndexOf(selectedResponse);
-                        return;
                     }
 
-                    resultIdx = objNotificationList.Count - 1;
                     DisplayCurrentText();
 
                     string strPrompt = clsHelper.defaulttglDeveloperMode ? (clsHelper.defaultSystemPrompt + " " + clsHelper.defaultPromptText) : clsHelper.defaultPromptText;
@@ -741,6 +741,12 @@ namespace FendaNo.Control
                             clsHelper.NotificationSaveInFile(loadedResponses);
                         }
                     }
+                }
+                catch (Exception ex)
+                {
+                    clsHelper.ShowMessage("An error occured during the Refrain the text: " + ex.Message, clsHelper.MessageDisplayLevel.Warning, 5);
+                    ExceptionLogger.Log("LblWord_MouseLeftButtonDown :Unexpected Error while refine the text.", ex, clsHelper.MessageDisplayLevel.Error);
+                    ExceptionLogger.LogData(clsHelper.defaultUserId, clsHelper.defaultDeviceType, clsHelper.defaultDeviceModel, "HistoryNotificationCard_LblWord_MouseLeftButtonDown", (ex.InnerException?.ToString() ?? ex.Message) + "\nStackTrace:\n" + ex.StackTrace, "Exception in  HistoryNotificationCard_LblWord_MouseLeftButtonDown");
                 }
                 finally
                 {
