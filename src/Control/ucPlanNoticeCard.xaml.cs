@@ -473,7 +473,7 @@ namespace FendaNo.Control
 
         /// <summary>
         /// Position for this card on the monitor under the cursor: bottom-right of the working
-        /// area, pushed up by the height of every card already open (plus the stack gap) so
+        /// area, moved up to the lowest gap clear of every card already open (plus the stack gap) so
         /// notices tile instead of hiding behind each other, but never above the working area.
         /// <paramref name="scale"/> receives that monitor's DPI scale.
         /// </summary>
@@ -486,14 +486,28 @@ namespace FendaNo.Control
             double bottom = work.Bottom / scale;
             double workTop = work.Top / scale;
 
-            // Each open card pushes this one up by its visible panel height plus CardGap. Windows
-            // not yet laid out (ActualHeight 0) add nothing.
-            double used = 0;
+            // Starting at the bottom, the card moves up above any open card whose visible panel
+            // (plus CardGap) it would overlap, until it sits in a free slot. Windows not yet laid
+            // out (ActualHeight 0) are skipped.
+            double top = bottom - desired.Height + ShadowPad - CardGap;
             lock (cardLock)
             {
-                foreach (var w in openCards)
-                    if (w.ActualHeight > 0)
-                        used += w.ActualHeight - ShadowPad * 2 + CardGap;
+                bool moved = true;
+                while (moved)
+                {
+                    moved = false;
+                    foreach (var w in openCards)
+                    {
+                        if (w.ActualHeight <= 0) continue;
+                        double wTop = w.Top + ShadowPad;
+                        double wBottom = w.Top + w.ActualHeight - ShadowPad;
+                        if (top + desired.Height - ShadowPad + CardGap > wTop && top + ShadowPad < wBottom + CardGap)
+                        {
+                            top = wTop - CardGap - desired.Height + ShadowPad;
+                            moved = true;
+                        }
+                    }
+                }
             }
             // The window's transparent shadow margin may run past the working area, but the panel
             // itself ends CardGap inside the right edge. With a right edge of 1920 and a desired
@@ -501,7 +515,7 @@ namespace FendaNo.Control
             double left = right - desired.Width + ShadowPad - CardGap;
             // Clamped to the top of the working area, so with enough open cards new ones overlap
             // at the top instead of going off-screen.
-            double top = Math.Max(workTop, bottom - desired.Height + ShadowPad - CardGap - used);
+            top = Math.Max(workTop, top);
             return new Point(left, top);
         }
 
