@@ -162,7 +162,9 @@ public static class DictionaryCorrections
             var joiner = @"[\s-]*";
             // Parts may be joined by nothing, spaces or hyphens, so "ChatGPT" matches "chatgpt",
             // "Chat GPT" and "chat-g-p-t".
-            var pattern = string.Join(joiner, SplitWordParts(word).Select(Regex.Escape));
+            var pattern = string.Join(joiner, SplitWordParts(word).Select(p => p.All(char.IsUpper)
+                ? string.Join(joiner, p.Select(c => Regex.Escape(c.ToString())))
+                : Regex.Escape(p)));
             var regex = new Regex(WordStart + pattern + @"(?![\p{L}\p{N}_])(?!['’]t(?!\p{L}))", AnyCase);
             corrected = regex.Replace(corrected, match =>
             {

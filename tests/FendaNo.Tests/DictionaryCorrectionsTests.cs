@@ -26,10 +26,12 @@ public class DictionaryCorrectionsTests
         Assert.Empty(result.Changes);
     }
 
-    [Fact]
-    public void MultiPartWordIsWrittenInItsDictionaryShape()
+    [Theory]
+    [InlineData("I asked chat-gpt today")]
+    [InlineData("I asked chat g p t today")]
+    public void MultiPartWordIsWrittenInItsDictionaryShape(string heard)
     {
-        var result = DictionaryCorrections.EnforceDictionary("I asked chat-gpt today", new[] { Entry("ChatGPT") });
+        var result = DictionaryCorrections.EnforceDictionary(heard, new[] { Entry("ChatGPT") });
 
         Assert.Equal("I asked ChatGPT today", result.Text);
         Assert.Equal("format", Assert.Single(result.Changes).Kind);
