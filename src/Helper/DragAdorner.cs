@@ -46,14 +46,16 @@ namespace FendaNo.Helper
             // costs no layout pass.
             _child.RenderTransform = _translateTransform;
 
-            // A 10 ms interval gives roughly a hundred easing steps a second; the timer is never
-            // stopped here.
+            // A 10 ms interval gives roughly a hundred easing steps a second; the timer stops when
+            // the adorner is unloaded and starts again when it is loaded.
             _animationTimer = new DispatcherTimer
             {
                 Interval = System.TimeSpan.FromMilliseconds(10)
             };
             _animationTimer.Tick += AnimationTimer_Tick;
             _animationTimer.Start();
+            Loaded += (s, e) => _animationTimer.Start();
+            Unloaded += (s, e) => _animationTimer.Stop();
 
             IsHitTestVisible = false;
             AddVisualChild(_child);
@@ -90,7 +92,8 @@ namespace FendaNo.Helper
 
         protected override Size MeasureOverride(Size constraint)
         {
-            // The child is never measured here, so this reports the child's last measured size.
+            // The child is measured here, so this reports the child's measured size.
+            _child.Measure(constraint);
             return _child.DesiredSize;
         }
 
