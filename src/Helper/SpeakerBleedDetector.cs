@@ -43,6 +43,7 @@ namespace FendaNo.Helper
         private WasapiLoopbackCapture? _loopback;
         private volatile bool _running;
         private bool _disposed;
+        private int _generation;
 
         /// <summary>
         /// Begin observing. Each bleed test is a Start → mic pushes → StopAndReport cycle.
@@ -51,11 +52,17 @@ namespace FendaNo.Helper
         {
             try
             {
+                int gen;
+                WasapiLoopbackCapture? old;
                 lock (_lock)
                 {
                     _micEnv.Clear();
                     _renderEnv.Clear();
+                    gen = ++_generation;
+                    old = _loopback;
+                    _loopback = null;
                 }
+                if (old != null) ReleaseCapture(old);
                 _clock.Restart();
                 _running = true;
 
@@ -67,7 +74,13 @@ namespace FendaNo.Helper
                         var loopback = new WasapiLoopbackCapture(); // default render device, its default mix format
                         loopback.DataAvailable += Loopback_DataAvailable;
                         loopback.StartRecording();
-                        _loopback = loopback;
+                        bool keep;
+                        lock (_lock)
+                        {
+                            keep = _running && gen == _generation;
+                            if (keep) _loopback = loopback;
+                        }
+                        if (!keep) { ReleaseCapture(loopback); return; }
                         ExceptionLogger.Log(
                             $"[BLEED] Reference capture started on '{loopback.WaveFormat}'",
                             null, clsHelper.MessageDisplayLevel.Debug);
@@ -96,6 +109,13 @@ namespace FendaNo.Helper
         {
             if (!_running) return;
             try { Accumulate(_micEnv, rms); } catch { }
+        }
+
+        private void ReleaseCapture(WasapiLoopbackCapture lb)
+        {
+            try { lb.DataAvailable -= Loopback_DataAvailable; } catch { }
+            try { lb.StopRecording(); } catch { }
+            try { lb.Dispose(); } catch { }
         }
 
         private void Loopback_DataAvailable(object? sender, WaveInEventArgs e)
@@ -178,8 +198,12 @@ namespace FendaNo.Helper
 
             try
             {
-                var lb = _loopback;
-                _loopback = null;
+                WasapiLoopbackCapture? lb;
+                lock (_lock)
+                {
+                    lb = _loopback;
+                    _loopback = null;
+                }
                 if (lb != null)
                 {
                     try { lb.DataAvailable -= Loopback_DataAvailable; } catch { }
