@@ -310,8 +310,10 @@ namespace FendaNo.Helper
             _normGain = 1.0f;
             _normPrimed = false;
             _hpX1 = _hpX2 = _hpY1 = _hpY2 = 0f;   // Biquad: clean cold-start
+            bool wasRecording = _isRecording;
             _isRecording = true;
-            _capture.StartRecording();
+            try { _capture.StartRecording(); }
+            catch { _isRecording = wasRecording; throw; }
         }
 
         public void StopRecording()
