@@ -412,7 +412,7 @@ public partial class frmRecord : Window
             var commitAcked = _commitAcked;
             bool fastFireUsed = false;
             // Await final OR the fast settle signal OR timeout (whichever first) — normal finals win instantly
-            var raceTasks = new List<Task> { finalReceived.Task, commitAcked?.Task ?? Task.CompletedTask, Task.Delay(timeoutMs) };
+            var raceTasks = new List<Task> { finalReceived.Task, commitAcked?.Task ?? finalReceived.Task, Task.Delay(timeoutMs) };
             await Task.WhenAny(raceTasks);
             if (!finalReceived.Task.IsCompleted && commitAcked != null && commitAcked.Task.IsCompleted)
             {
