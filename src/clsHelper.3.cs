@@ -179,10 +179,10 @@ namespace FendaNo
                         // The saved refresh_token is no longer valid. Delete the dead token file so the
                         // interactive sign-in below runs and later launches don't re-read it.
                         ExceptionLogger.Log($"[AUTH-GOOGLE] Refresh returned no access_token — deleting the dead token so this launch falls through to interactive sign-in and the next launch doesn't re-read a revoked refresh_token", null, MessageDisplayLevel.Warning);
-                        // Whether or not the delete succeeds, accessToken still holds the stale
-                        // value read from the file, so the browser flow below runs only if that
-                        // value was empty.
+                        // The stale access token read from the file is cleared so the browser
+                        // flow below runs whether or not the delete succeeds.
                         try { File.Delete(tokenFilePath); } catch { /* best-effort */ }
+                        accessToken = null;
                     }
                 }
                 // --- If no valid refresh token, start browser OAuth flow ---
