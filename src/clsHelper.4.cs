@@ -141,9 +141,14 @@ namespace FendaNo
                         }
                         catch (Exception refreshEx)
                         {
-                            ExceptionLogger.Log("[AUTH-MICROSOFT] Token refresh failed — deleting the dead token", refreshEx, MessageDisplayLevel.Warning);
-                            // A revoked refresh_token must not linger on disk.
-                            try { File.Delete(tokenFilePath); } catch { /* best effort */ }
+                            ExceptionLogger.Log("[AUTH-MICROSOFT] Token refresh failed", refreshEx, MessageDisplayLevel.Warning);
+                            // A network failure keeps the token file and this launch's session; a revoked
+                            // refresh_token must not linger on disk, and this launch then signs in interactively.
+                            if (refreshEx is not HttpRequestException && refreshEx is not TaskCanceledException)
+                            {
+                                accessToken = null;
+                                try { File.Delete(tokenFilePath); } catch { /* best effort */ }
+                            }
                         }
                     }
                 }
