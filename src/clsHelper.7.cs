@@ -522,6 +522,9 @@ namespace FendaNo
 
             public static PrivateFontCollection PFC = new PrivateFontCollection();
 
+            // Unmanaged font block kept alive for as long as the collection may use it.
+            private static IntPtr _fontData = IntPtr.Zero;
+
             public static void LoadEmbeddedFont()
             {
                 var assembly = Assembly.GetExecutingAssembly();
@@ -543,9 +546,9 @@ namespace FendaNo
                     Marshal.Copy(fontData, 0, data, fontData.Length);
 
                     PFC.AddMemoryFont(data, fontData.Length);
-                    // The block is freed right after AddMemoryFont, so later use of the family
-                    // relies on the collection not needing that memory.
-                    Marshal.FreeCoTaskMem(data);
+                    // The block is kept for the life of the collection, which reads from that
+                    // memory whenever the family is used.
+                    _fontData = data;
                 }
 
                 // Assumes the collection now holds at least one family. Index 0 is the font just
