@@ -86,7 +86,10 @@ namespace FendaNo
                         {
                             // Unblocks anyone still waiting for session readiness, so they do not
                             // wait on a socket that is already closed.
-                            _sessionReadyTcs?.TrySetResult(false);
+                            if (ws == _ws)
+                            {
+                                _sessionReadyTcs?.TrySetResult(false);
+                            }
                             WebSocketCloseStatus? closeStatus = ws.CloseStatus;
                             string desc = ws.CloseStatusDescription ?? "";
                             ExceptionLogger.Log($"[WS] ❌ Server closed connection | status={closeStatus} | desc={desc}", null, clsHelper.MessageDisplayLevel.Warning);
@@ -106,6 +109,11 @@ namespace FendaNo
                             // The close status code and description are joined into one string so
                             // that the same text classifier used for errors can judge them.
                             WsErrorClass closeClass = ClassifyWebSocketError($"{(int?)closeStatus} {desc}");
+                            // A superseded socket closing must not reconnect or fail the newer session.
+                            if (ws != _ws && closeClass != WsErrorClass.SubscriptionExhausted)
+                            {
+                                return;
+                            }
                             if (closeClass == WsErrorClass.Permanent)
                             {
                                 HandleWebSocketFailureMidRecording($"Server closed [{closeClass}]: {desc}");
@@ -552,7 +560,10 @@ namespace FendaNo
             }
             catch (Exception ex)
             {
-                _sessionReadyTcs?.TrySetResult(false);
+                if (ws == _ws)
+                {
+                    _sessionReadyTcs?.TrySetResult(false);
+                }
                 // Exceptions raised while stopping or after the socket token was cancelled count
                 // as cleanup, not failures, and trigger no reconnect.
                 if (_isStopping || (_wsCts?.IsCancellationRequested ?? false))
@@ -574,6 +585,10 @@ namespace FendaNo
 
                 ExceptionLogger.Log("[WS] Receive loop failed", ex, clsHelper.MessageDisplayLevel.Error);
                 WsErrorClass errorClass = ClassifyWebSocketError(ex.Message);
+                if (ws != _ws && errorClass != WsErrorClass.SubscriptionExhausted)
+                {
+                    return;
+                }
                 if (errorClass == WsErrorClass.Permanent)
                 {
                     HandleWebSocketFailureMidRecording($"Receive loop error [{errorClass}]: {ex.Message}");
