@@ -75,11 +75,11 @@ namespace FendaNo
                 if (PulseBorderAnimation.Visibility == System.Windows.Visibility.Visible)
                     PulseBorderAnimation.Visibility = System.Windows.Visibility.Hidden;
                 this.IsBottomPanelVisible = true;
-                // The confirmation path needs a positive timer and a second field on the label
-                // above defaultClearRecoringTimer. For example, "00:42" yields 42, which is
-                // compared with the threshold. Recordings still being processed never get the
+                // The confirmation path needs a positive timer whose total elapsed seconds on the
+                // label are above defaultClearRecoringTimer. For example, "01:42" yields 102, which
+                // is compared with the threshold. Recordings still being processed never get the
                 // confirmation and go straight to Options.
-                if ((TimeSpan.TryParse(this.lblTimer.Text, out TimeSpan timerValue) && timerValue > TimeSpan.Zero) && ((double)Convert.ToInt32(this.lblTimer.Text.Split(':')[1]) > clsHelper.defaultClearRecoringTimer) && this.recordingState != clsHelper.RecordingState.Processing)
+                if ((TryGetTimerSeconds(this.lblTimer.Text, out double timerSeconds) && timerSeconds > 0) && (timerSeconds > clsHelper.defaultClearRecoringTimer) && this.recordingState != clsHelper.RecordingState.Processing)
                 {
                     // The recording is paused before the panel appears. Only Cancel and Options
                     // stay enabled, so the user can only confirm or back out.
@@ -100,6 +100,18 @@ namespace FendaNo
                     this.ShowOptionsPanel();
                 }
             }
+        }
+
+        private static bool TryGetTimerSeconds(string text, out double seconds)
+        {
+            seconds = 0;
+            foreach (string part in text.Split(':'))
+            {
+                if (!int.TryParse(part, out int value))
+                    return false;
+                seconds = seconds * 60 + value;
+            }
+            return true;
         }
 
         /// <summary>
