@@ -57,7 +57,7 @@ public partial class frmRecord : Window
 
             // Near the right edge the overlay grows leftward from its right side so it stays on
             // screen. Elsewhere it grows rightward from the left side.
-            if (Left > nearRightColumnStartX)
+            if (windowRect.X - workArea.X > nearRightColumnStartX)
             {
                 MainPanel.RenderTransformOrigin = new Point(1, 0.5); // Expand from right
             }
