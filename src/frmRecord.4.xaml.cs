@@ -480,10 +480,8 @@ namespace FendaNo
                         }
                     }
 
-                    // SystemParameters.WorkArea describes the primary monitor only, in DIPs. On a
-                    // secondary monitor a correctly placed overlay falls outside this rectangle
-                    // and is moved onto the primary one.
-                    var workArea = SystemParameters.WorkArea;
+                    // Work area of the monitor the overlay is on, in DIPs.
+                    var workArea = GetOverlayWorkArea();
 
                     bool overlayIsNotVisible =
                         Visibility != Visibility.Visible;
@@ -733,6 +731,15 @@ namespace FendaNo
             }
         }
 
+        private System.Windows.Rect GetOverlayWorkArea()
+        {
+            var scr = System.Windows.Forms.Screen.FromHandle(new WindowInteropHelper(this).Handle);
+            var dpi = VisualTreeHelper.GetDpi(this);
+            var wa = scr.WorkingArea;
+            return new System.Windows.Rect(wa.Left / dpi.DpiScaleX, wa.Top / dpi.DpiScaleY,
+                wa.Width / dpi.DpiScaleX, wa.Height / dpi.DpiScaleY);
+        }
+
         private void EnsureOverlayInsideWorkArea()
         {
             try
@@ -740,7 +747,7 @@ namespace FendaNo
                 if (!IsLoaded || isDisposed || isSetupWizardOpen)
                     return;
 
-                var workArea = SystemParameters.WorkArea;
+                var workArea = GetOverlayWorkArea();
 
                 double currentWidth =
                     ActualWidth > 1
