@@ -467,7 +467,15 @@ namespace FendaNo
                             item.IsDefaultPrompt = false;
 
                         // The prompt-change APIs may have eaten the quota race window.
-                        if (RefuseResumeIfQuotaExhausted(nameof(SetDefaultPromptYes_Click))) return;
+                        if (RefuseResumeIfQuotaExhausted(nameof(SetDefaultPromptYes_Click)))
+                        {
+                            prompt.IsDefaultPrompt = true;
+                            clsHelper.defaultPrompt = prompt.PromptTitle;
+                            clsHelper.defaultPromptText = prompt.PromptText;
+                            clsHelper.defaultPromptId = prompt.Id;
+                            HideSetDefaultPromptPanel();
+                            return;
+                        }
 
                         stopwatch.Start();
                         timer.Start();
