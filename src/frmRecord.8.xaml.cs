@@ -527,6 +527,7 @@ namespace FendaNo
                     catch (Exception encEx)
                     {
                         ExceptionLogger.Log("[MP3] LAME encode failed (libmp3lame missing/not extracted on published build?) — falling back to WAV: " + encEx.Message, encEx, clsHelper.MessageDisplayLevel.Warning);
+                        DeleteOutputFileIfExists(mp3FilePath);
                         // (false, true) means the audio is valid but was not converted, and the
                         // caller then uses the WAV.
                         return Task.FromResult((false, true));  // valid audio, fall back to WAV
