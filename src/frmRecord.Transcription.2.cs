@@ -367,6 +367,14 @@ namespace FendaNo
                 if (string.IsNullOrEmpty(promptName) && userPromptViewModel != null)
                     _ = FendaNo.Helper.APIHelper.GetUserPromptAsync(promptId)
                         .ContinueWith(t => { if (t.Status == TaskStatus.RanToCompletion && t.Result != null) Dispatcher.InvokeAsync(() => { if (string.IsNullOrEmpty(userPromptViewModel?.PromptTitle)) userPromptViewModel.PromptTitle = t.Result.PromptTitle; }); });
+                if (cancelPreToken.IsCancellationRequested || _processingCancelled)
+                {
+                    ExceptionLogger.Log(
+                        "[Prompt Studio] Cancelled — result discarded, no paste; staying on re-upload.",
+                        null, MessageDisplayLevel.Info);
+                    ResetUploadfile();
+                    return;
+                }
                 ApplyResult(result);
                 CopyPasteAndAlert(clsHelper.refineText, clsHelper.rowText, attBeforeApi, promptName);
 
