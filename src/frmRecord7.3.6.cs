@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Net.NetworkInformation;
@@ -117,8 +118,8 @@ namespace FendaNo
                 // Durations may arrive as strings with a trailing "s", such as "1.42s", which
                 // parses to 1.42; a missing or unparseable value becomes 0.0 instead of failing
                 // the result.
-                whisperResult.WhisperTime = ((data.TryGetProperty("whisperTime", out JsonElement whisperTimeElement) && double.TryParse(whisperTimeElement.ToString().TrimEnd('s'), out double whisperTime)) ? whisperTime : 0.0);
-                whisperResult.CompletionTime = ((data.TryGetProperty("completionTime", out JsonElement completionTimeElement) && double.TryParse(completionTimeElement.ToString().TrimEnd('s'), out double completionTime)) ? completionTime : 0.0);
+                whisperResult.WhisperTime = ((data.TryGetProperty("whisperTime", out JsonElement whisperTimeElement) && double.TryParse(whisperTimeElement.ToString().TrimEnd('s'), NumberStyles.Float, CultureInfo.InvariantCulture, out double whisperTime)) ? whisperTime : 0.0);
+                whisperResult.CompletionTime = ((data.TryGetProperty("completionTime", out JsonElement completionTimeElement) && double.TryParse(completionTimeElement.ToString().TrimEnd('s'), NumberStyles.Float, CultureInfo.InvariantCulture, out double completionTime)) ? completionTime : 0.0);
                 return whisperResult;
             }
             catch (TimeoutException ex)
@@ -253,9 +254,10 @@ namespace FendaNo
                     Mixpanel?.TrackMicrophonePermissionDeniedAsync();
                     ExceptionLogger.Log("[QuickRecordingStart] Recording start failed.", ex, clsHelper.MessageDisplayLevel.Error);
                     ExceptionLogger.LogData(clsHelper.defaultUserId, clsHelper.defaultDeviceType, clsHelper.defaultDeviceModel, "QuickRecordingStart", (ex.InnerException?.ToString() ?? ex.Message) + "\nStackTrace:\n" + ex.StackTrace, "[QuickRecordingStart] ERROR starting recording");
-                    // After a failed start the flags are reset, but execution still falls through
-                    // to the Recording UI update below.
+                    // After a failed start the flags are reset and the Recording UI update below
+                    // is skipped.
                     ResetRecordingFlags();
+                    return;
                 }
                 UpdateQuickRecordingUI(clsHelper.QuickRecordingState.Recording);
                 // Page index 3 of the setup wizard shows the shortcut preview, which is switched
