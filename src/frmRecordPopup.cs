@@ -112,7 +112,7 @@ namespace FendaNo;
 
         private void CancelPopup_Click(object sender, RoutedEventArgs e)
         {
-            
+            _isClosing = true;
             this.Close();          // end of life for the popup
         }
         private async  void StartRecording()
@@ -201,6 +201,7 @@ namespace FendaNo;
             {
                 clsHelper.ShowMessage("An error occurred while starting the recording: " + ex.Message, clsHelper.MessageDisplayLevel.Error, 5);
                 ExceptionLogger.Log("StartWaveInRecording: Failed to initialize or start microphone recording", ex, clsHelper.MessageDisplayLevel.Warning);
+                ResetUIAfterTranscription();
             }
         }
         private static string _strTemFolder = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "ZTARecording"); 
@@ -210,6 +211,14 @@ namespace FendaNo;
             // Releases the device and closes the writer so the WAV header is finalised before the
             // file is read.
             DisposeWaveIn();
+
+            if (e.Exception != null)
+            {
+                clsHelper.ShowMessage("Recording stopped unexpectedly: " + e.Exception.Message, clsHelper.MessageDisplayLevel.Error, 5);
+                ExceptionLogger.Log("WaveIn_RecordingStopped: Capture device stopped with an error", e.Exception, clsHelper.MessageDisplayLevel.Warning);
+                ResetUIAfterTranscription();
+                return;
+            }
 
             // Early silent-audio check
             if (clsHelper.defaultLocalBlankDetectionFile)
