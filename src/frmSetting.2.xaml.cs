@@ -468,11 +468,13 @@ namespace FendaNo
                         string.Equals(p.Status, "Active", StringComparison.OrdinalIgnoreCase));
                     if (selected != null)
                     {
-                        // Unlike ApplyFetchedPlanCode, this assigns the code without checking for
-                        // empty and doesn't swap panels or the Add Prompt button. Only the badge
-                        // is repainted.
-                        DefaultAnalysisCode = selected.CurrentPlanInfo;
-                        ApplyPlanBadge();
+                        // Like ApplyFetchedPlanCode, an empty code is ignored, but this doesn't
+                        // swap panels or the Add Prompt button. Only the badge is repainted.
+                        if (!string.IsNullOrEmpty(selected.CurrentPlanInfo))
+                        {
+                            DefaultAnalysisCode = selected.CurrentPlanInfo;
+                            ApplyPlanBadge();
+                        }
                     }
                 }
             }
