@@ -275,7 +275,14 @@ namespace FendaNo
             // ComparisonAdded may be raised off the UI thread, so the redraw is posted to the
             // dispatcher rather than building WPF elements directly; BeginInvoke also keeps the
             // raiser from blocking on the redraw.
-            Dispatcher.BeginInvoke((Action)(() => ShowRealtimeSettingsLog()));
+            // Only redraw while the realtime settings document is still the one on screen.
+            Dispatcher.BeginInvoke((Action)(() =>
+            {
+                if ((cboLogSelector?.SelectedItem as System.Windows.Controls.ComboBoxItem)?.Content?.ToString() == "Realtime Settings"
+                    && txtLogViewer != null && txtLogViewer.Visibility == Visibility.Visible
+                    && (txtLogViewer.Document?.Tag as string) == "RealtimeSettings")
+                    ShowRealtimeSettingsLog();
+            }));
         }
 
         private void ShowRealtimeSettingsLog()
@@ -292,6 +299,7 @@ namespace FendaNo
 
             UseTextViewer();
             FlowDocument doc = NewLogDoc();
+            doc.Tag = "RealtimeSettings";
 
             AddLine(doc, CRun("=== REALTIME WEBSOCKET SETTINGS ===", "#8B8BFF"));
             AddLine(doc, CRun("Developer Mode: ", "#777777"),
