@@ -62,6 +62,14 @@ namespace FendaNo
                     clsHelper.ShowMessage("Recording start failed: " + ex.Message, clsHelper.MessageDisplayLevel.Error, 5);
                     ExceptionLogger.Log("Error occurred while Start Recording.", ex, clsHelper.MessageDisplayLevel.Error);
                 }
+
+                // Roll back recording state if no capture device could be opened
+                if (recordingCapture == null)
+                {
+                    stopwatch.Stop();
+                    timer.Stop();
+                    RecStatus = clsHelper.RecordingState.Idle;
+                }
             }
             catch (Exception ex)
             {
@@ -83,6 +91,7 @@ namespace FendaNo
         {
             try
             {
+                if (RecStatus != clsHelper.RecordingState.Recording) return;
                 ExceptionLogger.Log("StopRecording triggered.", null, clsHelper.MessageDisplayLevel.Info);
 
                 // Restore window visibility
@@ -265,10 +274,10 @@ namespace FendaNo
                 double amplitude = rms * 50f * 100;
 
                 // Update UI safely
-                Dispatcher.Invoke(() =>
+                Dispatcher.BeginInvoke(new Action(() =>
                 {
                     waveformControl.AddAmplitude(amplitude);
-                });
+                }));
 
                 // Store volume
                 audioRmsList.Add(rms);
