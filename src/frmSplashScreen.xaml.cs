@@ -140,10 +140,11 @@ namespace FendaNo
                         ExceptionLogger.Log("[APP-FLOW] Google authentication FAILED — routing to login", authEx, clsHelper.MessageDisplayLevel.Error);
                         ExceptionLogger.LogData(clsHelper.defaultUserId, clsHelper.defaultDeviceType, clsHelper.defaultDeviceModel,
                             "VerifyUser", (authEx.InnerException != null ? authEx.InnerException.ToString() : authEx.Message) + "\nStackTrace:\n" + authEx.StackTrace, "Google Authentication Failed.");
-                        // This path returns without closing the splash, unlike the other login
+                        // This path closes the splash, like the other login
                         // routes; OpenLoginWindow also deletes the app folder, which holds the
                         // saved tokens.
                         OpenLoginWindow();
+                        this.Close();
                         return;
                     }
                 }
@@ -164,6 +165,7 @@ namespace FendaNo
                         ExceptionLogger.LogData(clsHelper.defaultUserId, clsHelper.defaultDeviceType, clsHelper.defaultDeviceModel,
                             "VerifyUser", (authEx.InnerException != null ? authEx.InnerException.ToString() : authEx.Message) + "\nStackTrace:\n" + authEx.StackTrace, "Microsoft Authentication Failed.");
                         OpenLoginWindow();
+                        this.Close();
                         return;
                     }
                 }
