@@ -165,7 +165,7 @@ namespace FendaNo
                 JsonNode root = JsonNode.Parse(r.body);
                 // This tries "Data", then "data", then the whole reply. A reply without an
                 // envelope is read as the data itself.
-                return root?["Data"] ?? root?["data"] ?? root;
+                return root is JsonObject obj ? (obj["Data"] ?? obj["data"] ?? root) : root;
             }
             catch { return null; }
         }
