@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
+using System.Globalization;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
@@ -307,11 +308,11 @@ namespace FendaNo
                 if (FindProp(sr, "chunks_received", out val)) long.TryParse(val, out recv);
                 if (FindProp(sr, "chunks_match", out val))
                     match = (val == "True" || val == "true");
-                if (FindProp(sr, "estimated_audio_duration_s", out val)) double.TryParse(val, out secs);
-                if (FindProp(sr, "mean_ms", out val)) double.TryParse(val, out mean);
-                if (FindProp(sr, "stddev_ms", out val)) double.TryParse(val, out stddev);
-                if (FindProp(sr, "p95_ms", out val)) double.TryParse(val, out p95);
-                if (FindProp(sr, "max_ms", out val)) double.TryParse(val, out max);
+                if (FindProp(sr, "estimated_audio_duration_s", out val)) double.TryParse(val, NumberStyles.Float, CultureInfo.InvariantCulture, out secs);
+                if (FindProp(sr, "mean_ms", out val)) double.TryParse(val, NumberStyles.Float, CultureInfo.InvariantCulture, out mean);
+                if (FindProp(sr, "stddev_ms", out val)) double.TryParse(val, NumberStyles.Float, CultureInfo.InvariantCulture, out stddev);
+                if (FindProp(sr, "p95_ms", out val)) double.TryParse(val, NumberStyles.Float, CultureInfo.InvariantCulture, out p95);
+                if (FindProp(sr, "max_ms", out val)) double.TryParse(val, NumberStyles.Float, CultureInfo.InvariantCulture, out max);
                 if (FindProp(sr, "samples", out val)) int.TryParse(val, out samples);
             }
             catch { }
