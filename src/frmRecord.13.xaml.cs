@@ -4,6 +4,7 @@ using System;
 using System.Buffers;
 using System.Collections.Concurrent;
 using System.CodeDom.Compiler;
+using System.Globalization;
 using System.IO.Pipes;
 using System.Linq;
 using System.Net.Sockets;
@@ -128,16 +129,16 @@ namespace FendaNo
                 }
 
                 // Timings may arrive with a trailing "s", for example "1.42s" gives 1.42. Any
-                // value that cannot be parsed becomes 0.0. double.TryParse uses the current
-                // culture, so the decimal separator depends on locale.
+                // value that cannot be parsed becomes 0.0. The server writes a "." decimal point
+                // whatever the locale.
                 clsHelper.whisperAPIProcess = jsonElement.TryGetProperty("whisperTime", out var whisperEl) &&
-                    double.TryParse(whisperEl.ToString().TrimEnd('s'), out var wt)
+                    double.TryParse(whisperEl.ToString().TrimEnd('s'), NumberStyles.Float, CultureInfo.InvariantCulture, out var wt)
                     ? wt
                     : 0.0;
 
 
                 clsHelper.chatComplitionAPIProcess = jsonElement.TryGetProperty("completionTime", out var compEl) &&
-                    double.TryParse(compEl.ToString().TrimEnd('s'), out var ct)
+                    double.TryParse(compEl.ToString().TrimEnd('s'), NumberStyles.Float, CultureInfo.InvariantCulture, out var ct)
                     ? ct
                     : 0.0;
 
