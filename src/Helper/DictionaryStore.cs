@@ -26,25 +26,6 @@ namespace FendaNo.Helper
         public List<string> misspellings { get; set; }
     }
 
-    // Request bodies of the DictionaryWords routes, under the names the server sends back:
-    // { "dictionaryWord": ... } and { "dictionaryWord": ..., "misspellings": [...] }.
-    internal sealed class u<T>
-    {
-        public u(T dictionaryWord) { this.dictionaryWord = dictionaryWord; }
-        public T dictionaryWord { get; }
-    }
-
-    internal sealed class z<T1, T2>
-    {
-        public z(T1 dictionaryWord, T2 misspellings)
-        {
-            this.dictionaryWord = dictionaryWord;
-            this.misspellings = misspellings;
-        }
-        public T1 dictionaryWord { get; }
-        public T2 misspellings { get; }
-    }
-
     public static class DictionaryStore
     {
         /// <summary>
@@ -392,20 +373,20 @@ namespace FendaNo.Helper
                 // Stops at the first failure; words already removed stay removed, and the mirror
                 // reflects each confirmed step.
                 foreach (var word in current.Where(c => !desired.Contains(c, StringComparer.OrdinalIgnoreCase)))
-                    if (!await SendAsync(HttpMethod.Delete, "DictionaryWords/DeleteWord", new u<string>(word)))
+                    if (!await SendAsync(HttpMethod.Delete, "DictionaryWords/DeleteWord", new { dictionaryWord = word }))
                         return false;
                 foreach (var word in desired.Where(d => !current.Contains(d, StringComparer.OrdinalIgnoreCase)))
-                    if (!await SendAsync(HttpMethod.Post, "DictionaryWords/AddWord", new u<string>(word)))
+                    if (!await SendAsync(HttpMethod.Post, "DictionaryWords/AddWord", new { dictionaryWord = word }))
                         return false;
                 return true;
             });
 
         public static Task<bool> AddWordAsync(string word) =>
-            WriteAsync(() => SendAsync(HttpMethod.Post, "DictionaryWords/AddWord", new u<string>(word.Trim())));
+            WriteAsync(() => SendAsync(HttpMethod.Post, "DictionaryWords/AddWord", new { dictionaryWord = word.Trim() }));
 
         public static Task<bool> SetMisspellingsAsync(string word, IEnumerable<string> misspellings) =>
             WriteAsync(() => SendAsync(HttpMethod.Patch, "DictionaryWords/UpdateWord",
-                new z<string, string[]>(word, misspellings.ToArray())));
+                new { dictionaryWord = word, misspellings = misspellings.ToArray() }));
 
         // Returns only a confirmed outcome; anything unconfirmed leaves the mirrored
         // word and its misspelling list unchanged, so the caller can withdraw only its
@@ -437,15 +418,15 @@ namespace FendaNo.Helper
                              && e.HeardAs.Any(s => DictionaryCorrections.NormalizeKey(s) == spellingKey)).ToList())
                 {
                     if (!await SendAsync(HttpMethod.Patch, "DictionaryWords/UpdateWord",
-                            new z<string, string[]>(other.Word,
-                                other.HeardAs.Where(s => DictionaryCorrections.NormalizeKey(s) != spellingKey).ToArray())))
+                            new { dictionaryWord = other.Word, misspellings =
+                                other.HeardAs.Where(s => DictionaryCorrections.NormalizeKey(s) != spellingKey).ToArray() }))
                         return false;
                 }
 
                 // Looked up again after the removals, whose responses replaced the list.
                 var entry = _entries.FirstOrDefault(e => DictionaryCorrections.NormalizeKey(e.Word) == wordKey);
                 if (entry == null && !await SendAsync(
-                        HttpMethod.Post, "DictionaryWords/AddWord", new u<string>(word.Trim())))
+                        HttpMethod.Post, "DictionaryWords/AddWord", new { dictionaryWord = word.Trim() }))
                     return false;
 
                 // Re-read from the list the AddWord response installed; a server that did not keep
@@ -457,7 +438,7 @@ namespace FendaNo.Helper
                 if (entry.HeardAs.Any(s => DictionaryCorrections.NormalizeKey(s) == spellingKey))
                     return true;
                 return await SendAsync(HttpMethod.Patch, "DictionaryWords/UpdateWord",
-                    new z<string, string[]>(entry.Word, entry.HeardAs.Append(spelling).ToArray()));
+                    new { dictionaryWord = entry.Word, misspellings = entry.HeardAs.Append(spelling).ToArray() });
             });
 
         // --- Local per-user state: the two options the API does not offer ----------
