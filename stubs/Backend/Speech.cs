@@ -1,8 +1,8 @@
 // Stand-in for speech to text and prompt refinement (AudioProcess/File, AudioProcess/ChatCompletionV2)
 // and for the realtime relay's /transcribe WebSocket, speaking the protocol frmRecord sends and reads
-// (frmRecord.10, .11, .12, .18, MainWindow.Audio_Websocket.cs). No speech is recognised: the
-// transcript tells the length of the audio received, and refinement is built from the text and the
-// prompt sent.
+// (frmRecord.WebSocketReconnect, .WebSocketStart, .WebSocketAudio, .WebSocketReceive, .WebSocketStop).
+// No speech is recognised: the transcript tells the length of the audio received, and refinement
+// is built from the text and the prompt sent.
 using System.Collections.Concurrent;
 using System.Globalization;
 using System.Net.WebSockets;
