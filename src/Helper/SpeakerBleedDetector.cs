@@ -204,12 +204,7 @@ namespace FendaNo.Helper
                     lb = _loopback;
                     _loopback = null;
                 }
-                if (lb != null)
-                {
-                    try { lb.DataAvailable -= Loopback_DataAvailable; } catch { }
-                    try { lb.StopRecording(); } catch { }
-                    try { lb.Dispose(); } catch { }
-                }
+                if (lb != null) ReleaseCapture(lb);
             }
             catch { }
 
