@@ -733,7 +733,7 @@ namespace FendaNo
 
         private System.Windows.Rect GetOverlayWorkArea()
         {
-            var scr = System.Windows.Forms.Screen.FromHandle(new WindowInteropHelper(this).Handle);
+            var scr = GetScreenForOverlayWindow();
             var dpi = VisualTreeHelper.GetDpi(this);
             var wa = scr.WorkingArea;
             return new System.Windows.Rect(wa.Left / dpi.DpiScaleX, wa.Top / dpi.DpiScaleY,
