@@ -855,8 +855,6 @@ namespace FendaNo.Control
                         if (existingResult != null)
                         {
                             existingResult.RefineText = clsHelper.refineText;
-                            lblPromptType.Text = objUserPrompt.PromptTitle;
-                            lblPromptText.Text = clsHelper.refineText;
                             resultIdx = responseText.IndexOf(existingResult);
                             DisplayCurrentText();
                         }
