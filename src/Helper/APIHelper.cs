@@ -1104,12 +1104,11 @@ namespace FendaNo.Helper
 
                     var jsonString = JsonSerializer.Serialize(data, new JsonSerializerOptions { WriteIndented = false });
                     
-                    // Every other body has all square brackets stripped. This unwraps a list
-                    // payload such as SaveUserAnalysis to its bare objects, but it also removes
-                    // any '[' or ']' inside string values. Only these two routes keep their
-                    // arrays.
-                    if (url != "Prompt/ResetOrder" && url != "Setup/SaveSpecialWordsV2")
-                        jsonString = jsonString.Replace("[", "").Replace("]", "");
+                    // A one-item list payload such as SaveUserAnalysis is unwrapped to its bare
+                    // object; a longer list goes as a JSON array. Only these two routes keep a
+                    // one-item array.
+                    if (url != "Prompt/ResetOrder" && url != "Setup/SaveSpecialWordsV2" && data is System.Collections.IList { Count: 1 })
+                        jsonString = jsonString[1..^1];
                     requestMessage.Content = new StringContent(jsonString, Encoding.UTF8, "application/json");
 
                     HttpResponseMessage response;

@@ -89,11 +89,12 @@ api.MapPost("/User/Info", (HttpContext ctx) => Reply(State.View(Me(ctx))));
 
 api.MapGet("/Subscription/SubscriptionInfo", (HttpContext ctx) => Reply(new[] { State.Plan(Me(ctx)) }));
 
-// The program strips the list's brackets before sending, so one or more objects arrive bare.
+// The program sends one record as a bare object and several as a list.
 api.MapPost("/User/SaveUserAnalysis", async (HttpContext ctx) =>
 {
     var me = Me(ctx);
-    var list = JsonNode.Parse("[" + await Text(ctx.Request) + "]") as JsonArray;
+    var body = await Body(ctx.Request);
+    var list = body as JsonArray ?? new JsonArray(body);
     lock (me) me.Analyses.AddRange(list!.Select(n => n?.DeepClone()));
     return Reply(State.PlanCode(me), "Saved.");
 });
