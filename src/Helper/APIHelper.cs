@@ -1128,6 +1128,11 @@ namespace FendaNo.Helper
                         ExceptionLogger.Log($"[LOGIN-FLOW] ← HTTP {(int)response.StatusCode} {response.ReasonPhrase} in {__sw.ElapsedMilliseconds}ms | {fullUrl} | body={(__resp?.Length > 1000 ? __resp.Substring(0, 1000) : __resp)}", null, clsHelper.MessageDisplayLevel.Error);
                     }
 
+                    // A 401 from sign-in refuses the credentials, not an expired session: the
+                    // server's reply, with its message, goes back to the caller.
+                    if (response.StatusCode == HttpStatusCode.Unauthorized && url.Contains("Authenticate", StringComparison.OrdinalIgnoreCase))
+                        return JsonSerializer.Deserialize<TResponse>(__resp);
+
                     // 401 from the refresh route itself is not retried, which would otherwise
                     // recurse into another refresh.
                     if (response.StatusCode == HttpStatusCode.Unauthorized
