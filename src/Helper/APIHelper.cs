@@ -1567,11 +1567,10 @@ namespace FendaNo.Helper
                     }
                 }
             }
-            catch (TaskCanceledException)
+            catch (TaskCanceledException) when (!cancellationToken.IsCancellationRequested)
             {
                 // TaskCanceledException derives from OperationCanceledException, so this catch has
-                // to come first. Both a timeout and a caller cancel land here and report φ1φ; only
-                // other OperationCanceledExceptions reach φ2φ.
+                // to come first. A timeout lands here and reports φ1φ; a caller cancel reaches φ2φ.
                 return "φ1φThe request timed out. Please try again later.";
             }
             catch (OperationCanceledException)
@@ -1636,7 +1635,7 @@ namespace FendaNo.Helper
                     }
                 }
             }
-            catch (TaskCanceledException)
+            catch (TaskCanceledException) when (!cancellationToken.IsCancellationRequested)
             {
                 return "φ1φThe request timed out. Please try again later.";
             }
