@@ -95,8 +95,8 @@ namespace FendaNo
             }
             else
             {
-                // Reached also when result is null, in which case reading Message throws.
-                clsHelper.ShowMessage(result.Message, clsHelper.MessageDisplayLevel.Warning, 5);
+                // Reached also when result is null, which shows an empty message.
+                clsHelper.ShowMessage(result?.Message, clsHelper.MessageDisplayLevel.Warning, 5);
             }
         }
 
