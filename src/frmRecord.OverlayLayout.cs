@@ -534,15 +534,15 @@ namespace FendaNo
 
         public void ShowToast(string message, int durationSeconds = 2)
         {
-            // The pulse border is hidden so it does not overlap the notice.
-            if (this.PulseBorderAnimation.Visibility == Visibility.Visible)
-            {
-                this.PulseBorderAnimation.Visibility = Visibility.Collapsed;
-            }
             // `Dispatcher.Invoke` lets callers on any thread show a notice, but it blocks them
             // until the UI thread has run the update.
             this.Dispatcher.Invoke(() =>
             {
+                // The pulse border is hidden so it does not overlap the notice.
+                if (this.PulseBorderAnimation.Visibility == Visibility.Visible)
+                {
+                    this.PulseBorderAnimation.Visibility = Visibility.Collapsed;
+                }
                 // Reset animation state
                 ToastAnimation.Completed += HideToast;
                 clsHelper.isNotificationVisible = true;
