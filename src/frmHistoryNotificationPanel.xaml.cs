@@ -79,7 +79,7 @@ namespace FendaNo
                 // before the file is read. The file read itself goes to a worker thread through
                 // Task.Run. The list is bound back on the dispatcher, so objNotificationGroup only
                 // changes on the UI thread.
-                await Dispatcher.InvokeAsync(async () =>
+                await await Dispatcher.InvokeAsync(async () =>
                 {
                     var notifications = await Task.Run(() =>
                        clsHelper.NotificationLoadFromFile()
