@@ -113,7 +113,9 @@ namespace FendaNo.Helper
             }
 
             // STEP 2: TRIM FROM END
-            reader.Position = Math.Max(0, reader.Length - buffer.Length * sizeof(float));
+            // The scan steps back one block at a time from the end of the file.
+            long blockStart = Math.Max(0, reader.Length - buffer.Length * sizeof(float));
+            reader.Position = blockStart;
 
             while ((read = reader.Read(buffer, 0, buffer.Length)) > 0)
             {
@@ -124,6 +126,9 @@ namespace FendaNo.Helper
                     endPosition = reader.Position;
                     break;
                 }
+                if (blockStart == 0) break;
+                blockStart = Math.Max(0, blockStart - buffer.Length * sizeof(float));
+                reader.Position = blockStart;
             }
 
             // STEP 3: Extract clean segment
@@ -255,9 +260,8 @@ namespace FendaNo.Helper
             // Resampling happens before downmixing; the output is 16-bit PCM at 16 kHz.
             var resampler = new WdlResamplingSampleProvider(reader, 16000);
 
-            // This averages left and right. It requires a two-channel source, so a mono recording
-            // throws here.
-            var stereoToMono = new StereoToMonoSampleProvider(resampler)
+            // This averages left and right; a mono recording is already one channel.
+            ISampleProvider stereoToMono = reader.WaveFormat.Channels == 1 ? resampler : new StereoToMonoSampleProvider(resampler)
             {
                 LeftVolume = 0.5f,
                 RightVolume = 0.5f

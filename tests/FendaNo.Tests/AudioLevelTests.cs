@@ -50,4 +50,25 @@ public class AudioLevelTests
         stats.Reset();
         Assert.StartsWith("frames=0 ", stats.ToString());
     }
+
+    // One second of a 440 Hz tone on the first channel, then silence; other channels stay silent.
+    static string WriteToneThenSilence(int channels, int silentSeconds)
+    {
+        var path = Path.Combine(Path.GetTempPath(), $"fendano-{Guid.NewGuid():N}.wav");
+        using var writer = new WaveFileWriter(path, new WaveFormat(16000, 16, channels));
+        for (int i = 0; i < 16000 * (1 + silentSeconds); i++)
+            for (int c = 0; c < channels; c++)
+                writer.WriteSample(c == 0 && i < 16000 ? 0.2f * (float)Math.Sin(i * 2 * Math.PI * 440 / 16000) : 0f);
+        return path;
+    }
+
+    [Fact]
+    public void PreprocessingAMonoRecordingTrimsItsTrailingSilence()
+    {
+        var output = AudioTools.PreprocessAudio(WriteToneThenSilence(1, 2));
+
+        using var reader = new WaveFileReader(output);
+        Assert.Equal(new WaveFormat(16000, 16, 1), reader.WaveFormat);
+        Assert.InRange(reader.TotalTime.TotalSeconds, 0.9, 1.1);
+    }
 }
