@@ -175,10 +175,9 @@ namespace FendaNo.Helper
             using var writer = new WaveFileWriter(outputPath, format);
             float cutoff = 120f;
             float gateThreshold = 0.0025f; // noise floor
-            // A 120 Hz high-pass with Q 1 removes rumble below the voice band. One filter state
-            // runs across interleaved channels, so with stereo input the channels bleed into each
-            // other.
-            var filter = BiQuadFilter.HighPassFilter(format.SampleRate, cutoff, 1f);
+            // A 120 Hz high-pass with Q 1 removes rumble below the voice band. Each interleaved
+            // channel has its own filter state.
+            var filters = Enumerable.Range(0, format.Channels).Select(_ => BiQuadFilter.HighPassFilter(format.SampleRate, cutoff, 1f)).ToArray();
 
             float[] buffer = new float[format.SampleRate];
             int read;
@@ -187,7 +186,7 @@ namespace FendaNo.Helper
             {
                 for (int i = 0; i < read; i++)
                 {
-                    float filtered = filter.Transform(buffer[i]);
+                    float filtered = filters[i % format.Channels].Transform(buffer[i]);
                     // This is a hard gate: samples under the noise floor are zeroed after
                     // filtering, not attenuated.
                     if (Math.Abs(filtered) < gateThreshold)

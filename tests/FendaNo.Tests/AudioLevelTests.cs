@@ -71,4 +71,16 @@ public class AudioLevelTests
         Assert.Equal(new WaveFormat(16000, 16, 1), reader.WaveFormat);
         Assert.InRange(reader.TotalTime.TotalSeconds, 0.9, 1.1);
     }
+
+    [Fact]
+    public void NoiseReductionFiltersEachStereoChannelApart()
+    {
+        var output = AudioTools.ApplyNoiseReduction(WriteToneThenSilence(2, 0));
+
+        using var reader = new AudioFileReader(output);
+        var samples = new float[reader.Length / sizeof(float)];
+        int read = reader.Read(samples, 0, samples.Length);
+        Assert.Contains(samples.Take(read).Where((_, i) => i % 2 == 0), s => Math.Abs(s) > 0.1f);
+        Assert.All(samples.Take(read).Where((_, i) => i % 2 == 1), s => Assert.Equal(0f, s));
+    }
 }
